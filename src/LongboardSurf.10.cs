@@ -110,7 +110,7 @@ public sealed partial class LongboardSurf : Script
     {
         // While Chop drives the board, no surf or recovery logic may move it.
         if (ChopOwnsBoardMotion) return;
-        if (surfMode == SurfMode.Off)
+        if (surfMode == SurfMode.None)
         {
             if (HandleGroundBoard(player)) return;
             // A true result means recovery consumed the frame, so auto-launch is skipped.

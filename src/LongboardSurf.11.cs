@@ -361,7 +361,7 @@ public sealed partial class LongboardSurf : Script
         // Moving over 300 m from the break ends the visit and removes its surfers.
         if (npcVisit && player.Position.DistanceTo(npcBreak) > 300f) { ClearNpcSurfers(); npcVisit = false; }
         // A new visit has a 55% chance of one arrival, with the first check 8 to 90 s later.
-        if (!npcVisit && surfMode != SurfMode.Nowhere) { npcVisit = true; npcBreak = surfPosition; npcShore = shoreHeading; npcVisitAt = now; npcRemaining = npcRandom.NextDouble() < 0.55 ? 1 : 0; npcSpawnAt = now + npcRandom.Next(8000, 90001); }
+        if (!npcVisit && surfMode != SurfMode.None) { npcVisit = true; npcBreak = surfPosition; npcShore = shoreHeading; npcVisitAt = now; npcRemaining = npcRandom.NextDouble() < 0.55 ? 1 : 0; npcSpawnAt = now + npcRandom.Next(8000, 90001); }
         if (!npcVisit) return;
         if (NpcSurfTiming.CanArrive(npcRemaining > 0, npcSurfers.Count, now, npcSpawnAt))
         {

@@ -341,7 +341,7 @@ public sealed partial class LongboardSurf : Script
             Function.Call(Hash.REQUEST_ANIM_DICT,"mp_facial");
             Function.Call(Hash.REQUEST_ANIM_DICT,"facials@gen_male@variations@normal");
             UpdateVoiceSpatial();
-            Screen.ShowSubtitle(name=="collection_hello"?"Hey, man. Ready to call it?":name=="arrival"?"Your board’s here. Try surfing it before you turn it into evidence.":name=="collection"?"There’s my board. You survived—terrible news for the sharks.":"Board's yours. Try not to make the lifeguard learn your name today.",rentalVoice.DurationMs);
+            GTA.UI.Screen.ShowSubtitle(name=="collection_hello"?"Hey, man. Ready to call it?":name=="arrival"?"Your board’s here. Try surfing it before you turn it into evidence.":name=="collection"?"There’s my board. You survived—terrible news for the sharks.":"Board's yours. Try not to make the lifeguard learn your name today.",rentalVoice.DurationMs);
         }
         catch(Exception) { StopVoice(); }
     }

@@ -9,7 +9,7 @@ using GTA.UI;
 public sealed partial class LongboardSurf : Script
 {
     private void LoadBoardOnCar(Ped player, Vehicle car){
-        if(!boardCarried||activePriretoBoard==null||surfMode!=SurfMode.Standing||player.IsInWater||beachSkin==null||!beachSkin.Exists()) return;
+        if(!boardCarried||activePriretoBoard==null||surfMode!=SurfMode.None||player.IsInWater||beachSkin==null||!beachSkin.Exists()) return;
         List<RoofBoard> existing=Cargo(car);
         if(existing.Count>=2){BoardNotice("Both board spaces are occupied. Unload a board first.");return;}
         OutputArgument outMin=new OutputArgument(), outMax=new OutputArgument();

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using GTA;
@@ -25,7 +26,6 @@ public sealed partial class LongboardSurf : Script
     /// </summary>
     private static readonly float[] TenTravel = { 4.3368087e-18f, 0.097762205f, 0.2869674f, 0.4114934f, 0.46150422f, 0.58384085f, 0.68105286f, 0.71719784f, 0.82077146f, 0.9177615f, 0.9470048f, 1.0210254f, 1.1021938f, 1.1283019f, 1.1697451f, 1.2234416f, 1.245f, 1.245f, 1.245f, 1.245f, 1.245f, 1.245f, 1.245f, 1.245f, 1.245f, 1.245f, 1.245f, 1.245f, 1.245f, 1.245f, 1.245f, 1.245f, 1.245f, 1.2234416f, 1.1697451f, 1.1283019f, 1.1021938f, 1.0210254f, 0.9470048f, 0.9177615f, 0.82077146f, 0.71719784f, 0.68105286f, 0.58384085f, 0.46150422f, 0.4114934f, 0.2869674f, 0.097762205f, 4.3368087e-18f };
 
-    private bool waterFxRequested;
     /// <summary>
     /// Clearing the per-board foam spacing here means the next mark on any board starts a fresh
     /// trail. The texture is released only if this script requested it.
@@ -613,6 +613,145 @@ public sealed partial class LongboardSurf : Script
         /// This is the game time at which the looped splash is stopped.
         /// </summary>
         internal int Until;
+    }
+
+    /// <summary>
+    /// One 16-bit PCM WAV clip played on the sound device through winmm's waveOut, in blocks of
+    /// 50 ms written about 150 ms ahead of the clip's own clock, each block scaled by the latest
+    /// left and right gains. Without a device the clip still keeps time and reports its level.
+    /// </summary>
+    private sealed class SpatialVoice : IDisposable
+    {
+        private const int WaveMapper = -1, HeaderDone = 1;
+        private static readonly int HeaderSize = IntPtr.Size == 8 ? 48 : 32;
+        private readonly short[] samples;
+        private readonly int channels, rate;
+        private readonly Stopwatch clock = new Stopwatch();
+        private readonly System.Collections.Generic.List<IntPtr> blocks = new System.Collections.Generic.List<IntPtr>();
+        private IntPtr device;
+        private int written;
+        private float left, right;
+        private bool paused;
+
+        internal SpatialVoice(Stream wav)
+        {
+            byte[] data;
+            using (MemoryStream copy = new MemoryStream()) { wav.CopyTo(copy); data = copy.ToArray(); }
+            wav.Dispose();
+            using (BinaryReader reader = new BinaryReader(new MemoryStream(data))) DurationMs = WavDurationMs(reader);
+            using (BinaryReader reader = new BinaryReader(new MemoryStream(data)))
+            {
+                // WavDurationMs has already checked the chunk layout; this reads the format and samples.
+                reader.BaseStream.Position = 12;
+                short bits = 16;
+                while (samples == null)
+                {
+                    string id = new string(reader.ReadChars(4)); int size = reader.ReadInt32();
+                    long next = reader.BaseStream.Position + size + (size & 1);
+                    if (id == "fmt ") { reader.ReadUInt16(); channels = reader.ReadUInt16(); rate = reader.ReadInt32(); reader.ReadUInt32(); reader.ReadUInt16(); bits = reader.ReadInt16(); }
+                    if (id == "data")
+                    {
+                        if (bits != 16) throw new InvalidDataException();
+                        samples = new short[size / 2];
+                        for (int i = 0; i < samples.Length; i++) samples[i] = reader.ReadInt16();
+                    }
+                    reader.BaseStream.Position = next;
+                }
+            }
+            try
+            {
+                WaveFormat format = new WaveFormat { Tag = 1, Channels = 2, Rate = rate, BytesPerSecond = rate * 4, BlockAlign = 4, Bits = 16 };
+                if (waveOutOpen(out device, WaveMapper, ref format, IntPtr.Zero, IntPtr.Zero, 0) != 0) device = IntPtr.Zero;
+            }
+            catch (DllNotFoundException) { device = IntPtr.Zero; }
+            catch (EntryPointNotFoundException) { device = IntPtr.Zero; }
+            clock.Start();
+        }
+
+        internal int DurationMs { get; private set; }
+
+        /// <summary>The loudness (RMS, 0 to 1) of the 40 ms of the clip around ms.</summary>
+        internal float Level(int ms)
+        {
+            int frames = samples.Length / channels, centre = (int)((long)ms * rate / 1000), half = rate / 50;
+            double sum = 0; int count = 0;
+            for (int frame = Math.Max(0, centre - half); frame < Math.Min(frames, centre + half); frame++, count++)
+            {
+                double value = samples[frame * channels] / 32768.0;
+                sum += value * value;
+            }
+            return count == 0 ? 0f : (float)Math.Sqrt(sum / count);
+        }
+
+        internal void SetGain(float leftGain, float rightGain)
+        {
+            left = Math.Max(0f, Math.Min(1f, leftGain)); right = Math.Max(0f, Math.Min(1f, rightGain));
+            Pump();
+        }
+
+        internal void SetPaused(bool pause)
+        {
+            if (pause == paused) return;
+            paused = pause;
+            if (pause) clock.Stop(); else clock.Start();
+            if (device != IntPtr.Zero) { if (pause) waveOutPause(device); else waveOutRestart(device); }
+        }
+
+        private void Pump()
+        {
+            if (device == IntPtr.Zero || paused) return;
+            int frames = samples.Length / channels;
+            int ahead = (int)Math.Min(frames, (clock.ElapsedMilliseconds + 150) * rate / 1000);
+            while (written < ahead)
+            {
+                int count = Math.Min(ahead - written, Math.Max(1, rate / 20));
+                IntPtr block = Marshal.AllocHGlobal(HeaderSize + count * 4);
+                for (int i = 0; i < HeaderSize; i++) Marshal.WriteByte(block, i, 0);
+                for (int i = 0; i < count; i++)
+                {
+                    int frame = (written + i) * channels;
+                    Marshal.WriteInt16(block, HeaderSize + i * 4, (short)(samples[frame] * left));
+                    Marshal.WriteInt16(block, HeaderSize + i * 4 + 2, (short)(samples[frame + channels - 1] * right));
+                }
+                // WAVEHDR: lpData, dwBufferLength, ... dwFlags at byte 24 on 64-bit.
+                Marshal.WriteIntPtr(block, 0, block + HeaderSize);
+                Marshal.WriteInt32(block, IntPtr.Size, count * 4);
+                waveOutPrepareHeader(device, block, HeaderSize);
+                waveOutWrite(device, block, HeaderSize);
+                blocks.Add(block);
+                written += count;
+            }
+            for (int i = blocks.Count - 1; i >= 0; i--)
+                if ((Marshal.ReadInt32(blocks[i], IntPtr.Size * 2 + 8) & HeaderDone) != 0) Release(i);
+        }
+
+        private void Release(int index)
+        {
+            waveOutUnprepareHeader(device, blocks[index], HeaderSize);
+            Marshal.FreeHGlobal(blocks[index]);
+            blocks.RemoveAt(index);
+        }
+
+        public void Dispose()
+        {
+            if (device == IntPtr.Zero) return;
+            waveOutReset(device);
+            for (int i = blocks.Count - 1; i >= 0; i--) Release(i);
+            waveOutClose(device);
+            device = IntPtr.Zero;
+        }
+
+        [StructLayout(LayoutKind.Sequential, Pack = 2)]
+        private struct WaveFormat { internal short Tag, Channels; internal int Rate, BytesPerSecond; internal short BlockAlign, Bits, Extra; }
+
+        [DllImport("winmm.dll")] private static extern int waveOutOpen(out IntPtr device, int id, ref WaveFormat format, IntPtr callback, IntPtr instance, int flags);
+        [DllImport("winmm.dll")] private static extern int waveOutPrepareHeader(IntPtr device, IntPtr header, int size);
+        [DllImport("winmm.dll")] private static extern int waveOutUnprepareHeader(IntPtr device, IntPtr header, int size);
+        [DllImport("winmm.dll")] private static extern int waveOutWrite(IntPtr device, IntPtr header, int size);
+        [DllImport("winmm.dll")] private static extern int waveOutPause(IntPtr device);
+        [DllImport("winmm.dll")] private static extern int waveOutRestart(IntPtr device);
+        [DllImport("winmm.dll")] private static extern int waveOutReset(IntPtr device);
+        [DllImport("winmm.dll")] private static extern int waveOutClose(IntPtr device);
     }
 
     private enum NpcSurfState

@@ -261,7 +261,7 @@ public sealed partial class LongboardSurf : Script
     }
     void TryBoardChop(Ped player,int now)
     {
-        if(!HasLooseBoard||boardCarried||BoardStyle!=SurfStyle.Classic||(surfMode!=SurfMode.Sit&&surfMode!=SurfMode.Paddle))return;
+        if(!HasLooseBoard||boardCarried||BoardStyle!=SurfStyle.Longboard||(surfMode!=SurfMode.Sit&&surfMode!=SurfMode.Paddle))return;
         var target=ChopSeatPoint(ChopDeck);
  var pos=surfChop.Position;
         var to=target-pos;
@@ -314,7 +314,7 @@ public sealed partial class LongboardSurf : Script
     }
     void UpdateChopBoarding(int now)
     {
-        if(!HasLooseBoard||boardCarried||BoardStyle!=SurfStyle.Classic||surfMode==SurfMode.None)
+        if(!HasLooseBoard||boardCarried||BoardStyle!=SurfStyle.Longboard||surfMode==SurfMode.None)
         {
             LandSurfChop();return;
         }

@@ -73,7 +73,7 @@ public sealed partial class LongboardSurf : Script
 		}
 
 		if (boardCarried &&
-			surfMode == SurfMode.Ashore &&
+			surfMode == SurfMode.None &&
 			!player.IsInWater &&
 			!IsOwnedActive(player) &&
 			NearbyRoofCar(player) == null)
@@ -635,7 +635,7 @@ public sealed partial class LongboardSurf : Script
 	{
 		// The key is read before any early return, so the held state never goes stale.
 		bool press = Edge(ChopAboard ? Keys.F : Keys.E, ref groundBoardHeld);
-		if (surfMode != SurfMode.Ashore || !HasLooseBoard || beachSkin == null ||
+		if (surfMode != SurfMode.None || !HasLooseBoard || beachSkin == null ||
 			!beachSkin.Exists() || !IsLiving(player) || player.IsInVehicle()) return false;
 		bool inWater = Function.Call<bool>(Hash.IS_ENTITY_IN_WATER, player.Handle);
 		float floor;
@@ -674,7 +674,7 @@ public sealed partial class LongboardSurf : Script
 	private bool CanParkGroundBoard(Ped player)
 	{
 		return owner != null && owner.Handle == player.Handle &&
-			   boardPlacedOnLand && !boardCarried && surfMode == SurfMode.Ashore &&
+			   boardPlacedOnLand && !boardCarried && surfMode == SurfMode.None &&
 			   HasLooseBoard && beachSkin != null && beachSkin.Exists() &&
 			   courier == null && collectionCourier == null;
 	}
