@@ -138,7 +138,7 @@ namespace GTA
         internal BlipState State { get { BlipState state; Sim.Blips.TryGetValue(Handle, out state); return state ?? new BlipState(); } }
 
         public bool Exists() { return Sim.Blips.ContainsKey(Handle); }
-        public void Delete() { if (Sim.Blips.Remove(Handle)) Sim.Show("blip removed: " + State.Name); }
+        public void Delete() { string name = State.Name; if (Sim.Blips.Remove(Handle)) Sim.Show("blip removed: " + name); }
         public string Name { get { return State.Name; } set { State.Name = value; Sim.Show("blip: " + value); } }
         public BlipColor Color { get { return State.Color; } set { State.Color = value; } }
         public BlipSprite Sprite { get { return State.Sprite; } set { State.Sprite = value; } }

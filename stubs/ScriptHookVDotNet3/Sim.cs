@@ -57,7 +57,7 @@ namespace GTA
     {
         internal const int FrameMs = 33;
         internal const float RoadY = -60f;
-        internal static int Time, PlayerHandle, Money, NextHandle, ScaleformSlotsBuilt;
+        internal static int Time, PlayerHandle, Money, NextHandle;
         internal static bool Paused, BrowserOpen;
         internal static int Site, Page;
         internal static float LookInput, CameraRelative;
