@@ -144,11 +144,11 @@ namespace GTA
             Vector3 n = new Vector3(0f, -slope, 1f); n.Normalize(); return n;
         }
 
-        /// <summary>Sea level 0 with a swell of 0.35 m, 36 m long, travelling toward the shore at 4 m/s; it dies out in the last metres.</summary>
+        /// <summary>Sea level 0 with a swell of 0.4 m, 18 m long, travelling toward the shore at 4.5 m/s; it dies out in the last metres.</summary>
         internal static float WaterLevel(float x, float y)
         {
-            float amplitude = 0.35f * System.Math.Max(0f, System.Math.Min(1f, (y - 1f) / 8f));
-            return amplitude * (float)System.Math.Sin(2 * System.Math.PI / 36.0 * y + 2 * System.Math.PI / 9.0 * Time / 1000.0);
+            float amplitude = 0.4f * System.Math.Max(0f, System.Math.Min(1f, (y - 1f) / 8f));
+            return amplitude * (float)System.Math.Sin(2 * System.Math.PI / 18.0 * y + 2 * System.Math.PI / 4.0 * Time / 1000.0);
         }
 
         internal static bool HasWater(float x, float y) { return WaterLevel(x, y) > Ground(x, y); }
