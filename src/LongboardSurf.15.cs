@@ -617,8 +617,9 @@ public sealed partial class LongboardSurf : Script
 
     /// <summary>
     /// One 16-bit PCM WAV clip played on the sound device through winmm's waveOut, in blocks of
-    /// 50 ms written about 150 ms ahead of the clip's own clock, each block scaled by the latest
-    /// left and right gains. Without a device the clip still keeps time and reports its level.
+    /// 50 ms written about 150 ms ahead of the clip's own clock (game time, stopped while paused),
+    /// each block scaled by the latest left and right gains. Without a device the clip still keeps
+    /// time and reports its level.
     /// </summary>
     private sealed class SpatialVoice : IDisposable
     {
@@ -626,10 +627,9 @@ public sealed partial class LongboardSurf : Script
         private static readonly int HeaderSize = IntPtr.Size == 8 ? 48 : 32;
         private readonly short[] samples;
         private readonly int channels, rate;
-        private readonly Stopwatch clock = new Stopwatch();
         private readonly System.Collections.Generic.List<IntPtr> blocks = new System.Collections.Generic.List<IntPtr>();
         private IntPtr device;
-        private int written;
+        private int written, playedMs, lastTime = Game.GameTime;
         private float left, right;
         private bool paused;
 
@@ -665,7 +665,6 @@ public sealed partial class LongboardSurf : Script
             }
             catch (DllNotFoundException) { device = IntPtr.Zero; }
             catch (EntryPointNotFoundException) { device = IntPtr.Zero; }
-            clock.Start();
         }
 
         internal int DurationMs { get; private set; }
@@ -692,16 +691,17 @@ public sealed partial class LongboardSurf : Script
         internal void SetPaused(bool pause)
         {
             if (pause == paused) return;
+            Advance();
             paused = pause;
-            if (pause) clock.Stop(); else clock.Start();
             if (device != IntPtr.Zero) { if (pause) waveOutPause(device); else waveOutRestart(device); }
         }
 
         private void Pump()
         {
+            Advance();
             if (device == IntPtr.Zero || paused) return;
             int frames = samples.Length / channels;
-            int ahead = (int)Math.Min(frames, (clock.ElapsedMilliseconds + 150) * rate / 1000);
+            int ahead = (int)Math.Min(frames, (playedMs + 150L) * rate / 1000);
             while (written < ahead)
             {
                 int count = Math.Min(ahead - written, Math.Max(1, rate / 20));
@@ -723,6 +723,12 @@ public sealed partial class LongboardSurf : Script
             }
             for (int i = blocks.Count - 1; i >= 0; i--)
                 if ((Marshal.ReadInt32(blocks[i], IntPtr.Size * 2 + 8) & HeaderDone) != 0) Release(i);
+        }
+
+        private void Advance()
+        {
+            if (!paused) playedMs += Math.Max(0, Game.GameTime - lastTime);
+            lastTime = Game.GameTime;
         }
 
         private void Release(int index)

@@ -318,7 +318,7 @@ public sealed partial class LongboardSurf : Script
 
     bool AtChopTail(Ped player)
     {
-        if (!ChopAboard || !HasLooseBoard || surfMode != SurfMode.Sit ||
+        if (!ChopAboard || !HasLooseBoard || surfMode != SurfMode.None ||
             !Function.Call<bool>(Hash.IS_ENTITY_IN_WATER, player.Handle)) return false;
         Vector3 playerLocal = Function.Call<Vector3>(Hash.GET_OFFSET_FROM_ENTITY_GIVEN_WORLD_COORDS,
             beachBoard.Handle, player.Position.X, player.Position.Y, player.Position.Z);
@@ -411,7 +411,7 @@ public sealed partial class LongboardSurf : Script
     }
 
     bool ChopOwnsBoardMotion
-    { get { return surfMode == SurfMode.Sit && (chopRiding || chopPushAt > 0 || chopApproachUntil > 0); } }
+    { get { return surfMode == SurfMode.None && (chopRiding || chopPushAt > 0 || chopApproachUntil > 0); } }
 
     void ResetChopContact()
     {
@@ -438,7 +438,7 @@ public sealed partial class LongboardSurf : Script
     bool CanCallSurfChop(Ped player)
     {
         return CanControlSurfChop(player) && owner != null && owner.Handle == player.Handle &&
-            boardCarried && HasLooseBoard && surfMode == SurfMode.Sit && !player.IsInVehicle() &&
+            boardCarried && HasLooseBoard && surfMode == SurfMode.None && !player.IsInVehicle() &&
             !Function.Call<bool>(Hash.IS_ENTITY_IN_WATER, player.Handle);
     }
 

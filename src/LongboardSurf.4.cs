@@ -9,7 +9,7 @@ public sealed partial class LongboardSurf : Script
     private void BeginChopPush(Ped player, bool manual = false)
     {
         Vector3 rel = beachBoard.GetPositionOffset(player.Position);
-        bool water = surfMode == SurfMode.Ride
+        bool water = surfMode == SurfMode.None
             && Function.Call<bool>(Hash.IS_ENTITY_IN_WATER, player) && HeadAboveWater(player);
         bool reached = ChopSurfRules.AtTail(rel.X, rel.Y, halfLength);
         if (!ChopSurfRules.CanPush(BoardStyle == SurfStyle.Longboard, ChopAboard,
@@ -176,7 +176,7 @@ public sealed partial class LongboardSurf : Script
         int now = Game.GameTime;
 
         // Leaving Ride mode drops any push in progress and stops the ride.
-        if (surfMode != SurfMode.Ride && (chopRiding || chopPushAt > 0 || chopApproachUntil > 0))
+        if (surfMode != SurfMode.None && (chopRiding || chopPushAt > 0 || chopApproachUntil > 0))
         { CancelChopPush(); chopRiding = false; chopSpeed = 0f; }
 
         if (chopLandPending)
@@ -199,7 +199,7 @@ public sealed partial class LongboardSurf : Script
         {
             TryBoardChop(player, now);
             if (chopBoardingAt >= 0) return;
-            if (surfMode == SurfMode.Ride && now >= chopNextFollow)
+            if (surfMode == SurfMode.None && now >= chopNextFollow)
             {
                 // The follow task is reissued at most every 2 s.
                 chopNextFollow = now + 2000;
@@ -243,7 +243,7 @@ public sealed partial class LongboardSurf : Script
             else RequestChopPush(player);
         }
         if (ChopAboard) AttachSurfChop();
-        if (!chopRiding && chopApproachUntil == 0 && chopPushAt == 0 && surfMode == SurfMode.Ride)
+        if (!chopRiding && chopApproachUntil == 0 && chopPushAt == 0 && surfMode == SurfMode.None)
             SetInstructions("E", "Solo push", "F", "Retrieve board", "J", "End session");
     }
 
@@ -251,7 +251,7 @@ public sealed partial class LongboardSurf : Script
     {
         // The approach timeout applies only while the player is away from the tail. Once there,
         // the player can wait for a wave indefinitely.
-        if ((!chopAtTail && now >= chopApproachUntil) || Game.IsKeyPressed(Keys.X) || surfMode != SurfMode.Ride)
+        if ((!chopAtTail && now >= chopApproachUntil) || Game.IsKeyPressed(Keys.X) || surfMode != SurfMode.None)
         { CancelChopPush(); player.Task.ClearAll(); return; }
         if (chopPushPrepared)
         {

@@ -565,7 +565,7 @@ namespace GTA
                 // tasks
                 case N.CLEAR_PED_TASKS: ClearTasks(E(a, 0), false); return null;
                 case N.CLEAR_PED_TASKS_IMMEDIATELY: ClearTasks(E(a, 0), true); return null;
-                case N.TASK_GO_STRAIGHT_TO_COORD: return Go(E(a, 0), V(a, 1), F(a, 4), I(a, 5), 0.3f);
+                case N.TASK_GO_STRAIGHT_TO_COORD: return Go(E(a, 0), V(a, 1), F(a, 4), I(a, 5), 0.05f);
                 case N.TASK_FOLLOW_NAV_MESH_TO_COORD: return Go(E(a, 0), V(a, 1), F(a, 4), I(a, 5), System.Math.Max(0.3f, F(a, 6)));
                 case N.TASK_GO_TO_COORD_ANY_MEANS: return Go(E(a, 0), V(a, 1), F(a, 4), 0, 0.5f);
                 case N.TASK_FOLLOW_TO_OFFSET_OF_ENTITY:
