@@ -4,19 +4,52 @@ using GTA;
 using GTA.Math;
 using Xunit;
 
+/// <summary>Jobs 1 and 2: borrowing a beach board, putting a board down and picking it up.</summary>
 public class BoardTests : SurfWorld
 {
     [Fact]
     public void BorrowsABeachBoardAndReturnsIt()
     {
-        Prop beachProp = (Prop)Host.Place("prop", "prop_surf_board_02", new Vector3(1.5f, -6f, 0.35f), 90f);
-        Host.Walk(0.4f, -6f);
-        Press(Keys.H);
+        Prop beachProp = BorrowBeachBoard();
         Assert.Equal("Longboard ready. Face out to sea and walk into the water. H puts it away.", LastNotice);
         Assert.False(beachProp.IsVisible);
-        Assert.NotEmpty(World.GetNearbyProps(Player.Position, 3f, new Model("prop_surf_board_ldn_02")));
-        Press(Keys.H);
+        Assert.Contains("H Return board", Host.Buttons);
+        Host.Press(Keys.H);
         Assert.Equal("Beach board returned.", LastNotice);
         Assert.True(beachProp.IsVisible);
+    }
+
+    [Fact]
+    public void NoBoardWithoutALooseBeachBoardBeside()
+    {
+        Host.Place("prop", "prop_surf_board_02", new Vector3(1.5f, -12f, 0.6f), 90f);
+        Host.Press(Keys.H);
+        Assert.Equal("Stand beside a loose beach surfboard and press H.", LastNotice);
+        Assert.Null(Field<Prop>("beachSkin"));
+    }
+
+    [Fact]
+    public void PutsTheBoardDownAndPicksItUp()
+    {
+        BorrowBeachBoard();
+        Assert.Contains("E Put down board", Host.Buttons);
+        Host.Press(Keys.E);
+        Assert.False(Field<bool>("boardCarried"));
+        Prop board = Field<Prop>("beachBoard");
+        Assert.True(board.Position.DistanceTo(Player.Position) < 2.5f);
+        Assert.Contains("E Pick up board", Host.Buttons);
+        Host.Press(Keys.E);
+        Assert.True(Field<bool>("boardCarried"));
+    }
+
+    [Fact]
+    public void RefusesWetGroundForTheBoard()
+    {
+        BorrowBeachBoard();
+        Host.Walk(0.4f, -0.3f);
+        Host.Face(0f);
+        Host.Press(Keys.E);
+        Assert.Equal("Find a clear, flatter patch of dry ground for the board.", LastNotice);
+        Assert.True(Field<bool>("boardCarried"));
     }
 }
