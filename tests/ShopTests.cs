@@ -52,7 +52,6 @@ public class ShopTests : SurfWorld
     [Fact]
     public void AFailedSaveRestoresTheCash()
     {
-        Directory.CreateDirectory("scripts");
         File.WriteAllText(Path.Combine("scripts", "PriretoBoards"), "not a folder");
         Host.Browser(PriretoRequestGate.Site, PriretoRequestGate.BuyPage + 4);
         Host.Tick();

@@ -21,10 +21,12 @@ public abstract class SurfWorld : IDisposable
     private readonly string folder = Path.Combine(Path.GetTempPath(), "surf-" + Guid.NewGuid().ToString("N"));
     private readonly string previous = Environment.CurrentDirectory;
 
-    protected SurfWorld()
+    /// <param name="storage">The character homes (scripts/PriretoStorage.ini) the script starts with.</param>
+    protected SurfWorld(string storage = null)
     {
-        Directory.CreateDirectory(folder);
+        Directory.CreateDirectory(Path.Combine(folder, "scripts"));
         Environment.CurrentDirectory = folder;
+        if (storage != null) File.WriteAllText(Path.Combine("scripts", "PriretoStorage.ini"), storage);
         Host.Reset();
         Script = new LongboardSurf();
         Host.Start(Script);
