@@ -1,6 +1,6 @@
 // The start: does the script host's part and the player's in the stand-in world. It creates
 // LongboardSurf, ticks it, and reads commands (one a line, # comments) from a file or stdin,
-// printing what the player sees, each line stamped with game time.
+// printing what the player sees, each line stamped with game time. Commands: see README.md.
 using System;
 using System.Globalization;
 using System.IO;
@@ -39,6 +39,7 @@ static class Program
                     case "look": Host.Look = F(w[1]); Host.Tick(); break;
                     case "tick": Host.Tick(int.Parse(w[1])); break;
                     case "wait": Host.Wait(F(w[1])); break;
+                    case "until": Until(string.Join(" ", w, 1, w.Length - 1)); break;
                     case "quit": Host.Abort(); return 0;
                     default: Console.WriteLine("(unknown command: " + w[0] + ")"); break;
                 }
@@ -50,6 +51,18 @@ static class Program
         }
         Host.Abort();
         return 0;
+    }
+
+    /// <summary>Lets time pass, two minutes at most, until a notification with the text shows, as a player waits for it.</summary>
+    static void Until(string text)
+    {
+        int seen = Host.Notifications.Count;
+        for (int i = 0; i < 120000 / 33; i++)
+        {
+            Host.Tick();
+            for (int k = seen; k < Host.Notifications.Count; k++) if (Host.Notifications[k].Contains(text)) return;
+        }
+        Console.WriteLine("(not seen: " + text + ")");
     }
 
     static float F(string text) { return float.Parse(text, CultureInfo.InvariantCulture); }

@@ -73,8 +73,8 @@ namespace GTA
 
         public Model Model { get { return new Model(Body.Model); } }
         public Vector3 Position { get { return Sim.WorldPosition(Body); } set { Sim.Place(Body, value); } }
-        public Vector3 Rotation { get { return Sim.WorldRotation(Body); } set { Sim.Detached(Body); Body.Rot = value; } }
-        public float Heading { get { return (Rotation.Z % 360f + 360f) % 360f; } set { Sim.Detached(Body); Body.Rot.Z = value; } }
+        public Vector3 Rotation { get { return Sim.WorldRotation(Body); } set { if (Body.Parent == 0) Body.Rot = value; } }
+        public float Heading { get { return (Rotation.Z % 360f + 360f) % 360f; } set { if (Body.Parent == 0) Body.Rot.Z = value; } }
         public Vector3 Velocity { get { return Body.Velocity; } }
         public bool IsVisible { get { return Body.Visible; } set { Body.Visible = value; } }
         public bool IsPersistent { get { return Body.Persistent; } set { Body.Persistent = value; } }
@@ -100,7 +100,7 @@ namespace GTA
         internal Ped(int handle) : base(handle) { }
 
         public Tasks Task { get { return new Tasks(this); } }
-        public int Armor { get { return Body.Armor; } }
+        public int Armor { get { return 0; } }
         public bool BlockPermanentEvents { set { Body.BlockEvents = value; } }
         public bool CanRagdoll { set { Body.CanRagdoll = value; } }
         public bool IsInVehicle() { return Body.Vehicle != 0; }

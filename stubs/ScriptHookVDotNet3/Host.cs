@@ -52,15 +52,15 @@ namespace GTA
 
         public static void Face(float heading) { Sim.Bodies[Sim.PlayerHandle].Rot.Z = heading; }
 
-        /// <summary>Walks the player there at walking pace, frame by frame, until there, on a board or in a vehicle, or a minute has passed; true if there.</summary>
+        /// <summary>Walks the player there at walking pace, frame by frame, until there or on a board or in a vehicle; false if a minute passed first.</summary>
         public static bool Walk(float x, float y)
         {
             Sim.PlayerWalk = new Vector3(x, y, 0f);
             Body player = Sim.Bodies[Sim.PlayerHandle];
             for (int i = 0; i < 60000 / Sim.FrameMs && Sim.PlayerWalk.HasValue && player.Parent == 0 && player.Vehicle == 0; i++) Tick();
-            bool arrived = !Sim.PlayerWalk.HasValue;
+            bool over = !Sim.PlayerWalk.HasValue || player.Parent != 0 || player.Vehicle != 0;
             Sim.PlayerWalk = null;
-            return arrived;
+            return over;
         }
 
         /// <summary>Places a prop, ped or car of the model; returns it.</summary>

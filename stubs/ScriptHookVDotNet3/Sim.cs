@@ -18,7 +18,7 @@ namespace GTA
     internal sealed class Body
     {
         internal static readonly Body Gone = new Body();
-        internal int Handle, Model, Parent, Vehicle, Health = 200, MaxHealth = 200, Armor, Alpha = 255, LastDamager;
+        internal int Handle, Model, Parent, Vehicle, Health = 200, MaxHealth = 200, Alpha = 255, LastDamager;
         internal Kind Kind;
         internal Vector3 Pos, Rot, Velocity, AttachOffset, AttachRot;
         internal bool Visible = true, Frozen, Collision = true, Gravity = true, Persistent, Invincible, Dead, BlockEvents, CanRagdoll = true, Handbrake;
@@ -245,9 +245,6 @@ namespace GTA
             b.Parent = 0; b.Pos = position; b.Rot = rotation;
         }
 
-        /// <summary>A body set directly is taken off whatever it was attached to or riding in.</summary>
-        internal static void Detached(Body b) { Detach(b); }
-
         internal static void Place(Body b, Vector3 position)
         {
             if (b == Body.Gone || b.Parent != 0) return;
@@ -354,10 +351,6 @@ namespace GTA
             }
             else if (job != null && job.Kind == "wander") { goal = b.Pos + Forward(b.Rot.Z) * 5f; speed = 1.2f; }
             else if (job != null && job.Kind == "turn" && Bodies.ContainsKey(job.Entity)) b.Rot.Z = HeadingOf(WorldPosition(Bodies[job.Entity]) - b.Pos);
-            else if (job != null && job.Kind == "leave" && Time >= job.At)
-            {
-                b.Task = null;
-            }
             Vector3 to = goal - b.Pos; to.Z = 0f;
             float distance = to.Length();
             if (speed > 0f && distance > stop)
@@ -373,12 +366,8 @@ namespace GTA
             }
             if (job != null && job.Kind == "enter" && job.At > 0 && Time >= job.At && Bodies.ContainsKey(job.Entity)) { b.Vehicle = job.Entity; b.Task = null; }
             b.Velocity = (b.Pos - before) / dt;
-            if (b.Velocity.Length() < 0.01f && !Vector3.Zero.Equals(b.Velocity)) b.Velocity = Vector3.Zero;
-            if (job == null && !(b.Handle == PlayerHandle && PlayerWalk.HasValue) && b.Velocity.Length() == 0f && b.Ragdoll(dt)) b.Velocity = Vector3.Zero;
             if (b.Gravity && !b.Frozen) b.Pos.Z = RestZ(b, b.Pos);
         }
-
-        private static bool Ragdoll(this Body b, float dt) { return false; }
 
         private static void StepDriver(Body driver, Body vehicle, Job job, float dt)
         {
@@ -600,8 +589,8 @@ namespace GTA
                 case N.FREEZE_ENTITY_POSITION: E(a, 0).Frozen = B(a, 1); return null;
                 case N.SET_ENTITY_HAS_GRAVITY: E(a, 0).Gravity = B(a, 1); return null;
                 case N.SET_ENTITY_COORDS_NO_OFFSET: Place(E(a, 0), V(a, 1)); return null;
-                case N.SET_ENTITY_ROTATION: b = E(a, 0); Detach(b); b.Rot = V(a, 1); return null;
-                case N.SET_ENTITY_QUATERNION: b = E(a, 0); Detach(b); b.Rot = FromQuaternion(F(a, 1), F(a, 2), F(a, 3), F(a, 4)); return null;
+                case N.SET_ENTITY_ROTATION: b = E(a, 0); if (b.Parent == 0) b.Rot = V(a, 1); return null;
+                case N.SET_ENTITY_QUATERNION: b = E(a, 0); if (b.Parent == 0) b.Rot = FromQuaternion(F(a, 1), F(a, 2), F(a, 3), F(a, 4)); return null;
                 case N.SET_ENTITY_VELOCITY: E(a, 0).Velocity = V(a, 1); return null;
                 case N.GET_ENTITY_VELOCITY: return E(a, 0).Velocity;
                 case N.SET_ENTITY_ALPHA: E(a, 0).Alpha = I(a, 1); return null;
