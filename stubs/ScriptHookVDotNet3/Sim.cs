@@ -339,7 +339,7 @@ namespace GTA
                 if (!Bodies.ContainsKey(b.Vehicle)) b.Vehicle = 0;
                 else { StepDriver(b, Bodies[b.Vehicle], job, dt); return; }
             }
-            if (b.Parent != 0 || b.Dead) return;
+            if (b.Parent != 0 || b.Dead || b.Frozen) return;
             Vector3 before = b.Pos, goal = b.Pos;
             float speed = 0f, stop = 0.2f;
             if (b.Handle == PlayerHandle && PlayerWalk.HasValue) { goal = PlayerWalk.Value; speed = 1.6f; }
@@ -366,7 +366,7 @@ namespace GTA
             }
             if (job != null && job.Kind == "enter" && job.At > 0 && Time >= job.At && Bodies.ContainsKey(job.Entity)) { b.Vehicle = job.Entity; b.Task = null; }
             b.Velocity = (b.Pos - before) / dt;
-            if (b.Gravity && !b.Frozen) b.Pos.Z = RestZ(b, b.Pos);
+            if (b.Gravity) b.Pos.Z = RestZ(b, b.Pos);
         }
 
         private static void StepDriver(Body driver, Body vehicle, Job job, float dt)
