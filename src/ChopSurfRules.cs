@@ -17,7 +17,7 @@ internal static class ChopSurfRules
     /// </summary>
     internal static bool AtTail(float x, float y, float halfLength)
     {
-        float tail = -Math.Max(0.8f, float.IsNaN(halfLength) ? 0.8f : halfLength) - 0.5f;
+        float tail = BoardRecoveryRoute.Tail(float.IsNaN(halfLength) ? 0.8f : halfLength);
         float dy = y - tail;
         return x * x + dy * dy <= 0.5625f && y <= tail + 0.6f;
     }

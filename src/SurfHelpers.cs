@@ -104,7 +104,7 @@ internal sealed class BoardRecoveryRoute
     /// For example, a halfLength of 1.0 puts the tail at -1.5, and anything below 0.8 is treated as
     /// 0.8.
     /// </summary>
-    private static float Tail(float halfLength) { return -Math.Max(0.8f, halfLength) - 0.5f; }
+    internal static float Tail(float halfLength) { return -Math.Max(0.8f, halfLength) - 0.5f; }
 
     internal bool Target(float x, float y, float halfWidth, float halfLength,
         out float targetX, out float targetY)
