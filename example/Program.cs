@@ -4,17 +4,23 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using GTA;
 using GTA.Math;
 
 static class Program
 {
+    [DllImport("winmm.dll")] static extern int standin_sounds_playing();
+
     static int Main(string[] args)
     {
         TextReader input = args.Length > 0 ? new StreamReader(args[0]) : Console.In;
         Host.Reset();
-        Host.Seen += seen => Console.WriteLine("[{0,8:0.000}s] {1}", Host.Time / 1000.0, seen);
+        Action<string> show = seen => Console.WriteLine("[{0,8:0.000}s] {1}", Host.Time / 1000.0, seen);
+        Host.Seen += show;
+        int playing = 0;
+        Host.Frame += () => { int now = standin_sounds_playing(); if (now != playing) show("sounds playing: " + (playing = now)); };
         Host.Start(new LongboardSurf());
         Host.Tick();
         string line;

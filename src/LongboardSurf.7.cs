@@ -229,7 +229,7 @@ public sealed partial class LongboardSurf : Script
 
 	private static bool CheckCarryClip()
 	{
-		if (Function.Call<float>(Hash.GET_ENTITY_ANIM_TOTAL_TIME,
+		if (Function.Call<float>(Hash.GET_ANIM_DURATION,
 				CarryDict, CarryClip) > 0.2f) return true;
 		BoardNotice("You cannot pick up this board right now.");
 		return false;
@@ -361,7 +361,7 @@ public sealed partial class LongboardSurf : Script
 
 	private static bool CheckPoseClip(string clip)
 	{
-		if (Function.Call<float>(Hash.GET_ENTITY_ANIM_TOTAL_TIME, SurfDict, clip) > 0.2f)
+		if (Function.Call<float>(Hash.GET_ANIM_DURATION, SurfDict, clip) > 0.2f)
 		{
 			return true;
 		}

@@ -14,7 +14,7 @@ public class ChopTests : SurfWorld
         Assert.Contains("J Call Chop", Host.Buttons);
         Host.Press(Keys.J);
         Assert.Equal("Chop is coming. Wait near shore on your longboard so he can climb aboard.", LastNotice);
-        Host.Walk(0.4f, 1f);
+        Host.Walk(0.4f, 20f);
         Assert.True(UntilNotice("Chop's aboard.", 30f));
         PaddleOut(4f);
         Host.Press(Keys.E);

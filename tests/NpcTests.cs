@@ -21,7 +21,7 @@ public class NpcTests : SurfWorld
         // A seeded draw that makes this visit bring a surfer (55 % of visits do).
         SetField("npcRandom", new Random(1));
         BorrowBeachBoard();
-        Host.Walk(0.4f, 1f);
+        Host.Walk(0.4f, 20f);
         Hold(Keys.W, 5f);
         Assert.True(Until(() => States().Contains("Arrive"), 120f));
         Assert.True(Until(() => States().Contains("PaddleOut"), 120f));

@@ -11,7 +11,7 @@ public class SurfTests : SurfWorld
     public void LaunchesCatchesAWaveAndRides()
     {
         BorrowBeachBoard();
-        Host.Walk(0.4f, 1f);
+        Host.Walk(0.4f, 20f);
         Assert.Equal("Paddle toward shore to catch a wave automatically. Space pops up.", LastNotice);
         PaddleOut();
         Assert.Contains("W Paddle", Host.Buttons);

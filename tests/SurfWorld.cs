@@ -84,7 +84,7 @@ public abstract class SurfWorld : IDisposable
     /// <summary>Walks into the sea carrying the board until it launches, then paddles out and turns to the shore.</summary>
     protected void PaddleOut(float seconds = 5f)
     {
-        Host.Walk(Player.Position.X, 1f);
+        Host.Walk(Player.Position.X, 20f);
         Assert.Equal("Sit", Mode);
         Hold(Keys.W, seconds);
         Hold(Keys.A, 1.6f);

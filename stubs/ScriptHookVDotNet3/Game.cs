@@ -25,7 +25,7 @@ namespace GTA
         public static Player Player { get { return new Player(); } }
         public static int GameTime { get { return Sim.Time; } }
         public static float LastFrameTime { get { return Sim.FrameMs / 1000f; } }
-        public static bool IsPaused { get { return Sim.Paused; } }
+        public static bool IsPaused { get { return false; } }
         public static bool IsKeyPressed(Keys key) { return Sim.Held.Contains(key); }
         public static int GenerateHash(string name) { return Sim.HashOf(name); }
     }
@@ -127,8 +127,8 @@ namespace GTA
         public void ClearAllImmediately() { Sim.ClearTasks(ped.Body, true); }
     }
 
-    public enum BlipColor { White = 0, Red = 1, Green = 2, Blue = 3, Yellow = 5 }
-    public enum BlipSprite { Standard = 1, Chop = 273 }
+    public enum BlipColor { Yellow = 5 }
+    public enum BlipSprite { Chop = 273 }
 
     public sealed class Blip
     {
@@ -173,8 +173,8 @@ namespace GTA
 
     public static class World
     {
-        public static Ped CreatePed(Model model, Vector3 position, float heading) { return (Ped)Entity.FromHandle(Sim.Create(Kind.Ped, model.Hash, position, heading)); }
-        public static Vehicle CreateVehicle(Model model, Vector3 position, float heading) { return (Vehicle)Entity.FromHandle(Sim.Create(Kind.Vehicle, model.Hash, position, heading)); }
+        public static Ped CreatePed(Model model, Vector3 position, float heading) { return (Ped)Sim.Spawn(Kind.Ped, model.Hash, position, heading); }
+        public static Vehicle CreateVehicle(Model model, Vector3 position, float heading) { return (Vehicle)Sim.Spawn(Kind.Vehicle, model.Hash, position, heading); }
         public static Prop CreatePropNoOffset(Model model, Vector3 position, bool dynamic) { return (Prop)Entity.FromHandle(Sim.Create(Kind.Prop, model.Hash, position, 0f)); }
         public static Blip CreateBlip(Vector3 position) { return Sim.AddBlip(position, 0); }
 
@@ -192,12 +192,12 @@ namespace GTA
 
         public static ParticleEffect CreateParticleEffect(ParticleEffectAsset asset, string name, Vector3 position, Vector3 rotation, float scale, InvertAxisFlags flags)
         {
-            return asset.IsLoaded ? new ParticleEffect(Sim.StartEffect(asset.Name + "/" + name, true)) : null;
+            return asset.IsLoaded ? new ParticleEffect(Sim.StartEffect(true)) : null;
         }
 
         public static bool CreateParticleEffectNonLooped(ParticleEffectAsset asset, string name, Vector3 position, Vector3 rotation, float scale, InvertAxisFlags flags)
         {
-            if (asset.IsLoaded) Sim.StartEffect(asset.Name + "/" + name, false);
+            if (asset.IsLoaded) Sim.StartEffect(false);
             return asset.IsLoaded;
         }
     }

@@ -25,6 +25,7 @@ namespace GTA
                 Sim.Step();
                 if (script != null) script.RaiseTick();
                 Sim.EndFrame();
+                if (Frame != null) Frame();
             }
         }
 
@@ -74,7 +75,6 @@ namespace GTA
 
         public static int Money { get { return Sim.Money; } set { Sim.Money = value; } }
         public static int Time { get { return Sim.Time; } }
-        public static bool Paused { get { return Sim.Paused; } set { Sim.Paused = value; } }
 
         /// <summary>The phone's browser open on a site and page of the in-game internet.</summary>
         public static void Browser(int site, int page) { Sim.BrowserOpen = true; Sim.Site = site; Sim.Page = page; }
@@ -86,15 +86,15 @@ namespace GTA
 
         /// <summary>Everything the player would see or hear as it happens, one line each.</summary>
         public static event Action<string> Seen { add { Sim.Seen += value; } remove { Sim.Seen -= value; } }
+        /// <summary>Raised after each frame is shown.</summary>
+        public static event Action Frame;
         public static IList<string> Notifications { get { return Sim.Notifications; } }
         public static IList<string> Subtitles { get { return Sim.Subtitles; } }
-        public static IList<string> Speech { get { return Sim.Said; } }
         public static string Buttons { get { return Sim.Buttons; } }
         public static Vector3? Waypoint { get { return Sim.Waypoint; } }
 
         public static float Ground(float x, float y) { return Sim.Ground(x, y); }
         public static float WaterLevel(float x, float y) { return Sim.WaterLevel(x, y); }
-        public static bool HasWater(float x, float y) { return Sim.HasWater(x, y); }
         public static float RoadY { get { return Sim.RoadY; } }
     }
 }

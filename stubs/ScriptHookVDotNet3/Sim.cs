@@ -58,7 +58,7 @@ namespace GTA
         internal const int FrameMs = 33;
         internal const float RoadY = -60f;
         internal static int Time, PlayerHandle, Money, NextHandle;
-        internal static bool Paused, BrowserOpen;
+        internal static bool BrowserOpen;
         internal static int Site, Page;
         internal static float LookInput, CameraRelative;
         internal static Vector3? PlayerWalk;
@@ -67,23 +67,22 @@ namespace GTA
         internal static readonly Dictionary<int, Body> Bodies = new Dictionary<int, Body>();
         internal static readonly Dictionary<int, BlipState> Blips = new Dictionary<int, BlipState>();
         internal static readonly Dictionary<int, string> Names = new Dictionary<int, string>();
-        internal static readonly List<string> Notifications = new List<string>(), Subtitles = new List<string>(), Said = new List<string>();
+        internal static readonly List<string> Notifications = new List<string>(), Subtitles = new List<string>();
         internal static readonly HashSet<int> LoopedEffects = new HashSet<int>();
-        internal static readonly List<string> Effects = new List<string>();
         internal static Vector3? Waypoint;
         internal static Action<string> Seen;
         private static readonly Dictionary<int, object[]> probes = new Dictionary<int, object[]>();
         private static List<string> slots = new List<string>(), method, frameText = new List<string>();
         private static string shownButtons = "", shownText = "";
-        private static bool drawnThisFrame;
+        private static bool drawnThisFrame, cameraTurnedThisFrame, cameraTurning;
 
         internal static void Reset()
         {
-            Time = 0; Money = 5000; NextHandle = 1; Paused = BrowserOpen = false; Site = Page = 0;
+            Time = 0; Money = 5000; NextHandle = 1; BrowserOpen = false; Site = Page = 0;
             LookInput = CameraRelative = 0f; PlayerWalk = null; Waypoint = null;
-            Held.Clear(); Loaded.Clear(); Bodies.Clear(); Blips.Clear(); Notifications.Clear(); Subtitles.Clear(); Said.Clear();
-            LoopedEffects.Clear(); Effects.Clear(); probes.Clear(); slots = new List<string>(); frameText.Clear();
-            shownButtons = shownText = ""; Seen = null;
+            Held.Clear(); Loaded.Clear(); Bodies.Clear(); Blips.Clear(); Notifications.Clear(); Subtitles.Clear();
+            LoopedEffects.Clear(); probes.Clear(); slots = new List<string>(); frameText.Clear();
+            shownButtons = shownText = ""; Seen = null; cameraTurnedThisFrame = cameraTurning = false;
             PlayerHandle = Create(Kind.Ped, HashOf("player_one"), new Vector3(0f, -5f, Ground(0f, -5f) + 1f), 0f);
         }
 
@@ -131,11 +130,11 @@ namespace GTA
 
         // ---- terrain and sea -----------------------------------------------------------------------
 
+        /// <summary>One slope of 1 in 20 from the land inland down to the seabed 5 m deep 100 m out, then flatter.</summary>
         internal static float Ground(float x, float y)
         {
-            if (y <= 0f) return -0.05f * y;
-            if (y <= 20f) return -0.25f * y;
-            return -5f - 0.02f * (y - 20f);
+            if (y <= 100f) return -0.05f * y;
+            return -5f - 0.02f * (y - 100f);
         }
 
         private static Vector3 GroundNormal(float x, float y)
@@ -144,10 +143,10 @@ namespace GTA
             Vector3 n = new Vector3(0f, -slope, 1f); n.Normalize(); return n;
         }
 
-        /// <summary>Sea level 0 with a swell of 0.4 m, 18 m long, travelling toward the shore at 4.5 m/s; it dies out in the last metres.</summary>
+        /// <summary>Sea level 0 with a swell of 0.4 m, 18 m long, travelling toward the shore at 4.5 m/s; it dies out over the last 25 m of shallows.</summary>
         internal static float WaterLevel(float x, float y)
         {
-            float amplitude = 0.4f * System.Math.Max(0f, System.Math.Min(1f, (y - 1f) / 8f));
+            float amplitude = 0.4f * System.Math.Max(0f, System.Math.Min(1f, (y - 1f) / 24f));
             return amplitude * (float)System.Math.Sin(2 * System.Math.PI / 18.0 * y + 2 * System.Math.PI / 4.0 * Time / 1000.0);
         }
 
@@ -180,10 +179,19 @@ namespace GTA
             return b.Handle;
         }
 
+        /// <summary>Creates a ped or vehicle for the script and shows it.</summary>
+        internal static Entity Spawn(Kind kind, int model, Vector3 position, float heading)
+        {
+            int handle = Create(kind, model, position, heading);
+            if (handle != 0) Show(kind.ToString().ToLowerInvariant() + " created: " + ModelName(model) + " #" + handle + " at " + position);
+            return Entity.FromHandle(handle);
+        }
+
         internal static void Delete(int handle)
         {
             Body b;
             if (!Bodies.TryGetValue(handle, out b)) return;
+            if (b.Kind != Kind.Prop) Show(b.Kind.ToString().ToLowerInvariant() + " deleted: " + ModelName(b.Model) + " #" + handle + " at " + WorldPosition(b));
             foreach (Body child in Bodies.Values.Where(c => c.Parent == handle || c.Vehicle == handle).ToList())
             { Detach(child); child.Vehicle = 0; }
             Bodies.Remove(handle);
@@ -264,10 +272,9 @@ namespace GTA
             return new Blip(handle);
         }
 
-        internal static int StartEffect(string name, bool looped)
+        internal static int StartEffect(bool looped)
         {
             int handle = NextHandle++;
-            Effects.Add(name);
             if (looped) LoopedEffects.Add(handle);
             return handle;
         }
@@ -304,7 +311,6 @@ namespace GTA
 
         internal static void Step()
         {
-            if (Paused) return;
             Time += FrameMs;
             float dt = FrameMs / 1000f;
             foreach (Body b in Bodies.Values.ToList())
@@ -409,7 +415,12 @@ namespace GTA
             if (buttons != shownButtons) { shownButtons = buttons; Show("buttons: " + (buttons.Length == 0 ? "(none)" : buttons)); }
             string text = string.Join(" | ", frameText);
             if (text != shownText) { shownText = text; if (text.Length > 0) Show("text: " + text); }
-            drawnThisFrame = false; frameText.Clear();
+            if (cameraTurnedThisFrame != cameraTurning)
+            {
+                cameraTurning = cameraTurnedThisFrame;
+                Show((cameraTurning ? "camera: turned by the script, heading " : "camera: the script's turn ended, heading ") + CameraHeading().ToString("0", System.Globalization.CultureInfo.InvariantCulture));
+            }
+            drawnThisFrame = cameraTurnedThisFrame = false; frameText.Clear();
         }
 
         internal static string Buttons { get { return shownButtons; } }
@@ -529,8 +540,7 @@ namespace GTA
                 case N.REQUEST_STREAMED_TEXTURE_DICT: Loaded.Add("txd:" + S(a, 0)); return null;
                 case N.HAS_STREAMED_TEXTURE_DICT_LOADED: return Loaded.Contains("txd:" + S(a, 0));
                 case N.SET_STREAMED_TEXTURE_DICT_AS_NO_LONGER_NEEDED: Loaded.Remove("txd:" + S(a, 0)); return null;
-                case N.GET_ANIM_DURATION: return ClipMs(S(a, 0), S(a, 1)) / 1000f;
-                case N.GET_ENTITY_ANIM_TOTAL_TIME: return a[0].Value is string ? ClipMs(S(a, 0), S(a, 1)) : ClipMs(S(a, 1), S(a, 2));
+                case N.GET_ANIM_DURATION: return Loaded.Contains("anim:" + S(a, 0)) ? ClipMs(S(a, 0), S(a, 1)) / 1000f : 0f;
 
                 // animations
                 case N.TASK_PLAY_ANIM:
@@ -540,6 +550,7 @@ namespace GTA
                     int duration = I(a, 5), flags = I(a, 6);
                     Clip clip = new Clip { Dict = dict, Name = name, LengthMs = ClipMs(dict, name), Loop = (flags & 1) != 0, Hold = (flags & 2) != 0, Secondary = (flags & 32) != 0, Speed = F(a, 7), EndsAt = duration > 0 ? Time + duration : 0 };
                     if (clip.Speed <= 0f) clip.Speed = 1f;
+                    if (b.Kind == Kind.Ped && b.Handle != PlayerHandle && !b.Clips.Any(c => c.Dict == dict && c.Name == name)) Show("clip: " + ModelName(b.Model) + " #" + b.Handle + " plays " + dict + "/" + name + " at " + WorldPosition(b));
                     b.Clips.RemoveAll(c => c.Secondary == clip.Secondary || (c.Dict == dict && c.Name == name));
                     b.Clips.Add(clip);
                     return null;
@@ -670,7 +681,7 @@ namespace GTA
                 case N.GET_CONTROL_NORMAL: return I(a, 1) == 1 ? LookInput : 0f;
                 case N.DISABLE_CONTROL_ACTION: return null;
                 case N.GET_GAMEPLAY_CAM_RELATIVE_HEADING: return CameraRelative;
-                case N.SET_GAMEPLAY_CAM_RELATIVE_HEADING: CameraRelative = ((F(a, 0) + 540f) % 360f) - 180f; return null;
+                case N.SET_GAMEPLAY_CAM_RELATIVE_HEADING: CameraRelative = ((F(a, 0) + 540f) % 360f) - 180f; cameraTurnedThisFrame = true; return null;
                 case N.GET_NUMBER_OF_THREADS_RUNNING_THE_SCRIPT_WITH_THIS_HASH: return BrowserOpen && I(a, 0) == HashOf("appinternet") ? 1 : 0;
                 case N.GET_CURRENT_WEBSITE_ID: return Site;
                 case N.GET_CURRENT_WEBPAGE_ID: return Page;
@@ -680,9 +691,7 @@ namespace GTA
 
                 // speech and sounds the game plays
                 case N.PLAY_PED_AMBIENT_SPEECH_WITH_VOICE_NATIVE:
-                case N.PLAY_PED_AMBIENT_SPEECH_NATIVE: Said.Add(S(a, 1)); Show("speech: " + S(a, 1)); return null;
-                case N.PLAY_ANIMAL_VOCALIZATION: Said.Add(S(a, 2)); return null;
-                case N.PLAY_PAIN: Said.Add("pain " + I(a, 1)); return null;
+                case N.PLAY_PED_AMBIENT_SPEECH_NATIVE: Show("speech: " + S(a, 1)); return null;
                 case N.IS_ANY_SPEECH_PLAYING: return false;
 
                 // ped state
