@@ -17,7 +17,7 @@ internal static class ChopSurfRules
     /// </summary>
     internal static bool AtTail(float x, float y, float halfLength)
     {
-        float tail = BoardRecoveryRoute.Tail(float.IsNaN(halfLength) ? 0.8f : halfLength);
+        float tail = BoardRecoveryRoute.Tail(halfLength);
         float dy = y - tail;
         return x * x + dy * dy <= 0.5625f && y <= tail + 0.6f;
     }
@@ -37,7 +37,6 @@ internal static class ChopSurfRules
     /// </summary>
     internal static float NoseSeat(float halfLength)
     {
-        if (float.IsNaN(halfLength) || float.IsInfinity(halfLength)) return 0.8f;
         return Math.Max(0.3f, halfLength - 0.6f);
     }
 

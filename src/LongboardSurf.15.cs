@@ -627,7 +627,7 @@ public sealed partial class LongboardSurf : Script
         private static readonly int HeaderSize = IntPtr.Size == 8 ? 48 : 32;
         private readonly short[] samples;
         private readonly int channels, rate;
-        private readonly System.Collections.Generic.List<IntPtr> blocks = new System.Collections.Generic.List<IntPtr>();
+        private readonly List<IntPtr> blocks = new List<IntPtr>();
         private IntPtr device;
         private int written, playedMs, lastTime = Game.GameTime;
         private float left, right;

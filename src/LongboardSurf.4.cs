@@ -175,7 +175,7 @@ public sealed partial class LongboardSurf : Script
         ProtectSurfChop();
         int now = Game.GameTime;
 
-        // Leaving Ride mode drops any push in progress and stops the ride.
+        // Climbing back on the board (any mode but None) drops any push in progress and stops the ride.
         if (surfMode != SurfMode.None && (chopRiding || chopPushAt > 0 || chopApproachUntil > 0))
         { CancelChopPush(); chopRiding = false; chopSpeed = 0f; }
 

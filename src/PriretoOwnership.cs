@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 
@@ -34,8 +33,6 @@ internal sealed class PriretoOwnership
     /// </summary>
     internal void Add(string id)
     {
-        if (string.IsNullOrWhiteSpace(id)) throw new ArgumentException("A board id is required.", nameof(id));
-        id = id.Trim();
         if (owned.Contains(id)) return;
         List<string> saved = new List<string>(owned);
         saved.Add(id);

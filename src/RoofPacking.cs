@@ -9,11 +9,10 @@ internal static class RoofPacking
     private const float Clearance = 0.02f;
 
     /// <summary>
-    /// Wraps index into 0..count-1, negatives included (-1 gives count-1); 0 when count is 0.
+    /// Wraps index into 0..count-1, negatives included (-1 gives count-1).
     /// </summary>
     internal static int Wrap(int index, int count)
     {
-        if (count <= 0) return 0;
         int wrapped = index % count;
         return wrapped < 0 ? wrapped + count : wrapped;
     }

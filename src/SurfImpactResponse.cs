@@ -12,8 +12,6 @@ internal static class SurfImpactResponse
     // Upward lift (m/s), as the default release push, plus 0.1 per m/s of closing speed up to 1.2.
     private const float Lift = 0.65f;
     private const float MaxExtraLift = 1.2f;
-    // The throw never exceeds 12 m/s across the water.
-    private const float MaxHorizontal = 12f;
 
     /// <summary>
     /// normal points away from the obstacle toward the rider. Motion into it is reflected and
@@ -39,14 +37,7 @@ internal static class SurfImpactResponse
             closing += Math.Max(0f, Vector3.Dot(other, n));
         }
         result += other;
-        float horizontal = (float)Math.Sqrt(result.X * result.X + result.Y * result.Y);
-        if (horizontal > MaxHorizontal)
-        {
-            float scale = MaxHorizontal / horizontal;
-            result.X *= scale;
-            result.Y *= scale;
-        }
-        result.Z = Math.Max(-1f, Math.Min(3f, result.Z)) + Lift + Math.Min(MaxExtraLift, 0.1f * closing);
+        result.Z += Lift + Math.Min(MaxExtraLift, 0.1f * closing);
         return result;
     }
 

@@ -37,11 +37,10 @@ internal static class SurfPresentationRules
     }
 
     /// <summary>
-    /// A wipeout voice plays only after the cooldown since the last one, or if the clock went back.
+    /// A wipeout voice plays only after the cooldown since the last one.
     /// </summary>
     internal static bool VoiceReady(int now, int lastWipeoutVoice)
     {
-        long since = (long)now - lastWipeoutVoice;
-        return since < 0 || since >= VoiceCooldownMs;
+        return now - lastWipeoutVoice >= VoiceCooldownMs;
     }
 }
