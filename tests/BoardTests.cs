@@ -22,7 +22,8 @@ public class BoardTests : SurfWorld
     [Fact]
     public void NoBoardWithoutALooseBeachBoardBeside()
     {
-        Host.Place("prop", "prop_surf_board_02", new Vector3(1.5f, -12f, 0.6f), 90f);
+        // Inside the 4.5 m search, beyond the 2 m reach.
+        Host.Place("prop", "prop_surf_board_02", new Vector3(3f, -5f, 0.35f), 0f);
         Host.Press(Keys.H);
         Assert.Equal("Stand beside a loose beach surfboard and press H.", LastNotice);
         Assert.Null(Field<Prop>("beachSkin"));

@@ -39,14 +39,25 @@ public class ShopTests : SurfWorld
     }
 
     [Fact]
-    public void OrdersNothingWithoutTheCash()
+    public void OrdersNothingWithoutTheCashAndCancelsAHandoffItCannotPay()
     {
         Host.Money = 10;
         Host.Browser(PriretoRequestGate.Site, PriretoRequestGate.RentPage);
         Host.Tick();
         Assert.Equal("Not enough cash: $60 needed. No charge made.", LastNotice);
         Assert.Null(Field<Ped>("courier"));
+        Host.BrowserOff();
+        Host.Tick();
+        Host.Money = 5000;
+        Host.Browser(PriretoRequestGate.Site, PriretoRequestGate.RentPage);
+        Host.Tick();
+        Host.BrowserOff();
+        Assert.True(UntilNotice("Your board is here.", 60f));
+        Host.Money = 10;
+        Host.Press(Keys.H);
+        Assert.Contains("Not enough cash at handoff. Delivery cancelled; no charge.", Host.Notifications);
         Assert.Equal(10, Host.Money);
+        Assert.False(Field<bool>("boardCarried"));
     }
 
     [Fact]
@@ -109,6 +120,10 @@ public class ShopTests : SurfWorld
         Host.Walk(0f, -12f);
         Host.Press(Keys.H);
         Assert.Equal("Board collection requested. Keep holding the board. H cancels collection.", LastNotice);
+        Host.Press(Keys.H);
+        Assert.Equal("Collection cancelled. You still have the board.", LastNotice);
+        Assert.True(Field<bool>("boardCarried"));
+        Host.Press(Keys.H);
         Assert.True(UntilNotice("Board returned. The attendant has collected it.", 60f));
         Assert.Null(Field<Prop>("beachSkin"));
         Assert.Null(Field<PriretoBoard>("activePriretoBoard"));

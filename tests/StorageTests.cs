@@ -10,9 +10,10 @@ public class StorageTests : SurfWorld
     public StorageTests() : base("[Franklin]\nX=0\nY=-20\nZ=2\nHeading=90\n") { }
 
     [Fact]
-    public void LoadsABoardOnACarRoofAndUnloadsIt()
+    public void LoadsABoardOnACarRoofUnloadsItAndLoadsATruckBed()
     {
         Host.Place("car", "blista", new Vector3(3f, -8f, 0f), 0f);
+        Host.Place("car", "sadler", new Vector3(-3f, -8f, 0f), 0f);
         OrderAndTake(3, false);
         Host.Walk(1f, -8f);
         Host.Press(Keys.H);
@@ -25,14 +26,7 @@ public class StorageTests : SurfWorld
         Host.Tick();
         Assert.Equal("Twin Fin unloaded.", LastNotice);
         Assert.True(Field<bool>("boardCarried"));
-    }
-
-    [Fact]
-    public void APickupTakesTheBoardInItsBed()
-    {
-        Host.Place("car", "sadler", new Vector3(3f, -8f, 0f), 0f);
-        OrderAndTake(3, false);
-        Host.Walk(1f, -9f);
+        Host.Walk(-1f, -9f);
         Host.Press(Keys.H);
         Assert.StartsWith("Twin Fin loaded in the truck bed.", LastNotice);
     }

@@ -13,24 +13,28 @@ public class SurfTests : SurfWorld
         BorrowBeachBoard();
         Host.Walk(0.4f, 20f);
         Assert.Equal("Paddle toward shore to catch a wave automatically. Space pops up.", LastNotice);
-        PaddleOut();
+        PaddleOut(15f);
         Assert.Contains("W Paddle", Host.Buttons);
         CatchAWave();
         Host.Press(Keys.Space);
         Assert.True(Until(() => Mode == "Ride", 2f));
         Assert.Contains("B Wipeout", Host.Buttons);
+        Host.Hold(Keys.R);
+        Assert.True(Until(() => Field<string>("maneuverClip") == "surf_hang_ten", 8f));
+        Host.Release(Keys.R);
         Assert.True(UntilNotice("Back on shore with your board.", 30f));
         Assert.True(Field<bool>("boardCarried"));
     }
 
     [Fact]
-    public void WipesOutSwimsBackAndClimbsOn()
+    public void PumpsAShortboardWipesOutSwimsBackAndClimbsOn()
     {
-        BorrowBeachBoard();
+        OrderAndTake(4, false);
         PaddleOut();
         CatchAWave();
         Host.Press(Keys.Space);
         Assert.True(Until(() => Mode == "Ride", 2f));
+        Assert.True(Until(() => { Host.Press(Keys.R); return Field<string>("maneuverClip") == "surf_pump"; }, 3f));
         Host.Press(Keys.B);
         Host.Release(Keys.W);
         Assert.Equal("Wipeout. Surface, then press E to retrieve the board.", LastNotice);
@@ -38,6 +42,19 @@ public class SurfTests : SurfWorld
         Assert.True(Until(() => Host.Buttons.Contains("E Retrieve board"), 5f));
         Host.Press(Keys.E);
         Assert.True(Until(() => Mode == "Sit", 20f));
+    }
+
+    [Fact]
+    public void AnObstacleInThePathKnocksTheRiderOff()
+    {
+        BorrowBeachBoard();
+        PaddleOut();
+        CatchAWave();
+        Host.Press(Keys.Space);
+        Assert.True(Until(() => Mode == "Ride", 2f));
+        Vector3 ahead = Field<Prop>("beachBoard").GetOffsetPosition(new Vector3(0f, 3f, 0f));
+        Host.Place("prop", "prop_dock_bouy_1", new Vector3(ahead.X, ahead.Y, 0f), 0f);
+        Assert.True(UntilNotice("Collision knocked you off.", 3f));
     }
 
     [Fact]

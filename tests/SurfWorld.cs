@@ -87,7 +87,9 @@ public abstract class SurfWorld : IDisposable
         Host.Walk(Player.Position.X, 20f);
         Assert.Equal("Sit", Mode);
         Hold(Keys.W, seconds);
-        Hold(Keys.A, 1.6f);
+        Host.Hold(Keys.A);
+        Assert.True(Until(() => Math.Abs(Field<float>("surfHeading") - 180f) < 10f, 5f));
+        Host.Release(Keys.A);
     }
 
     /// <summary>Sitting faced to the shore, waits for a wave face to reach the board, then paddles until it is caught.</summary>

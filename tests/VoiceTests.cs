@@ -8,19 +8,18 @@ using Xunit;
 /// <summary>Jobs 12 and 13: the attendant's voice and the sounds, and the arrival focus.</summary>
 public class VoiceTests : SurfWorld
 {
-    [DllImport("winmm.dll")] private static extern long standin_frames_written();
+    [DllImport("winmm.dll")] private static extern int standin_sounds_playing();
 
     [Fact]
     public void TheArrivalLinePlaysWithItsSubtitle()
     {
-        long before = standin_frames_written();
         Host.Browser(PriretoRequestGate.Site, PriretoRequestGate.RentPage);
         Host.Tick();
         Host.BrowserOff();
         Assert.True(UntilNotice("Your board is here.", 60f));
         Assert.Equal("Your board’s here. Try surfing it before you turn it into evidence.", Host.Subtitles[0]);
-        Host.Wait(1f);
-        Assert.True(standin_frames_written() > before);
+        // The ocean wash alone plays one sound, two only while its copies cross-fade for 600 ms.
+        for (int i = 0; i < 30; i++, Host.Tick()) Assert.True(standin_sounds_playing() >= 2);
     }
 
     [Fact]

@@ -143,11 +143,17 @@ namespace GTA
             Vector3 n = new Vector3(0f, -slope, 1f); n.Normalize(); return n;
         }
 
-        /// <summary>Sea level 0 with a swell of 0.4 m, 18 m long, travelling toward the shore at 4.5 m/s; it dies out over the last 25 m of shallows.</summary>
+        /// <summary>
+        /// Sea level 0 with a swell of 0.4 m and a 4 s period travelling toward the shore, 18 m long at
+        /// 4.5 m/s in deep water and slowing to √(g·depth) where the seabed shoals (inside y = 41.3);
+        /// it dies out over the last 25 m.
+        /// </summary>
         internal static float WaterLevel(float x, float y)
         {
             float amplitude = 0.4f * System.Math.Max(0f, System.Math.Min(1f, (y - 1f) / 24f));
-            return amplitude * (float)System.Math.Sin(2 * System.Math.PI / 18.0 * y + 2 * System.Math.PI / 4.0 * Time / 1000.0);
+            // Seconds a crest takes from y to the waterline: ∫ dy / √(9.81·0.05·y) = 2√y / 0.7 in the shallows.
+            double shoal = 41.3, travel = y <= 0f ? 0.0 : y < shoal ? 2 * System.Math.Sqrt(y) / 0.7 : 2 * System.Math.Sqrt(shoal) / 0.7 + (y - shoal) / 4.5;
+            return amplitude * (float)System.Math.Sin(2 * System.Math.PI / 4.0 * (travel + Time / 1000.0));
         }
 
         internal static bool HasWater(float x, float y) { return WaterLevel(x, y) > Ground(x, y); }
@@ -418,7 +424,7 @@ namespace GTA
             if (cameraTurnedThisFrame != cameraTurning)
             {
                 cameraTurning = cameraTurnedThisFrame;
-                Show((cameraTurning ? "camera: turned by the script, heading " : "camera: the script's turn ended, heading ") + CameraHeading().ToString("0", System.Globalization.CultureInfo.InvariantCulture));
+                Show((cameraTurning ? "camera: turned by the script, heading " : "camera: the script's turn ended, heading ") + ((CameraHeading() % 360f + 360f) % 360f).ToString("0", System.Globalization.CultureInfo.InvariantCulture));
             }
             drawnThisFrame = cameraTurnedThisFrame = false; frameText.Clear();
         }

@@ -1,6 +1,6 @@
 /* Stand-in of the sound device for machines without one: the waveOut calls of winmm.dll that
    SpatialVoice makes. It accepts every block at once, marks it played and records what it got:
-   the frames written, and how many sounds are playing (open and not paused). Built as
+   how many sounds are playing (open and not paused). Built as
    libwinmm.so beside the programs that load LongboardSurf, so DllImport("winmm.dll") finds it
    under Mono. */
 #include <stdint.h>
@@ -10,7 +10,6 @@ typedef struct { uint16_t tag, channels; uint32_t rate, bytes_per_second; uint16
 typedef struct { int16_t *data; uint32_t length, recorded; uintptr_t user; uint32_t flags, loops; void *next; uintptr_t reserved; } wave_header;
 typedef struct { int paused; } wave_device;
 
-static long frames_written;
 static int sounds_playing;
 
 int waveOutOpen(wave_device **device, unsigned id, const wave_format *format, uintptr_t callback, uintptr_t instance, unsigned flags)
@@ -26,7 +25,6 @@ int waveOutUnprepareHeader(wave_device *device, wave_header *header, unsigned si
 
 int waveOutWrite(wave_device *device, wave_header *header, unsigned size)
 {
-    frames_written += header->length / 4;
     header->flags |= 1; /* WHDR_DONE */
     return 0;
 }
@@ -37,5 +35,4 @@ int waveOutReset(wave_device *device) { return 0; }
 int waveOutClose(wave_device *device) { if (!device->paused) sounds_playing--; free(device); return 0; }
 
 /* What the stand-in device has received, for the host's checks. */
-long standin_frames_written(void) { return frames_written; }
 int standin_sounds_playing(void) { return sounds_playing; }
