@@ -166,7 +166,6 @@ namespace GTA
         public ParticleEffectAsset(string name) { this.name = name; }
 
         public bool IsLoaded { get { return Sim.Loaded.Contains("ptfx:" + name); } }
-        internal string Name { get { return name; } }
         public void Request() { Sim.Loaded.Add("ptfx:" + name); }
         public void MarkAsNoLongerNeeded() { Sim.Loaded.Remove("ptfx:" + name); }
     }

@@ -144,7 +144,7 @@ namespace GTA
         }
 
         /// <summary>
-        /// Sea level 0 with a swell of 0.4 m and a 4 s period travelling toward the shore, 18 m long at
+        /// Sea level 0 with a swell of 0.4 m and a 6 s period travelling toward the shore, 27 m long at
         /// 4.5 m/s in deep water and slowing to √(g·depth) where the seabed shoals (inside y = 41.3);
         /// it dies out over the last 25 m.
         /// </summary>
@@ -153,7 +153,7 @@ namespace GTA
             float amplitude = 0.4f * System.Math.Max(0f, System.Math.Min(1f, (y - 1f) / 24f));
             // Seconds a crest takes from y to the waterline: ∫ dy / √(9.81·0.05·y) = 2√y / 0.7 in the shallows.
             double shoal = 41.3, travel = y <= 0f ? 0.0 : y < shoal ? 2 * System.Math.Sqrt(y) / 0.7 : 2 * System.Math.Sqrt(shoal) / 0.7 + (y - shoal) / 4.5;
-            return amplitude * (float)System.Math.Sin(2 * System.Math.PI / 4.0 * (travel + Time / 1000.0));
+            return amplitude * (float)System.Math.Sin(2 * System.Math.PI / 6.0 * (travel + Time / 1000.0));
         }
 
         internal static bool HasWater(float x, float y) { return WaterLevel(x, y) > Ground(x, y); }
