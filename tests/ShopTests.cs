@@ -49,10 +49,7 @@ public class ShopTests : SurfWorld
         Host.BrowserOff();
         Host.Tick();
         Host.Money = 5000;
-        Host.Browser(PriretoRequestGate.Site, PriretoRequestGate.RentPage);
-        Host.Tick();
-        Host.BrowserOff();
-        Assert.True(UntilNotice("Your board is here.", 60f));
+        OrderAndWait(0, false);
         Host.Money = 10;
         Host.Press(Keys.H);
         Assert.Contains("Not enough cash at handoff. Delivery cancelled; no charge.", Host.Notifications);
@@ -64,11 +61,7 @@ public class ShopTests : SurfWorld
     public void AFailedSaveRestoresTheCash()
     {
         File.WriteAllText(Path.Combine("scripts", "PriretoBoards"), "not a folder");
-        Host.Browser(PriretoRequestGate.Site, PriretoRequestGate.BuyPage + 4);
-        Host.Tick();
-        Host.BrowserOff();
-        Assert.True(UntilNotice("Your board is here.", 60f));
-        Host.Press(Keys.H);
+        OrderAndTake(4, true);
         Assert.Contains("Checkout could not save. Cash restored; delivery cancelled.", Host.Notifications);
         Assert.Equal(5000, Host.Money);
         Assert.False(Field<bool>("boardCarried"));

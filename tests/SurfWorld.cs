@@ -71,13 +71,19 @@ public abstract class SurfWorld : IDisposable
         return beachProp;
     }
 
-    /// <summary>Orders board i of the shop's catalogue (rent or buy) on its page and takes it from the attendant.</summary>
-    protected void OrderAndTake(int index, bool buy)
+    /// <summary>Orders board i of the shop's catalogue (rent or buy) on its page and waits for the attendant to arrive.</summary>
+    protected void OrderAndWait(int index, bool buy)
     {
         Host.Browser(PriretoRequestGate.Site, (buy ? PriretoRequestGate.BuyPage : PriretoRequestGate.RentPage) + index);
         Host.Tick();
         Host.BrowserOff();
         Assert.True(UntilNotice("Your board is here. Press H to take it.", 60f));
+    }
+
+    /// <summary>Orders board i and takes it from the attendant.</summary>
+    protected void OrderAndTake(int index, bool buy)
+    {
+        OrderAndWait(index, buy);
         Host.Press(Keys.H);
     }
 

@@ -13,10 +13,7 @@ public class VoiceTests : SurfWorld
     [Fact]
     public void TheArrivalLinePlaysWithItsSubtitle()
     {
-        Host.Browser(PriretoRequestGate.Site, PriretoRequestGate.RentPage);
-        Host.Tick();
-        Host.BrowserOff();
-        Assert.True(UntilNotice("Your board is here.", 60f));
+        OrderAndWait(0, false);
         Assert.Equal("Your board’s here. Try surfing it before you turn it into evidence.", Host.Subtitles[0]);
         // The ocean wash alone plays one sound, two only while its copies cross-fade for 600 ms.
         for (int i = 0; i < 30; i++, Host.Tick()) Assert.True(standin_sounds_playing() >= 2);
