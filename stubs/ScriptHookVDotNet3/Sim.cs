@@ -361,7 +361,11 @@ namespace GTA
                     : job.Kind == "enter" && Bodies.ContainsKey(job.Entity) ? ToWorld(Bodies[job.Entity], new Vector3(Boxes(Bodies[job.Entity].Model)[0].X - 0.6f, 0.4f, 0f)) : job.Target;
                 speed = job.Speed; stop = job.Stop;
             }
-            else if (job != null && job.Kind == "wander") { goal = b.Pos + Forward(b.Rot.Z) * 5f; speed = 1.2f; }
+            else if (job != null && job.Kind == "wander")
+            {
+                if (HasWater(b.Pos.X + Forward(b.Rot.Z).X, b.Pos.Y + Forward(b.Rot.Z).Y)) b.Rot.Z += 180f;   // a wandering ped keeps to dry ground
+                goal = b.Pos + Forward(b.Rot.Z) * 5f; speed = 1.2f;
+            }
             else if (job != null && job.Kind == "turn" && Bodies.ContainsKey(job.Entity)) b.Rot.Z = HeadingOf(WorldPosition(Bodies[job.Entity]) - b.Pos);
             Vector3 to = goal - b.Pos; to.Z = 0f;
             float distance = to.Length();
