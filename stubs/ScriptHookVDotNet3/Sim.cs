@@ -363,7 +363,8 @@ namespace GTA
             }
             else if (job != null && job.Kind == "wander")
             {
-                if (HasWater(b.Pos.X + Forward(b.Rot.Z).X, b.Pos.Y + Forward(b.Rot.Z).Y)) b.Rot.Z += 180f;   // a wandering ped keeps to dry ground
+                Vector3 ahead = b.Pos + Forward(b.Rot.Z);
+                if (HasWater(ahead.X, ahead.Y)) b.Rot.Z += 180f;   // a wandering ped keeps to dry ground
                 goal = b.Pos + Forward(b.Rot.Z) * 5f; speed = 1.2f;
             }
             else if (job != null && job.Kind == "turn" && Bodies.ContainsKey(job.Entity)) b.Rot.Z = HeadingOf(WorldPosition(Bodies[job.Entity]) - b.Pos);
