@@ -124,7 +124,7 @@ public sealed partial class LongboardSurf : Script
     void ReturnOnFoot(ReturnedBoard job)
     {
         // If the courier is already inside the truck, the job switches to Driving and keeps the
-        // truck; the handbrake release below runs only on the walk-away path.
+        // truck, which drives off with its handbrake released.
         if (job.Truck == null || !job.Truck.Exists() || !IsLiving(job.Courier) || !Function.Call<bool>(Hash.IS_PED_IN_VEHICLE, job.Courier.Handle, job.Truck.Handle, false))
         {
             // The dog may still be attached to the truck bed, so it is detached, unfrozen and
@@ -138,7 +138,12 @@ public sealed partial class LongboardSurf : Script
             }
             else GroundReturnedBoard(job);
         }
-        else { job.Stage = ReturnStage.Driving; return; }
+        else
+        {
+            Function.Call(Hash.SET_VEHICLE_HANDBRAKE, job.Truck.Handle, false);
+            Function.Call(Hash.TASK_VEHICLE_DRIVE_WANDER, job.Courier.Handle, job.Truck.Handle, 12f, 786603);
+            job.Stage = ReturnStage.Driving; return;
+        }
         if (job.Truck != null && job.Truck.Exists()) { Function.Call(Hash.SET_VEHICLE_HANDBRAKE, job.Truck.Handle, false); job.Truck.MarkAsNoLongerNeeded(); }
         job.Truck = null;
     }

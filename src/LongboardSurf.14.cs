@@ -240,7 +240,7 @@ public sealed partial class LongboardSurf : Script
         if(marker==null||!marker.Exists()||!IsLiving(ped)) return;
         Function.Call(Hash.SET_BLIP_SPRITE,marker.Handle,1);
         marker.Color=(BlipColor)66;marker.IsShortRange=false;
-        Function.Call(Hash.SHOW_HEADING_INDICATOR_ON_BLIP,marker.Handle,false);
+        Function.Call(Hash.SHOW_HEADING_INDICATOR_ON_BLIP,marker.Handle,true);
     }
     private void UpdateCourierHeading()
     {
