@@ -89,8 +89,8 @@ public sealed partial class LongboardSurf : Script
         // also expires 120000 ms after dispatch.
         if (!IsLiving(courier) || player.IsInWater || Game.GameTime - rentalStarted > 120000 ||
             courier.Position.DistanceToSquared(player.Position) > (servicePhase == 3 ? 180f * 180f : 65f * 65f)) { PutAway(); BoardNotice("Rental delivery cancelled."); return; }
-        // 14.44 is 3.8 squared, so the offer happens within 3.8 m.
-        if (courier.Position.DistanceToSquared(player.Position) > 14.44f)
+        // The distance is compared squared, so the offer happens within 3.8 m.
+        if (courier.Position.DistanceToSquared(player.Position) > CourierOfferDistance * CourierOfferDistance)
         {
             WalkCourier(courier, player, CourierStopDistance);
             // Resetting the flag makes the attendant turn and re-offer when the player comes back
@@ -219,9 +219,9 @@ public sealed partial class LongboardSurf : Script
                 for (int i = 0; i < 8; ++i)
                 {
                     // i steps by 45 degrees, so 8 probes cover the full circle.
-                    double a = i * Math.PI / 4d;
-                    Vector3 probe = origin + new Vector3((float)Math.Cos(a) * ring,
-                        (float)Math.Sin(a) * ring, 0f);
+                    double angle = i * Math.PI / 4d;
+                    Vector3 probe = origin + new Vector3((float)Math.Cos(angle) * ring,
+                        (float)Math.Sin(angle) * ring, 0f);
                     if (TryChopExitGround(probe, out spot)) return true;
                 }
             }
@@ -309,8 +309,8 @@ public sealed partial class LongboardSurf : Script
 
     void PlayChopCall(Ped player)
     {
-        Model franklinChracter = new Model("player_one");
-        if (player.Model.Hash != franklinChracter.Hash) return;
+        Model franklinModel = new Model("player_one");
+        if (player.Model.Hash != franklinModel.Hash) return;
         Function.Call(Hash.PLAY_PED_AMBIENT_SPEECH_WITH_VOICE_NATIVE,
             player.Handle, "CALL_CHOP", "FRANKLIN_NORMAL",
             "SPEECH_PARAMS_FORCE_NORMAL", false);
@@ -398,14 +398,14 @@ public sealed partial class LongboardSurf : Script
             double angle = ++chopRoamStep * 2.399963;
             Vector3 destination = chopShore + new Vector3((float)Math.Cos(angle) * 3.5f,
                 (float)Math.Sin(angle) * 3.5f, 0f);
-            Vector3 raw;
-            if (!DrySpawn(surfChop, destination, true, out raw)) continue;
+            Vector3 spot;
+            if (!DrySpawn(surfChop, destination, true, out spot)) continue;
             chopShoreStart = surfChop.Position;
-            chopShoreTarget = raw;
+            chopShoreTarget = spot;
             chopShoreCheck = now + 1500;
             chopShoreRoute = true;
             Function.Call(Hash.TASK_FOLLOW_NAV_MESH_TO_COORD,
-                surfChop.Handle, raw.X, raw.Y, raw.Z, 3f, 2400, 0.5f, 0, 0f);
+                surfChop.Handle, spot.X, spot.Y, spot.Z, 3f, 2400, 0.5f, 0, 0f);
             return;
         }
     }

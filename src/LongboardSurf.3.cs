@@ -381,8 +381,8 @@ public sealed partial class LongboardSurf : Script
         recoverKeyHeld=Game.IsKeyPressed(System.Windows.Forms.Keys.E);
         var playerPos=player.Position;
         // The route is planned from the player's position in board-local coordinates.
-        var target=Function.Call<Vector3>(Hash.GET_OFFSET_FROM_ENTITY_GIVEN_WORLD_COORDS,beachBoard.Handle,playerPos.X,playerPos.Y,playerPos.Z);
-        chopTailRoute.Begin(target.X,target.Y,halfLength);chopAtTail=false;
+        var playerLocal=Function.Call<Vector3>(Hash.GET_OFFSET_FROM_ENTITY_GIVEN_WORLD_COORDS,beachBoard.Handle,playerPos.X,playerPos.Y,playerPos.Z);
+        chopTailRoute.Begin(playerLocal.X,playerLocal.Y,halfLength);chopAtTail=false;
         chopApproachUntil=Game.GameTime+30000;
         chopApproachTask=0;
         swimRequested=false;

@@ -623,7 +623,7 @@ public sealed partial class LongboardSurf : Script
     {
         // For a courier spawn, the farthest rings are tried first (28 m down to 5 m) so the
         // attendant walks in from a distance. The beside mode uses rings of 2 m and 3.5 m.
-        float[] starts = beside ? new float[] { 2f, 3.5f } : new float[] { 28f, 22f, 16f, 10f, 5f };
+        float[] ringDistances = beside ? new float[] { 2f, 3.5f } : new float[] { 28f, 22f, 16f, 10f, 5f };
         // Directions in ped-local space: front-left, front-right, behind and right. The diagonals
         // have length of about 0.99, so the ring distance is kept.
         Vector3[] offsets = new[]
@@ -631,7 +631,7 @@ public sealed partial class LongboardSurf : Script
             new Vector3(-0.7f, 0.7f, 0f), new Vector3(0.7f, 0.7f, 0f),
             new Vector3(0f, -1f, 0f), new Vector3(1f, 0f, 0f)
         };
-        foreach (float distance in starts)
+        foreach (float distance in ringDistances)
         foreach (Vector3 direction in offsets)
         {
             Vector3 probe = anchor.GetOffsetPosition(direction * distance);
