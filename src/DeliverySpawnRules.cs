@@ -29,10 +29,10 @@ internal static class DeliverySpawnRules
 
     /// <summary>
     /// Lower is better: the distance away from 60 m, half of any detour the road adds over the
-    /// straight distance, and 40 for a junction.
+    /// straight distance, and 40 for a spot in view.
     /// </summary>
-    internal static float Score(float distance, float route, bool junction)
+    internal static float Score(float distance, float route, bool inView)
     {
-        return Math.Abs(distance - Ideal) + Math.Max(0f, route - distance) * 0.5f + (junction ? 40f : 0f);
+        return Math.Abs(distance - Ideal) + Math.Max(0f, route - distance) * 0.5f + (inView ? 40f : 0f);
     }
 }

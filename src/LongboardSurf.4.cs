@@ -21,7 +21,7 @@ public sealed partial class LongboardSurf : Script
         // A later manual call can still set chopManualPush above.
         if (!chopPushPrepared)
         { chopManualPush = manual; chopApproachUntil = Game.GameTime + 30000; chopPreparedPlayer = player;
-            chopPushPed = (player).Handle; chopPushPrepared = true; chopPrepareAt = Game.GameTime; ChopPose(true); }
+            chopPushPed = player.Handle; chopPushPrepared = true; chopPrepareAt = Game.GameTime; ChopPose(true); }
     }
 
     private void StartPreparedChopPush(Ped player)
@@ -59,7 +59,7 @@ public sealed partial class LongboardSurf : Script
     private void UpdateChopPush(Ped player, int now)
     {
         // A different player ped, a death or a lost board ends the push.
-        if ((player).Handle != chopPushPed || !IsLiving(player) || !HasLooseBoard)
+        if (player.Handle != chopPushPed || !IsLiving(player) || !HasLooseBoard)
         { CancelChopPush(); return; }
         float progress = Math.Max(0f, Math.Min(1f, (now - chopPushAt) / (float)ChopPushMs));
         // The board stays still for the first 20% of the clip and reaches the full 0.65 m at 85%.
@@ -86,7 +86,7 @@ public sealed partial class LongboardSurf : Script
         // CancelChopPush clears chopPushAt, so the next tick takes the chopRiding branch. The ride
         // state must be set after it, not before.
         CancelChopPush();
-        recoveryBoard = beachBoard; recoveryPed = (player).Handle; recoveryReady = Game.GameTime + 700;
+        recoveryBoard = beachBoard; recoveryPed = player.Handle; recoveryReady = Game.GameTime + 700;
         // Records whether E is already held so a press carried over from the push is not taken as
         // a fresh recovery press.
         swimRequested = false; recoverKeyHeld = Game.IsKeyPressed(Keys.E); surfacedSince = -1;
@@ -101,7 +101,7 @@ public sealed partial class LongboardSurf : Script
         {
             // Levels the pitch left over from the ride.
             beachBoard.Rotation = new Vector3(0f, 0f, surfHeading);
-            recoveryBoard = beachBoard; recoveryPed = (Game.Player.Character).Handle;
+            recoveryBoard = beachBoard; recoveryPed = Game.Player.Character.Handle;
             recoveryReady = Game.GameTime + 200;
         }
         swimRequested = false; surfacedSince = -1;
@@ -130,9 +130,9 @@ public sealed partial class LongboardSurf : Script
         // player.
         int ray = Function.Call<int>(Hash.START_EXPENSIVE_SYNCHRONOUS_SHAPE_TEST_LOS_PROBE, candidate.X, candidate.Y,
             water + 0.25f, bow.X, bow.Y, water + 0.25f, 31, player, 7);
-        OutputArgument hit = new OutputArgument(), s1 = new OutputArgument(),
-            s2 = new OutputArgument(), entity = new OutputArgument();
-        if (Function.Call<int>(Hash.GET_SHAPE_TEST_RESULT, ray, hit, s1, s2, entity) == 2
+        OutputArgument hit = new OutputArgument(), point = new OutputArgument(),
+            normal = new OutputArgument(), entity = new OutputArgument();
+        if (Function.Call<int>(Hash.GET_SHAPE_TEST_RESULT, ray, hit, point, normal, entity) == 2
             && hit.GetResult<int>() != 0)
         {
             int occupant = entity.GetResult<int>();
@@ -171,7 +171,7 @@ public sealed partial class LongboardSurf : Script
         // Checked again because CallSurfChop runs in between.
         if (chopEnding) { UpdateChopExit(Game.GameTime); return; }
         if (!surfChop.Exists()) { ClearSurfChop(false); return; }
-        if (!IsLiving((surfChop))) { RecoverSurfChop(Game.GameTime); return; }
+        if (!IsLiving(surfChop)) { RecoverSurfChop(Game.GameTime); return; }
         ProtectSurfChop();
         int now = Game.GameTime;
 
@@ -257,7 +257,7 @@ public sealed partial class LongboardSurf : Script
         {
             // Prepared push has its own identity/freshness guards; one failed tick must not
             // strand Chop showing push instructions with no animation.
-            if ((player).Handle != chopPushPed || !HasLooseBoard || now - chopPrepareAt > 1500)
+            if (player.Handle != chopPushPed || !HasLooseBoard || now - chopPrepareAt > 1500)
             { CancelChopPush(); return; }
             // Waits 150 ms after ChopPose(true) before the clip starts. SwimToChopTail gives up on
             // a prepared push after 1500 ms.
@@ -417,11 +417,11 @@ public sealed partial class LongboardSurf : Script
                 // Any result other than a completed test with no hit counts as blocked.
                 foreach (float shift in new float[] { -0.3f, 0f, 0.3f })
                 {
-                    OutputArgument hit = new OutputArgument(), s1 = new OutputArgument(),
-                        s2 = new OutputArgument(), entity = new OutputArgument();
+                    OutputArgument hit = new OutputArgument(), point = new OutputArgument(),
+                        normal = new OutputArgument(), entity = new OutputArgument();
                     int ray = Function.Call<int>(Hash.START_EXPENSIVE_SYNCHRONOUS_SHAPE_TEST_LOS_PROBE,
                         door.X + shift, door.Y, ground + 0.15f, door.X + shift, door.Y, ground + 1.9f, 17, serviceTruck, 4);
-                    if (Function.Call<int>(Hash.GET_SHAPE_TEST_RESULT, ray, hit, s1, s2, entity) != 2
+                    if (Function.Call<int>(Hash.GET_SHAPE_TEST_RESULT, ray, hit, point, normal, entity) != 2
                         || hit.GetResult<int>() != 0)
                     { clear = false; break; }
                 }

@@ -293,10 +293,9 @@ public sealed partial class LongboardSurf : Script
         }
         if (servicePhase == 1)
         {
-            Vector3 now = serviceTruck.Position;
             // Progress counts only after the truck moves more than 3 m (9 = 3²) from the last
             // recorded point.
-            if (now.DistanceToSquared(serviceLastPosition) > 9f)
+            if (serviceTruck.Position.DistanceToSquared(serviceLastPosition) > 9f)
             {
                 serviceLastPosition = serviceTruck.Position;
                 serviceLastProgress = Game.GameTime;

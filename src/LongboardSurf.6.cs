@@ -26,9 +26,9 @@ public sealed partial class LongboardSurf : Script
         // Keeps the current task while it is under 2.2 s old and the dog has moved within the last
         // 3 s. Either condition failing forces a re-evaluation.
         if (dogHasFollowTask && Game.GameTime - lastDogTask < 2200 && Game.GameTime - dogProgressAt < 3000) return;
-        Vector3 v = dogLeader.Velocity; float s = (float)Math.Sqrt(v.X*v.X + v.Y*v.Y);
+        Vector3 velocity = dogLeader.Velocity; float leaderSpeed = (float)Math.Sqrt(velocity.X*velocity.X + velocity.Y*velocity.Y);
         // Below 0.25 m/s velocity gives no usable direction, so the leader's heading is used.
-        Vector3 dir = s > .25f ? new Vector3(v.X/s,v.Y/s,0) : SurfForward(dogLeader.Heading);
+        Vector3 dir = leaderSpeed > .25f ? new Vector3(velocity.X/leaderSpeed,velocity.Y/leaderSpeed,0) : SurfForward(dogLeader.Heading);
         Vector3 side = new Vector3(dir.Y,-dir.X,0);
         Vector3 toDog = deliveryDog.Position - dogLeader.Position;
         // The dog is ahead when it sits at least 0.5 m in front along the leader's direction.
@@ -59,14 +59,14 @@ public sealed partial class LongboardSurf : Script
         // The dog runs at 2.8 when it is behind the leader or more than 3.5 m from its spot.
         // Otherwise it matches the leader plus 0.5, clamped to 1.25..2.4. A leader at 1.5 gives
         // 2.0, and a leader at 0.2 gives 1.25.
-        float speed = !ahead || distance > 3.5f ? 2.8f : Math.Max(1.25f, Math.Min(2.4f,s + .5f));
+        float speed = !ahead || distance > 3.5f ? 2.8f : Math.Max(1.25f, Math.Min(2.4f,leaderSpeed + .5f));
         // The straight walk is used only under 8 m with a clear line; otherwise the dog takes the
         // navmesh route.
-        if (distance < 8f && DogLeadPathClear(target)) Function.Call(Hash.TASK_GO_STRAIGHT_TO_COORD, (InputArgument)deliveryDog.Handle,
-            (InputArgument)target.X, (InputArgument)target.Y, (InputArgument)target.Z,
-            (InputArgument)speed, (InputArgument)3000, (InputArgument)dogLeader.Heading, (InputArgument).3f);
-        else Function.Call(Hash.TASK_FOLLOW_NAV_MESH_TO_COORD, (InputArgument)deliveryDog.Handle, (InputArgument)target.X, (InputArgument)target.Y, (InputArgument)target.Z,
-            (InputArgument)speed, (InputArgument)(-1), (InputArgument).3f, (InputArgument)0, (InputArgument)0f);
+        if (distance < 8f && DogLeadPathClear(target)) Function.Call(Hash.TASK_GO_STRAIGHT_TO_COORD, deliveryDog.Handle,
+            target.X, target.Y, target.Z,
+            speed, 3000, dogLeader.Heading, .3f);
+        else Function.Call(Hash.TASK_FOLLOW_NAV_MESH_TO_COORD, deliveryDog.Handle, target.X, target.Y, target.Z,
+            speed, -1, .3f, 0, 0f);
         dogLeadTarget = target;
         dogHasFollowTask = true; lastDogTask = Game.GameTime;
     }
@@ -90,10 +90,10 @@ public sealed partial class LongboardSurf : Script
             if (dogLeadingApproach)
             {
                 Vector3 halt = player.Position;
-                Function.Call(Hash.TASK_FOLLOW_NAV_MESH_TO_COORD, (InputArgument)dogLeader.Handle,
-                    (InputArgument)halt.X, (InputArgument)halt.Y, (InputArgument)halt.Z,
-                    (InputArgument)1f, (InputArgument)(-1),
-                    (InputArgument)(dogLeader == courier ? CourierStopDistance : 1.8f), (InputArgument)0, (InputArgument)0f);
+                Function.Call(Hash.TASK_FOLLOW_NAV_MESH_TO_COORD, dogLeader.Handle,
+                    halt.X, halt.Y, halt.Z,
+                    1f, -1,
+                    (dogLeader == courier ? CourierStopDistance : 1.8f), 0, 0f);
                 dogLeadingApproach = false;
             }
             return false;
@@ -107,14 +107,14 @@ public sealed partial class LongboardSurf : Script
         if (horizontal < .1f) return false;
         Vector3 direction = new Vector3(toPlayer.X/horizontal, toPlayer.Y/horizontal, 0f);
         // The dog's point is 2.4 m from the player, on the leader's side.
-        Vector3 attendant = player.Position - direction*2.4f, dryAttendant;
-        if (!DrySpawn(dogLeader, attendant, true, out dryAttendant)) return false;
-        Function.Call(Hash.TASK_FOLLOW_NAV_MESH_TO_COORD, (InputArgument)deliveryDog.Handle,
-            (InputArgument)dryAttendant.X, (InputArgument)dryAttendant.Y, (InputArgument)dryAttendant.Z,
-            (InputArgument)1.7f, (InputArgument)(-1), (InputArgument).7f, (InputArgument)0, (InputArgument)0f);
-        Function.Call(Hash.TASK_FOLLOW_TO_OFFSET_OF_ENTITY, (InputArgument)dogLeader.Handle,
-            (InputArgument)deliveryDog.Handle, (InputArgument)0f, (InputArgument)(-1.8f),
-            (InputArgument)0f, (InputArgument)1f, (InputArgument)(-1), (InputArgument)1.5f, (InputArgument)true);
+        Vector3 dogSpot = player.Position - direction*2.4f, dryDogSpot;
+        if (!DrySpawn(dogLeader, dogSpot, true, out dryDogSpot)) return false;
+        Function.Call(Hash.TASK_FOLLOW_NAV_MESH_TO_COORD, deliveryDog.Handle,
+            dryDogSpot.X, dryDogSpot.Y, dryDogSpot.Z,
+            1.7f, -1, .7f, 0, 0f);
+        Function.Call(Hash.TASK_FOLLOW_TO_OFFSET_OF_ENTITY, dogLeader.Handle,
+            deliveryDog.Handle, 0f, -1.8f,
+            0f, 1f, -1, 1.5f, true);
         dogLeadingApproach = true;
         // Pushes the other route timers past this 5 s reroute, so other routing code does not
         // retask the leader while it walks behind the dog.
@@ -129,10 +129,10 @@ public sealed partial class LongboardSurf : Script
     {
         // Probes 0.5 m above the ground so that small kerbs do not count as blocked.
         Vector3 from = deliveryDog.Position + new Vector3(0f, 0f, .5f), to = target + new Vector3(0f, 0f, .5f);
-        OutputArgument blocked = new OutputArgument(), hit = new OutputArgument(), normal = new OutputArgument(), material = new OutputArgument();
-        int probe = Function.Call<int>((GTA.Native.Hash)0x377906D8A31E5586, (InputArgument)from.X, (InputArgument)from.Y, (InputArgument)from.Z, (InputArgument)to.X, (InputArgument)to.Y, (InputArgument)to.Z, (InputArgument)19, (InputArgument)deliveryDog.Handle, (InputArgument)4);
+        OutputArgument blocked = new OutputArgument(), hit = new OutputArgument(), normal = new OutputArgument(), entity = new OutputArgument();
+        int probe = Function.Call<int>((GTA.Native.Hash)0x377906D8A31E5586, from.X, from.Y, from.Z, to.X, to.Y, to.Z, 19, deliveryDog.Handle, 4);
         // Only result 2 with nothing hit counts as clear. Any other result is treated as blocked.
-        return Function.Call<int>(Hash.GET_SHAPE_TEST_RESULT, (InputArgument)probe, (InputArgument)blocked, (InputArgument)hit, (InputArgument)normal, (InputArgument)material) == 2 && blocked.GetResult<int>() == 0;
+        return Function.Call<int>(Hash.GET_SHAPE_TEST_RESULT, probe, blocked, hit, normal, entity) == 2 && blocked.GetResult<int>() == 0;
     }
     private void CheckDeliveryDog(Ped player)
     {
@@ -144,7 +144,7 @@ public sealed partial class LongboardSurf : Script
         if (!CourierTravelRules.DogMayWalk(dogInTruck, dogLeader == serviceDriver, servicePhase)) return;
         // Barks within 35 m (1225 = 35 squared), every 2.5 to 4.3 s. Next(1800) adds 0..1799 ms.
         if (deliveryDog.Position.DistanceToSquared(player.Position) < 1225f && Game.GameTime >= nextGreetingBark)
-        { Function.Call((GTA.Native.Hash)0xEE066C7006C49C0A, (InputArgument)deliveryDog.Handle, (InputArgument)2, (InputArgument)"bark");
+        { Function.Call((GTA.Native.Hash)0xEE066C7006C49C0A, deliveryDog.Handle, 2, "bark");
             nextGreetingBark = Game.GameTime + 2500 + deliveryOutfits.Next(1800); }
         // Following is throttled to every 650 ms, while the bark check runs every tick.
         if (Game.GameTime < nextDogCheck) return; nextDogCheck = Game.GameTime + 650;
@@ -164,9 +164,9 @@ public sealed partial class LongboardSurf : Script
     }
     private bool RoadSegmentClear(Vector3 a, Vector3 b)
     {
-        OutputArgument blocked = new OutputArgument(), hit = new OutputArgument(), normal = new OutputArgument(), material = new OutputArgument();
-        int probe = Function.Call<int>((GTA.Native.Hash)0x377906D8A31E5586, (InputArgument)a.X, (InputArgument)a.Y, (InputArgument)a.Z, (InputArgument)b.X, (InputArgument)b.Y, (InputArgument)b.Z, (InputArgument)19, (InputArgument)Game.Player.Character.Handle, (InputArgument)4);
-        return Function.Call<int>(Hash.GET_SHAPE_TEST_RESULT, (InputArgument)probe, (InputArgument)blocked, (InputArgument)hit, (InputArgument)normal, (InputArgument)material) == 2 && blocked.GetResult<int>() == 0;
+        OutputArgument blocked = new OutputArgument(), hit = new OutputArgument(), normal = new OutputArgument(), entity = new OutputArgument();
+        int probe = Function.Call<int>((GTA.Native.Hash)0x377906D8A31E5586, a.X, a.Y, a.Z, b.X, b.Y, b.Z, 19, Game.Player.Character.Handle, 4);
+        return Function.Call<int>(Hash.GET_SHAPE_TEST_RESULT, probe, blocked, hit, normal, entity) == 2 && blocked.GetResult<int>() == 0;
     }
     /// <summary>
     /// Tests a 3 x 3 grid over a 2.3 m by 5.6 m area. Each point must have ground within 0.65 m of
@@ -176,22 +176,22 @@ public sealed partial class LongboardSurf : Script
     /// </summary>
     private bool ClearPickupFootprint(Vector3 node, float heading)
     {
-        if (!Function.Call<bool>(Hash.IS_POINT_ON_ROAD, (InputArgument)node.X, (InputArgument)node.Y, (InputArgument)node.Z, (InputArgument)0)) return false;
+        if (!Function.Call<bool>(Hash.IS_POINT_ON_ROAD, node.X, node.Y, node.Z, 0)) return false;
         // A non-zero interior means the point is indoors, and it is rejected.
-        if (Function.Call<int>(Hash.GET_INTERIOR_AT_COORDS, (InputArgument)node.X, (InputArgument)node.Y, (InputArgument)(node.Z + 1f)) != 0) return false;
-        if (Function.Call<bool>(Hash.IS_ANY_VEHICLE_NEAR_POINT, (InputArgument)node.X, (InputArgument)node.Y, (InputArgument)node.Z, (InputArgument)7f)) return false;
+        if (Function.Call<int>(Hash.GET_INTERIOR_AT_COORDS, node.X, node.Y, node.Z + 1f) != 0) return false;
+        if (Function.Call<bool>(Hash.IS_ANY_VEHICLE_NEAR_POINT, node.X, node.Y, node.Z, 7f)) return false;
         Vector3 forward = SurfForward(heading), right = SurfForward(heading + 90f);
         foreach (float lateral in new[] { -1.15f, 0f, 1.15f })
         {
             foreach (float longitudinal in new[] { -2.8f, 0f, 2.8f })
             {
                 Vector3 point = node + right * lateral + forward * longitudinal;
-                OutputArgument blocked = new OutputArgument(), hit = new OutputArgument(), displayNormal = new OutputArgument(), material = new OutputArgument();
+                OutputArgument blocked = new OutputArgument(), hit = new OutputArgument(), normal = new OutputArgument(), entity = new OutputArgument();
                 // Casts from 1 m above the point to 2 m below it to find the ground.
-                int probe = Function.Call<int>((GTA.Native.Hash)0x377906D8A31E5586, (InputArgument)point.X, (InputArgument)point.Y, (InputArgument)(point.Z + 1f), (InputArgument)point.X, (InputArgument)point.Y, (InputArgument)(point.Z - 2f), (InputArgument)17, (InputArgument)0, (InputArgument)4);
-                if (Function.Call<int>(Hash.GET_SHAPE_TEST_RESULT, (InputArgument)probe, (InputArgument)blocked, (InputArgument)hit, (InputArgument)displayNormal, (InputArgument)material) != 2 || blocked.GetResult<int>() == 0) return false;
+                int probe = Function.Call<int>((GTA.Native.Hash)0x377906D8A31E5586, point.X, point.Y, point.Z + 1f, point.X, point.Y, point.Z - 2f, 17, 0, 4);
+                if (Function.Call<int>(Hash.GET_SHAPE_TEST_RESULT, probe, blocked, hit, normal, entity) != 2 || blocked.GetResult<int>() == 0) return false;
                 Vector3 ground = hit.GetResult<Vector3>();
-                if (Math.Abs(ground.Z - node.Z) > .65f || displayNormal.GetResult<Vector3>().Z < .94f) return false;
+                if (Math.Abs(ground.Z - node.Z) > .65f || normal.GetResult<Vector3>().Z < .94f) return false;
                 // Water within 0.1 m below the ground still counts as flooded.
                 float water; if (WaterAt(ground, out water) && water >= ground.Z - .1f) return false;
                 if (!RoadSegmentClear(ground + new Vector3(0f, 0f, .2f), ground + new Vector3(0f, 0f, CourierStopDistance))) return false;
@@ -222,20 +222,20 @@ public sealed partial class LongboardSurf : Script
         {
             Vector3 approx = player.Position + SurfForward(i*22.5f)*radius;
             OutputArgument node = new OutputArgument(), nodeHeading = new OutputArgument();
-            if (!Function.Call<bool>(Hash.GET_CLOSEST_VEHICLE_NODE_WITH_HEADING, (InputArgument)approx.X, (InputArgument)approx.Y, (InputArgument)approx.Z, (InputArgument)node, (InputArgument)nodeHeading, (InputArgument)1, (InputArgument)3f, (InputArgument)0f)) continue;
-            Vector3 r = node.GetResult<Vector3>();
+            if (!Function.Call<bool>(Hash.GET_CLOSEST_VEHICLE_NODE_WITH_HEADING, approx.X, approx.Y, approx.Z, node, nodeHeading, 1, 3f, 0f)) continue;
+            Vector3 nodePosition = node.GetResult<Vector3>();
             // Orients the spawn along the road in whichever direction faces the player.
-            float candidateHeading = CourierTravelRules.TowardHeading(nodeHeading.GetResult<float>(), player.Position.X-r.X, player.Position.Y-r.Y);
-            float actualDistance = r.DistanceTo(player.Position);
+            float candidateHeading = CourierTravelRules.TowardHeading(nodeHeading.GetResult<float>(), player.Position.X-nodePosition.X, player.Position.Y-nodePosition.Y);
+            float actualDistance = nodePosition.DistanceTo(player.Position);
             if (!DeliverySpawnRules.DistanceAllowed(actualDistance)) continue;
-            float route = Function.Call<float>(Hash.CALCULATE_TRAVEL_DISTANCE_BETWEEN_POINTS, (InputArgument)r.X, (InputArgument)r.Y, (InputArgument)r.Z, (InputArgument)goal.X, (InputArgument)goal.Y, (InputArgument)goal.Z);
+            float route = Function.Call<float>(Hash.CALCULATE_TRAVEL_DISTANCE_BETWEEN_POINTS, nodePosition.X, nodePosition.Y, nodePosition.Z, goal.X, goal.Y, goal.Z);
             if (!DeliverySpawnRules.RouteAllowed(route)) continue;
-            bool junction = Function.Call<bool>((GTA.Native.Hash)0xE33D59DA70B58FDF, (InputArgument)r.X, (InputArgument)r.Y, (InputArgument)r.Z, (InputArgument)4f);
-            float score = DeliverySpawnRules.Score(actualDistance, route, junction);
+            bool inView = Function.Call<bool>((GTA.Native.Hash)0xE33D59DA70B58FDF, nodePosition.X, nodePosition.Y, nodePosition.Z, 4f);
+            float score = DeliverySpawnRules.Score(actualDistance, route, inView);
             // The cheaper score test runs first, so the probes only run for a candidate that would
             // become the new best.
-            if (score >= best || !ClearPickupFootprint(r, candidateHeading)) continue;
-            spawn = r; heading = candidateHeading; best = score; found = true;
+            if (score >= best || !ClearPickupFootprint(nodePosition, candidateHeading)) continue;
+            spawn = nodePosition; heading = candidateHeading; best = score; found = true;
         }
         return found;
     }
@@ -249,7 +249,7 @@ public sealed partial class LongboardSurf : Script
     }
     private bool HasLooseBoard
     {
-        get { return (GTA.Entity)beachBoard != (GTA.Entity)null && beachBoard.Exists(); }
+        get { return beachBoard != null && beachBoard.Exists(); }
     }
 
     private int chopDrySince=-1, chopJumpStarted=-1, chopBoardingAt=-1;
@@ -348,29 +348,29 @@ public sealed partial class LongboardSurf : Script
     private static bool IsLiving(Ped p)
     {
         // Peds that are still dying count as not living.
-        return p != null && p.Exists() && !p.IsDead && !Function.Call<bool>(Hash.IS_PED_DEAD_OR_DYING, (InputArgument)p.Handle, (InputArgument)true);
+        return p != null && p.Exists() && !p.IsDead && !Function.Call<bool>(Hash.IS_PED_DEAD_OR_DYING, p.Handle, true);
     }
     private bool OtherBoardInUse(Ped p)
     {
         // A surfer attached to his own board is not a borrowed-board conflict.
         if (surfPed != null && p.Handle == surfPed.Handle && HasLooseBoard
-            && Function.Call<bool>(Hash.IS_ENTITY_ATTACHED_TO_ENTITY, (InputArgument)p.Handle, (InputArgument)beachBoard.Handle))
+            && Function.Call<bool>(Hash.IS_ENTITY_ATTACHED_TO_ENTITY, p.Handle, beachBoard.Handle))
             return false;
-        if (Function.Call<bool>((GTA.Native.Hash)0xB346476EF1A64897, (InputArgument)p.Handle)) return true;
+        if (Function.Call<bool>((GTA.Native.Hash)0xB346476EF1A64897, p.Handle)) return true;
         // A board within 3 m that is attached to the ped means that ped's board is already in use.
         foreach (Prop prop in World.GetNearbyProps(p.Position, 3f,
             new Model("discoexp_board")))
             if (prop.Exists() && Function.Call<bool>(Hash.IS_ENTITY_ATTACHED_TO_ENTITY,
-                (InputArgument)prop.Handle, (InputArgument)p.Handle)) return true;
+                prop.Handle, p.Handle)) return true;
         return false;
     }
     private void StopOwnPose(Ped p, string dict, string clip)
     {
         // Stops the clip only while it is actually playing, so other animations are left alone.
-        if (IsLiving(p) && !string.IsNullOrEmpty(clip) && Function.Call<bool>(Hash.IS_ENTITY_PLAYING_ANIM, (InputArgument)p.Handle,
-            (InputArgument)dict, (InputArgument)clip, (InputArgument)3))
-            Function.Call(Hash.STOP_ANIM_TASK, (InputArgument)p.Handle,
-                (InputArgument)dict, (InputArgument)clip, (InputArgument)2f);
+        if (IsLiving(p) && !string.IsNullOrEmpty(clip) && Function.Call<bool>(Hash.IS_ENTITY_PLAYING_ANIM, p.Handle,
+            dict, clip, 3))
+            Function.Call(Hash.STOP_ANIM_TASK, p.Handle,
+                dict, clip, 2f);
     }
     private void StopCarryPose() { StopOwnPose(owner, CarryDict, CarryClip); }
     /// <summary>
@@ -382,7 +382,7 @@ public sealed partial class LongboardSurf : Script
         boardPlacedOnLand = false;
         LandSurfChop(false);
         if (surfPed != null && surfPed.Exists()) surfPed.Detach();
-        if (surfPed != null && surfPed.Exists()) Function.Call((GTA.Native.Hash)0x73518ECE2485412B, (InputArgument)surfPed.Handle, (InputArgument)true);
+        if (surfPed != null && surfPed.Exists()) Function.Call((GTA.Native.Hash)0x73518ECE2485412B, surfPed.Handle, true);
         CancelBoardCollection();
         orderPending = false;
         activeBoardOwned = false;
