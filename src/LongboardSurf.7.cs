@@ -338,14 +338,14 @@ public sealed partial class LongboardSurf : Script
 		Array.Sort(sizes, axes);
 		halfWidth = sizes[1] * 0.5f;
 		halfLength = sizes[2] * 0.5f;
-		Vector3 local = axes[2];
+		Vector3 lengthAxis = axes[2];
 		// The thickness axis is negated so the cross product gives a right-handed frame. X, Y and
 		// Z are the rows of that rotation.
-		Vector3 dy = -axes[0];
-		Vector3 dz = Vector3.Cross(local, dy);
-		Vector3 X = new Vector3(dz.X, local.X, dy.X);
-		Vector3 Y = new Vector3(dz.Y, local.Y, dy.Y);
-		Vector3 Z = new Vector3(dz.Z, local.Z, dy.Z);
+		Vector3 thicknessAxis = -axes[0];
+		Vector3 widthAxis = Vector3.Cross(lengthAxis, thicknessAxis);
+		Vector3 X = new Vector3(widthAxis.X, lengthAxis.X, thicknessAxis.X);
+		Vector3 Y = new Vector3(widthAxis.Y, lengthAxis.Y, thicknessAxis.Y);
+		Vector3 Z = new Vector3(widthAxis.Z, lengthAxis.Z, thicknessAxis.Z);
 		Vector3 mid = (lo + hi) * 0.5f;
 		// Rotating the box midpoint and negating it puts the model's bounding-box centre on the
 		// board origin.
@@ -493,7 +493,7 @@ public sealed partial class LongboardSurf : Script
 						out tipHit, out tipNormal) ||
 					RackRay(tipFloor + new Vector3(0, 0, 0.2f),
 						tipFloor + new Vector3(0, 0, 1.7f), out tipHit, out tipNormal)) continue;
-				bool testClear = true;
+				bool pathClear = true;
 				float headroom = 0f;
 				Vector3 previousFloor = groundHit;
 				// The path from the anchor to the tip is sampled every 0.5 m. For example, 3.2 m
@@ -507,21 +507,21 @@ public sealed partial class LongboardSurf : Script
 					if (!RackFloor(sample, out sampleFloor) ||
 						Math.Abs(sampleFloor.Z - previousFloor.Z) > 0.2f)
 					{
-						testClear = false;
+						pathClear = false;
 						break;
 					}
-					foreach (float chest in new[] { 0.65f, 1.4f })
+					foreach (float probeHeight in new[] { 0.65f, 1.4f })
 					{
 						Vector3 blockHit, blockNormal;
-						if (RackRay(previousFloor + new Vector3(0, 0, chest),
-							sampleFloor + new Vector3(0, 0, chest),
+						if (RackRay(previousFloor + new Vector3(0, 0, probeHeight),
+							sampleFloor + new Vector3(0, 0, probeHeight),
 							out blockHit, out blockNormal))
 						{
-							testClear = false;
+							pathClear = false;
 							break;
 						}
 					}
-					if (!testClear) break;
+					if (!pathClear) break;
 					Vector3 blocker, blockerNormal;
 					if (RackRay(sampleFloor + new Vector3(0, 0, 1.8f),
 						sampleFloor + new Vector3(0, 0, 5.5f),
@@ -538,7 +538,7 @@ public sealed partial class LongboardSurf : Script
 					previousFloor = sampleFloor;
 				}
 				if (!GarageRackRules.Accept(travel, stable.Z - groundHit.Z,
-					headroom, testClear)) continue;
+					headroom, pathClear)) continue;
 				float rank = GarageRackRules.Score(headroom, travel);
 				// Ties keep the wall found first.
 				if (rank <= bestRank) continue;

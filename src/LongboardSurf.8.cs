@@ -373,12 +373,11 @@ public sealed partial class LongboardSurf : Script
                 OutputArgument rackMinimum = new OutputArgument();
                 OutputArgument rackMaximum = new OutputArgument();
                 Function.Call(Hash.GET_MODEL_DIMENSIONS, model.Hash, rackMinimum, rackMaximum);
-                float width = rackMinimum.GetResult<Vector3>().Y;
-                float pitchRadians = heading;
-                float centeredForwardOffset = -width * .104528f;
-                location.X -= centeredForwardOffset * (float)Math.Sin(pitchRadians);
-                location.Y += centeredForwardOffset * (float)Math.Cos(pitchRadians);
-                location.Z += (-width * .994522f) + heightClearance;
+                float minimumY = rackMinimum.GetResult<Vector3>().Y;
+                float centeredForwardOffset = -minimumY * .104528f;
+                location.X -= centeredForwardOffset * (float)Math.Sin(heading);
+                location.Y += centeredForwardOffset * (float)Math.Cos(heading);
+                location.Z += (-minimumY * .994522f) + heightClearance;
                 Prop prop = World.CreatePropNoOffset(model, location, false);
                 if (prop == null || !prop.Exists()) continue;
                 prop.IsPersistent = true;
@@ -396,21 +395,21 @@ public sealed partial class LongboardSurf : Script
 
     private static void SetRackBoardRotation(Prop prop, float heading)
     {
-        const float shelfPitch = 3f * (float)Math.PI / 180f;
+        const float halfShelfPitch = 3f * (float)Math.PI / 180f;
         const float floorUp = .70710677f;
         const float floorNorth = .70710677f;
 
         float floorZ = floorNorth;
         float floorW = floorNorth;
-        float tiltSin = (float)Math.Sin(shelfPitch);
-        float tiltCos = (float)Math.Cos(shelfPitch);
+        float tiltSin = (float)Math.Sin(halfShelfPitch);
+        float tiltCos = (float)Math.Cos(halfShelfPitch);
         // Quaternions use half angles, so heading plus 90 degrees is halved before taking the sine
         // and cosine.
         float yaw = (heading + 90f) * .5f * (float)Math.PI / 180f;
         float yawSin = (float)Math.Sin(yaw);
         float yawCos = (float)Math.Cos(yaw);
-        // The result is the yaw combined with a 3 degree shelf tilt and a fixed base rotation,
-        // written out as one quaternion.
+        // The result is the yaw combined with a 6 degree shelf tilt (3 degrees as a half angle) and
+        // a fixed base rotation, written out as one quaternion.
         Function.Call(Hash.SET_ENTITY_QUATERNION,
             prop.Handle,
             yawCos * tiltCos * floorUp - yawSin * tiltSin * floorZ,
@@ -633,6 +632,6 @@ public sealed partial class LongboardSurf : Script
     /// <summary>
     /// A turtle roll always takes 3200 ms. Otherwise DiveMs is used.
     /// </summary>
-    private int WavePassMs { get { return TurtleRolling ? 3200 : DiveMs; } }
+    private int WavePassMs { get { return TurtleRolling ? SurfWavePass.TurtleMs : DiveMs; } }
     private string WavePassHint { get { return SurfAnimations.Turtle(BoardStyle) ? "turtle roll" : "duck dive"; } }
 }

@@ -25,7 +25,7 @@ public sealed partial class LongboardSurf : Script
             required.Add("surf_hang_five"); required.Add("surf_hang_ten");
             required.Add("surf_hang_five_hold"); required.Add("surf_hang_ten_hold");
         }
-        foreach (int slide in new[] { -1, 0, 1 }) required.Add(SurfAnimations.Ride(BoardStyle, slide) + "_drop");
+        foreach (int direction in new[] { -1, 0, 1 }) required.Add(SurfAnimations.Ride(BoardStyle, direction) + "_drop");
         return required.ToArray();
     }
 
@@ -317,12 +317,12 @@ public sealed partial class LongboardSurf : Script
 
     static Vector3 RelativeHipOffset(Ped ped, Prop support)
     {
-        Vector3 bone = Function.Call<Vector3>(Hash.GET_PED_BONE_COORDS, ped.Handle, 11816, 0f, 0f, 0f);
-        Vector3 pelvis = ped.Position;
-        Vector3 absolute = Function.Call<Vector3>(Hash.GET_OFFSET_FROM_ENTITY_GIVEN_WORLD_COORDS, support.Handle, bone.X, bone.Y, bone.Z);
-        Vector3 centre = Function.Call<Vector3>(Hash.GET_OFFSET_FROM_ENTITY_GIVEN_WORLD_COORDS, support.Handle, pelvis.X, pelvis.Y, pelvis.Z);
+        Vector3 pelvis = Function.Call<Vector3>(Hash.GET_PED_BONE_COORDS, ped.Handle, 11816, 0f, 0f, 0f);
+        Vector3 origin = ped.Position;
+        Vector3 pelvisOnBoard = Function.Call<Vector3>(Hash.GET_OFFSET_FROM_ENTITY_GIVEN_WORLD_COORDS, support.Handle, pelvis.X, pelvis.Y, pelvis.Z);
+        Vector3 originOnBoard = Function.Call<Vector3>(Hash.GET_OFFSET_FROM_ENTITY_GIVEN_WORLD_COORDS, support.Handle, origin.X, origin.Y, origin.Z);
         // This is the bone's offset from the ped origin, measured in board space.
-        return absolute - centre;
+        return pelvisOnBoard - originOnBoard;
     }
 
     float SurfHipHeight()
@@ -347,21 +347,21 @@ public sealed partial class LongboardSurf : Script
     void PositionSurfer()
     {
         if (!IsLiving(surfPed)) return;
-        Vector3 railOffset = Vector3.Zero;
+        Vector3 feetOffset = Vector3.Zero;
         bool upright = surfMode == SurfMode.Ride && !OnNose;
         if (upright)
         {
-            Vector3 nearRail = Function.Call<Vector3>(Hash.GET_PED_BONE_COORDS, surfPed.Handle, 14201, 0f, 0f, 0f);
-            Vector3 farRail = Function.Call<Vector3>(Hash.GET_PED_BONE_COORDS, surfPed.Handle, 52301, 0f, 0f, 0f);
-            Vector3 middle = (nearRail + farRail) * .5f;
-            railOffset = Function.Call<Vector3>(Hash.GET_OFFSET_FROM_ENTITY_GIVEN_WORLD_COORDS, surfPed.Handle, middle.X, middle.Y, middle.Z);
+            Vector3 leftFoot = Function.Call<Vector3>(Hash.GET_PED_BONE_COORDS, surfPed.Handle, 14201, 0f, 0f, 0f);
+            Vector3 rightFoot = Function.Call<Vector3>(Hash.GET_PED_BONE_COORDS, surfPed.Handle, 52301, 0f, 0f, 0f);
+            Vector3 middle = (leftFoot + rightFoot) * .5f;
+            feetOffset = Function.Call<Vector3>(Hash.GET_OFFSET_FROM_ENTITY_GIVEN_WORLD_COORDS, surfPed.Handle, middle.X, middle.Y, middle.Z);
         }
         Vector3 offset = new Vector3(0f, 0f, SurfHipHeight()) - surfHipOffset;
-        // A rail midpoint 2.5 m or more away is ignored, and the hip offset is kept.
-        if (upright && railOffset.Length() < 2.5f)
+        // A feet midpoint 2.5 m or more away is ignored, and the hip offset is kept.
+        if (upright && feetOffset.Length() < 2.5f)
         {
             float deck = activePriretoBoard == null ? halfThickness : 0f;
-            offset = new Vector3(0f, 0f, deck + 0.11f) - railOffset;
+            offset = new Vector3(0f, 0f, deck + 0.11f) - feetOffset;
         }
         if (OnNose)
         {
@@ -376,13 +376,13 @@ public sealed partial class LongboardSurf : Script
         {
             // The climb eases the rider from halfLength - 1.4 m behind centre up to the centre
             // over 800 ms.
-            float smooth = Math.Min(1f, (Game.GameTime - surfStateTime) / 800f);
-            offset = new Vector3(0f, -(halfLength - 1.4f) * (1f - ChopEase(.12f, .70f, smooth)), activePriretoBoard == null ? halfThickness : 0f);
+            float climbProgress = Math.Min(1f, (Game.GameTime - surfStateTime) / (float)ClimbMs);
+            offset = new Vector3(0f, -(halfLength - 1.4f) * (1f - ChopEase(.12f, .70f, climbProgress)), activePriretoBoard == null ? halfThickness : 0f);
         }
         if (surfMode == SurfMode.PopUp)
         {
-            float burst = Math.Max(0f, Math.Min(1f, (Game.GameTime - surfStateTime) / 800f));
-            offset = new Vector3(0f, 0f, (activePriretoBoard == null ? halfThickness : 0f) + SurfPosePlacement.PopupLift(burst));
+            float popUpProgress = Math.Max(0f, Math.Min(1f, (Game.GameTime - surfStateTime) / (float)PopUpMs));
+            offset = new Vector3(0f, 0f, (activePriretoBoard == null ? halfThickness : 0f) + SurfPosePlacement.PopupLift(popUpProgress));
         }
         if (surfMode == SurfMode.DuckDive) offset = new Vector3(0f, 0f, (activePriretoBoard == null ? halfThickness : 0f) + .10f);
         if (ChopAboard) offset.Y -= .25f;
@@ -393,32 +393,32 @@ public sealed partial class LongboardSurf : Script
             // Pop-up, pump, climb, dive and roll are scrubbed by time (800, 950, 800, 2300 and
             // 3200 ms). At 400 ms into a climb the clip shows its midpoint.
             Function.Call(Hash.SET_ENTITY_ANIM_SPEED, surfPed.Handle, SurfDict, surfClip, 0f);
-            float end = Math.Min(1f, (Game.GameTime - surfStateTime) / 800f);
-            Function.Call(Hash.SET_ENTITY_ANIM_CURRENT_TIME, surfPed.Handle, SurfDict, surfClip, end);
+            float popUpProgress = Math.Min(1f, (Game.GameTime - surfStateTime) / (float)PopUpMs);
+            Function.Call(Hash.SET_ENTITY_ANIM_CURRENT_TIME, surfPed.Handle, SurfDict, surfClip, popUpProgress);
         }
         if (surfMode == SurfMode.Ride && maneuverClip == "surf_pump")
         {
-            float cycle = Math.Max(0f, Math.Min(1f, (Game.GameTime - pumpStarted) / 950f));
+            float cycle = Math.Max(0f, Math.Min(1f, (Game.GameTime - pumpStarted) / (float)SurfPump.AnimationMs));
             Function.Call(Hash.SET_ENTITY_ANIM_SPEED, surfPed.Handle, SurfDict, surfClip, 0f);
             Function.Call(Hash.SET_ENTITY_ANIM_CURRENT_TIME, surfPed.Handle, SurfDict, surfClip, cycle);
         }
         if (surfMode == SurfMode.Climb)
         {
-            float climbEnd = Math.Max(0f, Math.Min(1f, (Game.GameTime - surfStateTime) / 800f));
+            float climbProgress = Math.Max(0f, Math.Min(1f, (Game.GameTime - surfStateTime) / (float)ClimbMs));
             Function.Call(Hash.SET_ENTITY_ANIM_SPEED, surfPed.Handle, SurfDict, surfClip, 0f);
-            Function.Call(Hash.SET_ENTITY_ANIM_CURRENT_TIME, surfPed.Handle, SurfDict, surfClip, climbEnd);
+            Function.Call(Hash.SET_ENTITY_ANIM_CURRENT_TIME, surfPed.Handle, SurfDict, surfClip, climbProgress);
         }
         if (surfMode == SurfMode.DuckDive)
         {
-            float innerCover = Math.Max(0f, Math.Min(1f, (Game.GameTime - surfStateTime) / 2300f));
+            float diveProgress = Math.Max(0f, Math.Min(1f, (Game.GameTime - surfStateTime) / (float)DiveMs));
             Function.Call(Hash.SET_ENTITY_ANIM_SPEED, surfPed.Handle, SurfDict, surfClip, 0f);
-            Function.Call(Hash.SET_ENTITY_ANIM_CURRENT_TIME, surfPed.Handle, SurfDict, surfClip, innerCover);
+            Function.Call(Hash.SET_ENTITY_ANIM_CURRENT_TIME, surfPed.Handle, SurfDict, surfClip, diveProgress);
         }
         if (TurtleRolling)
         {
-            float rollEnd = Math.Max(0f, Math.Min(1f, (Game.GameTime - surfStateTime) / 3200f));
+            float rollProgress = Math.Max(0f, Math.Min(1f, (Game.GameTime - surfStateTime) / (float)SurfWavePass.TurtleMs));
             Function.Call(Hash.SET_ENTITY_ANIM_SPEED, surfPed.Handle, SurfDict, surfClip, 0f);
-            Function.Call(Hash.SET_ENTITY_ANIM_CURRENT_TIME, surfPed.Handle, SurfDict, surfClip, rollEnd);
+            Function.Call(Hash.SET_ENTITY_ANIM_CURRENT_TIME, surfPed.Handle, SurfDict, surfClip, rollProgress);
         }
     }
 
