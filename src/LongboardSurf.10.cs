@@ -71,12 +71,12 @@ public sealed partial class LongboardSurf : Script
         }
         if (surfacedSince < 0) surfacedSince = Game.GameTime;
         if (!swimRequested) { SetInstructions(new[] { ChopAboard ? "F" : "E", "Retrieve board" }); return true; }
-        Vector3 boardTarget = Function.Call<Vector3>(Hash.GET_OFFSET_FROM_ENTITY_GIVEN_WORLD_COORDS, beachBoard.Handle, player.Position.X, player.Position.Y, player.Position.Z);
+        Vector3 playerLocal = Function.Call<Vector3>(Hash.GET_OFFSET_FROM_ENTITY_GIVEN_WORLD_COORDS, beachBoard.Handle, player.Position.X, player.Position.Y, player.Position.Z);
         float sideways, forwards;
         // Target returns board-local sideways and forward offsets. The next line converts them to
         // a world point at water height.
-        bool arrived = recoveryRoute.Target(boardTarget.X, boardTarget.Y, halfWidth, halfLength, out sideways, out forwards);
-        Vector3 moving = Function.Call<Vector3>(Hash.GET_OFFSET_FROM_ENTITY_IN_WORLD_COORDS, beachBoard.Handle, sideways, forwards, 0f); moving.Z = water;
+        bool arrived = recoveryRoute.Target(playerLocal.X, playerLocal.Y, halfWidth, halfLength, out sideways, out forwards);
+        Vector3 swimTarget = Function.Call<Vector3>(Hash.GET_OFFSET_FROM_ENTITY_IN_WORLD_COORDS, beachBoard.Handle, sideways, forwards, 0f); swimTarget.Z = water;
         if (!arrived)
         {
             SetInstructions(new[] { "X", "Cancel return" });
@@ -84,7 +84,7 @@ public sealed partial class LongboardSurf : Script
             {
                 // The task is reissued every 900 ms, which is shorter than the 1200 ms passed in
                 // the call, so the swim does not lapse between calls.
-                Function.Call(Hash.TASK_GO_STRAIGHT_TO_COORD, player.Handle, moving.X, moving.Y, moving.Z, 1.7f, 1200, beachBoard.Heading, ChopSeatLift);
+                Function.Call(Hash.TASK_GO_STRAIGHT_TO_COORD, player.Handle, swimTarget.X, swimTarget.Y, swimTarget.Z, 1.7f, 1200, beachBoard.Heading, ChopSeatLift);
                 nextSwimTask = Game.GameTime + 900;
             }
             return true;
@@ -127,10 +127,10 @@ public sealed partial class LongboardSurf : Script
         {
             // The final pose owns the entire hip. Travel to the nose first, then rise around that fixed
             // contact rather than around the board centre; the same offset is retained afterwards.
-            if (now - surfStateTime < 800)
+            if (now - surfStateTime < ClimbMs)
             {
                 // progress runs from 0 to 1 across the 800 ms climb.
-                float progress = Math.Max(0f, Math.Min(1f, (now - surfStateTime) / 800f));
+                float progress = Math.Max(0f, Math.Min(1f, (now - surfStateTime) / (float)ClimbMs));
                 float climbWater;
                 if (WaterAt(surfPosition, out climbWater))
                 {
@@ -165,8 +165,8 @@ public sealed partial class LongboardSurf : Script
             return;
         }
         // These actions are disabled every frame, because a disable lasts only the current frame.
-        foreach (int npCtrl in new[]{ 24, 25, 22, 23, 21, 30, 31, 44, 45 })
-            Function.Call(Hash.DISABLE_CONTROL_ACTION, /*PlayerControl*/0, npCtrl, true);
+        foreach (int controlId in new[]{ 24, 25, 22, 23, 21, 30, 31, 44, 45 })
+            Function.Call(Hash.DISABLE_CONTROL_ACTION, /*PlayerControl*/0, controlId, true);
         bool forwardHeld = Game.IsKeyPressed(WinFormsKeys.W);
         // A gives +1 and D gives −1. Holding both gives 0.
         int inputTurn = (Game.IsKeyPressed(WinFormsKeys.A) ? 1 : 0) - (Game.IsKeyPressed(WinFormsKeys.D) ? 1 : 0);
@@ -207,7 +207,7 @@ public sealed partial class LongboardSurf : Script
         if (surfMode == SurfMode.Ride && BoardStyle == SurfStyle.Shortboard && pumpPressed && now >= pumpCooldown
             && HasWaveFace() && CheckPoseClip("surf_pump"))
         {
-            pumpStarted = now; pumpUntil = now + 950; pumpCooldown = now + 1500; maneuverClip = "surf_pump"; surfFitPending = false; ApplySurfPose(false);
+            pumpStarted = now; pumpUntil = now + SurfPump.AnimationMs; pumpCooldown = now + SurfPump.CooldownMs; maneuverClip = "surf_pump"; surfFitPending = false; ApplySurfPose(false);
         }
         // The notice appears only when the wave face is missing, not while the cooldown runs.
         if (pumpPressed && surfMode == SurfMode.Ride && BoardStyle == SurfStyle.Shortboard && now >= pumpCooldown && !HasWaveFace())
@@ -254,11 +254,11 @@ public sealed partial class LongboardSurf : Script
         float railTarget = duck || nosing ? 0f : riding ? (BoardStyle == SurfStyle.Shortboard ? inputTurn : carveAmount) : inputTurn;
         // The rate is in degrees per second: 120 in Sit and 75 otherwise when not riding, then
         // scaled by board handling.
-        float turnRate = railTarget * (riding ? BoardHandling.RideTurnRate(activePriretoBoard) : surfMode == SurfMode.Sit ? 120f : 75f) * elapsed * (riding ? (activePriretoBoard == null ? 1f : activePriretoBoard.Turn) : BoardHandling.PaddleTurn(activePriretoBoard));
+        float headingStep = railTarget * (riding ? BoardHandling.RideTurnRate(activePriretoBoard) : surfMode == SurfMode.Sit ? 120f : 75f) * elapsed * (riding ? (activePriretoBoard == null ? 1f : activePriretoBoard.Turn) : BoardHandling.PaddleTurn(activePriretoBoard));
         float previousBoardHeading = surfHeading;
         // Adding 360 keeps the remainder non-negative for any negative turn smaller than a full
         // circle.
-        surfHeading = (surfHeading + turnRate + 360f) % 360f;
+        surfHeading = (surfHeading + headingStep + 360f) % 360f;
         if (surfMode == SurfMode.Sit)
         {
             float tailDisplacement = -Math.Min(0.38f, halfLength * 0.3f) * sitTurnBlend;
@@ -285,7 +285,7 @@ public sealed partial class LongboardSurf : Script
                                  autoCatchAfter, BoardStyle == SurfStyle.Longboard))
         { SetSurfMode(SurfMode.Catch); Notification.Show("Wave caught! Press Space to pop up."); }
         // The pop-up lasts exactly 800 ms before riding begins.
-        if (surfMode == SurfMode.PopUp && now - surfStateTime >= 800) SetSurfMode(SurfMode.Ride);
+        if (surfMode == SurfMode.PopUp && now - surfStateTime >= PopUpMs) SetSurfMode(SurfMode.Ride);
         // riding is recomputed because the mode may have changed above.
         riding = surfMode == SurfMode.Ride;
         bool sprint = surfMode == SurfMode.Paddle && forwardHeld && (Game.IsKeyPressed(WinFormsKeys.ShiftKey) || Game.IsKeyPressed(WinFormsKeys.LShiftKey) || Game.IsKeyPressed(WinFormsKeys.RShiftKey));
@@ -301,14 +301,14 @@ public sealed partial class LongboardSurf : Script
         float pitch = SurfacePitch();
         bool wantsDropLean = SurfEntryRules.LeanForward(riding && wave && !nosing && !pumping, pitch, dropLean);
         if (wantsDropLean != dropLean) { dropLean = wantsDropLean; if (riding && !nosing && !pumping) ApplySurfPose(false); }
-        bool pumpActive = riding && BoardStyle == SurfStyle.Shortboard && pumpStarted >= 0 && now - pumpStarted < 1200;
+        bool pumpActive = riding && BoardStyle == SurfStyle.Shortboard && pumpStarted >= 0 && now - pumpStarted < SurfPump.BoostMs;
         if (sim)
         {
             float face = wave ? 1f : 0f;
             // Dividing the pump's forward gain over this frame by elapsed turns it into a rate.
-            float onSet = pumpActive && elapsed > 0f ? SurfPump.ForwardDelta(now - pumpStarted - elapsed * 1000f, now - pumpStarted) / elapsed : 0f;
+            float pumpPush = pumpActive && elapsed > 0f ? SurfPump.ForwardDelta(now - pumpStarted - elapsed * 1000f, now - pumpStarted) / elapsed : 0f;
             surfSpeed = SurfDynamics.Step(surfSpeed, elapsed, pitch, surfRailAngle, turnRateDegrees,
-                activePriretoBoard == null ? 1.06f : activePriretoBoard.Speed, face, onSet,
+                activePriretoBoard == null ? 1.06f : activePriretoBoard.Speed, face, pumpPush,
                 BoardHandling.TurnLoss(activePriretoBoard), 2.8f,
                 riding ? BoardHandling.WaveDrag(activePriretoBoard) : 1f);
         }
@@ -316,7 +316,7 @@ public sealed partial class LongboardSurf : Script
         {
             float paddle = duck ? 2.2f : surfMode == SurfMode.Sit ? 0f : surfMode == SurfMode.Paddle ? (forwardHeld ? (surfSprint ? 4.6f : 2.3f) : 0.15f) : 4.5f;
             if (activePriretoBoard != null) paddle *= surfMode == SurfMode.Paddle ? activePriretoBoard.Paddle : activePriretoBoard.Speed;
-            if (surfMode == SurfMode.DuckDive) surfSpeed = SurfDuckDive.Speed(duckEntrySpeed, Math.Min(1f, (now - surfStateTime) / 2300f));
+            if (surfMode == SurfMode.DuckDive) surfSpeed = SurfDuckDive.Speed(duckEntrySpeed, Math.Min(1f, (now - surfStateTime) / (float)DiveMs));
             else surfSpeed += (paddle - surfSpeed) * Math.Min(1f, elapsed * (surfMode == SurfMode.Sit ? 8f : surfSprint ? 3f : 1.5f));
         }
         // Speeds below 0.03 snap to zero, so a sitting board stops rather than creeping.
@@ -347,11 +347,11 @@ public sealed partial class LongboardSurf : Script
         }
         Vector3 shoreProbe = target + SurfForward(surfHeading) * 0.9f;
         OutputArgument shoreSurface = new OutputArgument();
-        bool atShoreBoundary = Math.Abs(AngleDifference(surfHeading, shoreHeading)) < 85f;
+        bool facingShore = Math.Abs(AngleDifference(surfHeading, shoreHeading)) < 85f;
         float shoreWater;
         // Landing needs a heading within 85° of the shore, ground 0.9 m ahead within 0.8 m of the
         // surface, and water there either absent or under 0.2 m deep.
-        bool wantsShore = ((moving || forwardHeld) && atShoreBoundary && !blocked
+        bool wantsShore = ((moving || forwardHeld) && facingShore && !blocked
             && Function.Call<bool>(Hash.GET_GROUND_Z_FOR_3D_COORD, shoreProbe.X, shoreProbe.Y, lastSurfSurface + 3f, shoreSurface, false, false)
             && Math.Abs(shoreSurface.GetResult<float>() - lastSurfSurface) < 0.8f
             && (!WaterAt(shoreProbe, out shoreWater) || shoreWater - shoreSurface.GetResult<float>() < 0.2f));
@@ -374,8 +374,8 @@ public sealed partial class LongboardSurf : Script
         // A duck dive ends early if the target point is not clear.
         if (duck && !DiveClear(target)) { beachBoard.Rotation = new Vector3(0f, 0f, surfHeading); SetSurfMode(TurtleRolling | forwardHeld ? SurfMode.Paddle : SurfMode.Sit); duck = false; }
         float waveFraction = duck ? Math.Min(1f, (float)(now - surfStateTime) / WavePassMs) : 0f;
-        float turtleSink = TurtleRolling ? SurfWavePass.Sink(waveFraction) : SurfDuckDive.Sink(waveFraction);
-        surfPosition = new Vector3(target.X, target.Y, water + 0.025f - turtleSink + (pumping ? SurfPump.Lift(now - pumpStarted) : 0f));
+        float diveSink = TurtleRolling ? SurfWavePass.Sink(waveFraction) : SurfDuckDive.Sink(waveFraction);
+        surfPosition = new Vector3(target.X, target.Y, water + 0.025f - diveSink + (pumping ? SurfPump.Lift(now - pumpStarted) : 0f));
         Function.Call(Hash.SET_ENTITY_COORDS_NO_OFFSET, beachBoard.Handle, surfPosition.X, surfPosition.Y, surfPosition.Z, true, true, true);
         beachBoard.Rotation = new Vector3(TurtleRolling ? 0f : duck ? SurfDuckDive.Pitch(waveFraction) : surfPitchAngle, TurtleRolling ? SurfWavePass.Roll(waveFraction) : -surfRailAngle, surfHeading);
         FitSurfPose();

@@ -109,10 +109,10 @@ public sealed partial class LongboardSurf : Script
             int beach = beachGate.Observe(open, site, page);
             if (beach >= 0)
             {
-                float[] values = { -1355f, -1486f, -3195f, -160f }, ys = { -1490f, -1005f, 1284f, 6600f };
+                float[] xs = { -1355f, -1486f, -3195f, -160f }, ys = { -1490f, -1005f, 1284f, 6600f };
                 // The beach index must be below 4, the length of both coordinate arrays, which
                 // pair X and Y by index.
-                Function.Call(Hash.SET_NEW_WAYPOINT, values[beach], ys[beach]);
+                Function.Call(Hash.SET_NEW_WAYPOINT, xs[beach], ys[beach]);
                 BoardNotice("Beach GPS set. Close the browser to follow your waypoint.");
             }
             int index; bool purchase;
@@ -160,15 +160,14 @@ public sealed partial class LongboardSurf : Script
     }
     private bool NpcOuterLineup(Vector3 entry, int skill, ref Vector3 home)
     {
-        Vector3 out_ = SurfForward(npcShore), across = SurfForward(npcShore + 90f);
+        Vector3 shoreward = SurfForward(npcShore), across = SurfForward(npcShore + 90f);
         for (int t = 0; t < 6; t++)
         {
-            Vector3 p = entry - out_ * SurfPresentationRules.LineupDistance(skill, npcRandom.NextDouble())
+            Vector3 p = entry - shoreward * SurfPresentationRules.LineupDistance(skill, npcRandom.NextDouble())
                 + across * (float)(npcRandom.NextDouble() * 20.0 - 10.0);
             float w;
-            bool depthOk = WaterAt(p, out w) && DeepEnough(p, w,
+            bool clear = WaterAt(p, out w) && DeepEnough(p, w,
                 skill == 0 ? 1.2f : (skill == 1 ? 2.5f : 4.0f));
-            bool clear = depthOk;
             foreach (NpcSurfer s in npcSurfers) if (s.Home.DistanceTo(p) < 15f) clear = false;
             // Ten samples along the straight line from entry to the lineup must all be at least
             // 0.5 m deep, so the paddle-out never crosses land or shallows.
@@ -184,10 +183,10 @@ public sealed partial class LongboardSurf : Script
     }
     private bool NpcCatchSize(NpcSurfer n)
     {
-        Vector3 across = SurfForward(npcShore); float shoreW, seaW;
-        if (!WaterAt(n.Position + across * 8f, out shoreW) || !WaterAt(n.Position - across * 8f, out seaW))
+        Vector3 shoreward = SurfForward(npcShore); float shoreW, seaW;
+        if (!WaterAt(n.Position + shoreward * 8f, out shoreW) || !WaterAt(n.Position - shoreward * 8f, out seaW))
             return false;
-        float alongShore = Vector3.Dot(n.Entry - n.Position, across);
+        float alongShore = Vector3.Dot(n.Entry - n.Position, shoreward);
         return SurfPresentationRules.CatchSize(n.Skill, alongShore, seaW - shoreW);
     }
     private static bool NpcOnLand(NpcSurfer n) { return n.State == NpcSurfState.Arrive || n.State == NpcSurfState.BeachPause || n.State == NpcSurfState.EnterWater || n.State == NpcSurfState.ExitWater || n.State == NpcSurfState.Leave; }
@@ -220,7 +219,7 @@ public sealed partial class LongboardSurf : Script
     }
     private bool NpcBeachRoute(Vector3 home, Ped player, out Vector3 beach, out Vector3 entry, out Vector3 arrival)
     {
-        beach = entry = arrival = Vector3.Zero; Vector3 shore = SurfForward(npcShore), across = SurfForward(npcShore + 90f); bool wet = false, water = false;
+        beach = entry = arrival = Vector3.Zero; Vector3 shore = SurfForward(npcShore), across = SurfForward(npcShore + 90f); bool entryFound = false, beachFound = false;
         // Steps shoreward from home in 3 m increments up to 165 m. entry is overwritten by each
         // later sample 0.65 to 1.25 m deep, and the beach is the first point after that whose
         // ground stands 0.12 to 2 m above the water.
@@ -229,17 +228,17 @@ public sealed partial class LongboardSurf : Script
             Vector3 p = home + shore * d; float g; if (!NpcGround(p, out g)) continue;
             float w; if (!WaterAt(p, out w))
             {
-                if (!wet || g <= entry.Z + 0.12f || g >= entry.Z + 2f) continue;
-                beach = p; beach.Z = g; water = true; break;
+                if (!entryFound || g <= entry.Z + 0.12f || g >= entry.Z + 2f) continue;
+                beach = p; beach.Z = g; beachFound = true; break;
             }
             float depth = w - g;
             if (depth >= 0.65f && depth <= 1.25f)
             {
-                entry = p; entry.Z = w; wet = true;
+                entry = p; entry.Z = w; entryFound = true;
             }
-            if (wet && depth < -0.12f && depth > -2f) { beach = p; beach.Z = g; water = true; break; }
+            if (entryFound && depth < -0.12f && depth > -2f) { beach = p; beach.Z = g; beachFound = true; break; }
         }
-        if (!water) return false;
+        if (!beachFound) return false;
         // Twelve tries for a dry arrival point 45 to 100 m along the shore and 6 to 22 m inland.
         // It must be 45 to 190 m from the player, out of view, and reachable on dry ground from
         // the beach, so surfers appear unseen.
@@ -259,8 +258,8 @@ public sealed partial class LongboardSurf : Script
             n.AnimAt = now + 800;
         }
         Vector3 rbone = Function.Call<Vector3>(Hash.GET_PED_BONE_COORDS, n.Ped.Handle, 40269, 0f, 0f, 0f);
-        Vector3 ro = Function.Call<Vector3>(Hash.GET_OFFSET_FROM_ENTITY_IN_WORLD_COORDS, n.Ped.Handle, rbone.X, rbone.Y, rbone.Z) + new Vector3(0.049f - 0.208f * n.Width, 0.09f, 0.978f * n.Width - 0.56f) + OnEdge(new Vector3(0f, 0f, -0.04f));
-        Attach(n.Board, n.Ped, ro, Angles(OnEdge(new Vector3(1f,0f,0f)), OnEdge(new Vector3(0f,1f,0f)), OnEdge(new Vector3(0f,0f,1f))));
+        Vector3 carryOffset = Function.Call<Vector3>(Hash.GET_OFFSET_FROM_ENTITY_IN_WORLD_COORDS, n.Ped.Handle, rbone.X, rbone.Y, rbone.Z) + new Vector3(0.049f - 0.208f * n.Width, 0.09f, 0.978f * n.Width - 0.56f) + OnEdge(new Vector3(0f, 0f, -0.04f));
+        Attach(n.Board, n.Ped, carryOffset, Angles(OnEdge(new Vector3(1f,0f,0f)), OnEdge(new Vector3(0f,1f,0f)), OnEdge(new Vector3(0f,0f,1f))));
     }
     private void NpcWalk(NpcSurfer n, Vector3 goal, int now, bool wading = false)
     {
@@ -389,12 +388,12 @@ public sealed partial class LongboardSurf : Script
 
     private void SpawnNpcSurfer(Ped player, int now)
     {
-        Vector3 across = SurfForward(npcShore + 90f), outVec = SurfForward(npcShore);
+        Vector3 across = SurfForward(npcShore + 90f), shoreward = SurfForward(npcShore);
         Vector3 home = Vector3.Zero, entry = Vector3.Zero, arrival = Vector3.Zero; float w = 0f; bool ok = false;
         for (int t = 0; t < 10; t++)
         {
             // Home lies 24 to 48 m to either side of the break and 8 to 32 m seaward of it.
-            home = npcBreak + across * (npcRandom.Next(2) == 0 ? -1 : 1) * (24 + npcRandom.Next(25)) - outVec * (8 + npcRandom.Next(25));
+            home = npcBreak + across * (npcRandom.Next(2) == 0 ? -1 : 1) * (24 + npcRandom.Next(25)) - shoreward * (8 + npcRandom.Next(25));
             bool clear = home.DistanceTo(player.Position) > 28f;
             foreach (NpcSurfer n in npcSurfers) if (n.Home.DistanceTo(home) < 15f) clear = false;
             if (clear && WaterAt(home, out w) && DeepEnough(home, w, 1.5f)) { ok = true; break; }
@@ -404,17 +403,16 @@ public sealed partial class LongboardSurf : Script
         int skill = npcRandom.Next(3);
         if (!NpcOuterLineup(entry, skill, ref home)) return;
         if (!WaterAt(home, out w)) return;
-        PriretoBoard[] specs = PriretoBoardCatalog.All;
-        int indexStart;
+        int boardIndex;
         // Skill picks the board index: 0 always gets 0, 1 gets 1 to 3, and 2 gets 2 to 5, so the
         // catalog needs at least six entries.
         switch (skill)
         {
-            case 0: indexStart = 0; break;
-            case 1: indexStart = npcRandom.Next(1, 4); break;
-            default: indexStart = npcRandom.Next(2, 6); break;
+            case 0: boardIndex = 0; break;
+            case 1: boardIndex = npcRandom.Next(1, 4); break;
+            default: boardIndex = npcRandom.Next(2, 6); break;
         }
-        PriretoBoard spec = specs[indexStart];
+        PriretoBoard spec = PriretoBoardCatalog.All[boardIndex];
         Model occupantModel = new Model(new[] { "a_m_y_surfer_01", "a_f_y_beach_01" }[npcRandom.Next(2)]);
         Model model = new Model(spec.Model);
         Ped occupant = null; Prop prop = null; bool complete = false;
@@ -435,11 +433,11 @@ public sealed partial class LongboardSurf : Script
             Function.Call(Hash.SET_ENTITY_COLLISION, occupant.Handle, false, false);
             Function.Call(Hash.SET_PED_RANDOM_COMPONENT_VARIATION, occupant.Handle, 0);
             NpcSurfer n = new NpcSurfer { Ped = occupant, Board = prop, Spec = spec, Skill = skill, Position = arrival, Home = home, Beach = beach, Entry = entry, Exit = arrival, WalkSpeed = 0.85f + (float)npcRandom.NextDouble() * 0.45f, Heading = npcShore, Last = now, WaitAt = now + npcRandom.Next(8000), Side = npcRandom.Next(2) == 0 ? -1 : 1 };
-            OutputArgument o = new OutputArgument(), x = new OutputArgument();
-            Function.Call(Hash.GET_MODEL_DIMENSIONS, model.Hash, o, x);
+            OutputArgument minCorner = new OutputArgument(), maxCorner = new OutputArgument();
+            Function.Call(Hash.GET_MODEL_DIMENSIONS, model.Hash, minCorner, maxCorner);
             // Width is half the model's X extent; e.g. a minimum X of -0.3 and a maximum of 0.3
             // give 0.3.
-            n.Width = (x.GetResult<Vector3>().X - o.GetResult<Vector3>().X) * 0.5f;
+            n.Width = (maxCorner.GetResult<Vector3>().X - minCorner.GetResult<Vector3>().X) * 0.5f;
             // complete is set before NpcStartLand, so if that call throws, finally keeps the
             // entities and the surfer stays in the list for UpdateNpcSurfers to clear.
             npcSurfers.Add(n); complete = true;

@@ -73,31 +73,31 @@ public sealed partial class LongboardSurf : Script
         float dt = Math.Min(0.05f, Math.Max(0f, (now - n.Last) / 1000f)); n.Last = now;
         float water;
         if (!WaterAt(n.Position, out water)) { NpcSetState(n, NpcSurfState.Return, now); return; }
-        float rS, rC;
-        var sT = SurfForward(npcShore);
-        // The non-short-circuit & runs both probes, so rS and rC are always assigned before later
-        // use. The probes sit 2 m either side along the shore heading, 4 m apart in total.
-        bool surfaceKnown = WaterAt(n.Position + sT * 2, out rS) & WaterAt(n.Position - sT * 2, out rC);
-        bool supportedRoute = surfaceKnown && SurfSupport.Active(rC, water, rS, 0f, n.Spec.Style == SurfStyle.Longboard, false);
-        if (supportedRoute) n.WaveAt = now;
+        float shoreWater, seaWater;
+        var shoreward = SurfForward(npcShore);
+        // The non-short-circuit & runs both probes, so shoreWater and seaWater are always assigned
+        // before later use. The probes sit 2 m either side along the shore heading, 4 m apart in total.
+        bool surfaceKnown = WaterAt(n.Position + shoreward * 2, out shoreWater) & WaterAt(n.Position - shoreward * 2, out seaWater);
+        bool waveSupported = surfaceKnown && SurfSupport.Active(seaWater, water, shoreWater, 0f, n.Spec.Style == SurfStyle.Longboard, false);
+        if (waveSupported) n.WaveAt = now;
         // Center-minus-shore is wave height, not pitch. Convert the actual height
         // difference across the two-metre probe into local water angle.
-        float surfaceSlope = surfaceKnown ? (float)(Math.Atan2(rS - rC, 4.0) * 180.0 / Math.PI) : 0f;
-        // paddlerWaiting stays true only if no other waiting surfer has an earlier WaitAt, so the
+        float surfaceSlope = surfaceKnown ? (float)(Math.Atan2(shoreWater - seaWater, 4.0) * 180.0 / Math.PI) : 0f;
+        // firstInQueue stays true only if no other waiting surfer has an earlier WaitAt, so the
         // longest waiter goes first. Equal times both count as first.
-        bool waveBusy = false; bool paddlerWaiting = true;
+        bool waveBusy = false; bool firstInQueue = true;
         foreach (NpcSurfer item in npcSurfers)
             if (item != n)
             {
                 if (NpcRiding(item)) waveBusy = true;
-                if (item.State == NpcSurfState.Wait && item.WaitAt < n.WaitAt) paddlerWaiting = false;
+                if (item.State == NpcSurfState.Wait && item.WaitAt < n.WaitAt) firstInQueue = false;
             }
         if (n.State == NpcSurfState.Wait)
         {
             // After 45 s the wait clock restarts, which sends this surfer behind the others in the
             // queue.
             if (now - n.WaitAt > 45000) n.WaitAt = now;
-            if (now >= npcWaveAfter && NpcSurfRules.MayTakeoff(supportedRoute && NpcCatchSize(n), NpcPriority(n, player), waveBusy || NpcLaneBusy(n, n.Position, player), paddlerWaiting, now - n.WaitAt))
+            if (now >= npcWaveAfter && NpcSurfRules.MayTakeoff(waveSupported && NpcCatchSize(n), NpcPriority(n, player), waveBusy || NpcLaneBusy(n, n.Position, player), firstInQueue, now - n.WaitAt))
             {
                 // Skipping a wave (35% for skill 0, 12% otherwise) blocks every NPC takeoff for
                 // 3.5 s. A takeoff blocks them for 8 s.
@@ -153,10 +153,10 @@ public sealed partial class LongboardSurf : Script
         float targetSpeed = (n.State == NpcSurfState.Wait || n.State == NpcSurfState.Recover) ? 0f : (n.State == NpcSurfState.Return || n.State == NpcSurfState.HeadIn || n.State == NpcSurfState.PaddleOut) ? NpcSurfRules.Paddle(n.Skill) : (2.5f + n.Skill*0.3f);
         if (n.State == NpcSurfState.Ride)
         {
-            n.Speed = SurfDynamics.Step(n.Speed, dt, surfaceSlope, n.Carve*0.30f, Math.Abs(delta), n.Spec.Speed, supportedRoute ? 1 : 0,
+            n.Speed = SurfDynamics.Step(n.Speed, dt, surfaceSlope, n.Carve*0.30f, Math.Abs(delta), n.Spec.Speed, waveSupported ? 1 : 0,
                 0f, BoardHandling.TurnLoss(n.Spec), 2.8f, BoardHandling.WaveDrag(n.Spec));
         }
-        else n.Speed += (targetSpeed-n.Speed)*Math.Min(1,(float)dt*2);
+        else n.Speed += (targetSpeed-n.Speed)*Math.Min(1,dt*2);
         var next = n.Position + SurfForward(n.Heading)*n.Speed*dt;
         // A blocked step stops the surfer and ends any ride. A returning surfer gets a 12 m
         // sideways detour for 7 s, and a new one only after the old one runs out.
@@ -167,7 +167,7 @@ public sealed partial class LongboardSurf : Script
         if (WaterAt(next,out w) && DeepEnough(next,w,n.State==NpcSurfState.HeadIn||n.State==NpcSurfState.PaddleOut?ChopSeatLift:0.9f)) { n.Position=next; n.Position.Z=w+0.035f; }
         else { n.Speed=0; if (n.State!=NpcSurfState.Return && n.State!=NpcSurfState.HeadIn && n.State!=NpcSurfState.PaddleOut) NpcSetState(n,NpcSurfState.Return,now); }
         // Pitch follows the slope, clamped to ±18 degrees, at a rate of 5 per second.
-        n.Pitch += (Math.Max(-18,Math.Min(18,surfaceSlope))-n.Pitch)*Math.Min(1,(float)dt*5);
+        n.Pitch += (Math.Max(-18,Math.Min(18,surfaceSlope))-n.Pitch)*Math.Min(1,dt*5);
         n.Board.Position=n.Position; n.Board.Rotation=new Vector3(n.Pitch,n.State==NpcSurfState.Ride?-n.Carve*0.25f:0,n.Heading);
         NpcPose(n,now);
     }
@@ -196,7 +196,7 @@ public sealed partial class LongboardSurf : Script
         if (n.State==NpcSurfState.Pop)
         {
             Function.Call(Hash.SET_ENTITY_ANIM_SPEED,n.Ped.Handle,SurfDict,clip,0f);
-            Function.Call(Hash.SET_ENTITY_ANIM_CURRENT_TIME,n.Ped.Handle,SurfDict,clip,Math.Min(1,(float)(now-n.StateAt)/(float)NpcSurfRules.PopMs(n.Skill)));
+            Function.Call(Hash.SET_ENTITY_ANIM_CURRENT_TIME,n.Ped.Handle,SurfDict,clip,Math.Min(1,(now-n.StateAt)/(float)NpcSurfRules.PopMs(n.Skill)));
         }
     }
     private static bool OceanSurface(Vector3 p, out float water)
@@ -244,8 +244,8 @@ public sealed partial class LongboardSurf : Script
         float waviness=Math.Max(0,Math.Min(1,(oceanWaveHold-0.10f)/0.55f));
         float seaProximity=Math.Max(0,1-waterDistance/150f);
         float shoreDepth=0f;
-        bool pinnedLand=waterDistance==0f;
-        if (pinnedLand)
+        bool inSea=waterDistance==0f;
+        if (inSea)
         {
             float playerGround;
             // If no ground is found the depth counts as 8 m, which gives full shore proximity.
@@ -254,7 +254,7 @@ public sealed partial class LongboardSurf : Script
         float shoreProximity=Math.Max(0,Math.Min(1,(shoreDepth-0.4f)/4.6f));
         // Standing in the sea scales 0.07 to 0.30 by shore depth. Away from it, the level falls
         // with the square of proximity: 75 m away gives 0.045 * 0.25, about 0.011.
-        oceanTarget=waviness*(pinnedLand ? 0.07f+0.23f*shoreProximity : 0.045f*seaProximity*seaProximity);
+        oceanTarget=waviness*(inSea ? 0.07f+0.23f*shoreProximity : 0.045f*seaProximity*seaProximity);
     }
     private void UpdateOceanAmbience()
     {
@@ -304,15 +304,15 @@ public sealed partial class LongboardSurf : Script
             // stroke.
             if (strokeClip!=surfClip) { previousStrokePhase=-1f; strokeClip=surfClip; }
             float phase=Function.Call<float>(Hash.GET_ENTITY_ANIM_CURRENT_TIME,surfPed.Handle,SurfDict,surfClip);
-            bool pulse=previousStrokePhase>=0 && CrossedStroke(previousStrokePhase,phase,0.2f);
-            bool catchPush=previousStrokePhase>=0 && CrossedStroke(previousStrokePhase,phase,0.7f);
+            bool leftStroke=previousStrokePhase>=0 && CrossedStroke(previousStrokePhase,phase,0.2f);
+            bool rightStroke=previousStrokePhase>=0 && CrossedStroke(previousStrokePhase,phase,0.7f);
             previousStrokePhase=phase;
             // Strokes are at least 180 ms apart, and a sound plays only if the hand is at water.
-            if ((pulse || catchPush) && Game.GameTime>=nextStrokeSound)
+            if ((leftStroke || rightStroke) && Game.GameTime>=nextStrokeSound)
             {
-                float stroke;
-                Vector3 hand=Function.Call<Vector3>(Hash.GET_PED_BONE_COORDS,surfPed.Handle,pulse ? 18905 : 57005,0f,0f,0f);
-                if (WaterAt(hand,out stroke)) { StopPaddleSound(); strokeVoice=SurfSound("paddle_stroke"); strokeStarted=Game.GameTime; nextStrokeSound=Game.GameTime+180; }
+                float handWater;
+                Vector3 hand=Function.Call<Vector3>(Hash.GET_PED_BONE_COORDS,surfPed.Handle,leftStroke ? 18905 : 57005,0f,0f,0f);
+                if (WaterAt(hand,out handWater)) { StopPaddleSound(); strokeVoice=SurfSound("paddle_stroke"); strokeStarted=Game.GameTime; nextStrokeSound=Game.GameTime+180; }
             }
             if (strokeVoice!=null)
             {
@@ -331,8 +331,8 @@ public sealed partial class LongboardSurf : Script
         if (Game.GameTime < rentalVoiceUntil) { queuedRentalVoice = name; queuedVoiceActor = actor; return; }
         try
         {
-            StopVoice(); voiceActor = actor; Type asmType=typeof(LongboardSurf);
-            Stream voice=asmType.Assembly.GetManifestResourceStream("Surflie.Voice."+name+".wav");
+            StopVoice(); voiceActor = actor;
+            Stream voice=typeof(LongboardSurf).Assembly.GetManifestResourceStream("Surflie.Voice."+name+".wav");
             if (voice == null) throw new FileNotFoundException(name);
             rentalVoice = new SpatialVoice(voice); voiceStarted = Game.GameTime;
             rentalVoiceUntil = voiceStarted + rentalVoice.DurationMs;
@@ -363,10 +363,10 @@ public sealed partial class LongboardSurf : Script
             bool talk=!Game.IsPaused && rentalVoice.Level(Game.GameTime-voiceStarted)>0.018f;
             if (talk!=mouthTalking)
             {
-                string set=talk?"mp_facial":"facials@gen_male@variations@normal";
-                if (Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED,set))
+                string facialDict=talk?"mp_facial":"facials@gen_male@variations@normal";
+                if (Function.Call<bool>(Hash.HAS_ANIM_DICT_LOADED,facialDict))
                 {
-                    Function.Call(Hash.PLAY_FACIAL_ANIM,voiceActor.Handle,talk?"mic_chatter":"mood_normal_1",set);
+                    Function.Call(Hash.PLAY_FACIAL_ANIM,voiceActor.Handle,talk?"mic_chatter":"mood_normal_1",facialDict);
                     mouthTalking=talk;
                 }
             }
