@@ -6,9 +6,9 @@ using GTA.Native;
 
 public sealed partial class LongboardSurf : Script
 {
-    ReturnedBoard TrackReturnedBoard(Ped staff, Prop board, Vector3 at, Vector3 carry, Vector3 deck)
+    ReturnedBoard TrackReturnedBoard(Ped staff, Prop board, Vector3 carryOffset, Vector3 carryRotation, Vector3 deckRotation)
     {
-        var job = new ReturnedBoard { Courier = staff, Board = board, CarryOffset = at, CarryRotation = carry, DeckRotation = deck, Stage = ReturnStage.OnFoot };
+        var job = new ReturnedBoard { Courier = staff, Board = board, CarryOffset = carryOffset, CarryRotation = carryRotation, DeckRotation = deckRotation, Stage = ReturnStage.OnFoot };
         returnedBoards.Add(job);
         // Truck ownership moves from the service fields to the job, and those fields are reset so
         // the service logic stops driving the truck.
@@ -200,9 +200,9 @@ public sealed partial class LongboardSurf : Script
                 if (Game.GameTime > job.Deadline) { ReturnOnFoot(job); continue; }
                 // DistanceToSquared is 3D here; the Z limit additionally rules out an approach
                 // point on a different level.
-                if (ReturnedApproach(job, out var interior) &&
-                    job.Courier.Position.DistanceToSquared(interior) < 1.2f * 1.2f && Math.Abs(job.Courier.Position.Z - interior.Z) < 1f &&
-                    (job.Courier.Position.DistanceToSquared(interior) < .1f * .1f || ClearCourierWalk(job.Courier, interior)))
+                if (ReturnedApproach(job, out var approach) &&
+                    job.Courier.Position.DistanceToSquared(approach) < 1.2f * 1.2f && Math.Abs(job.Courier.Position.Z - approach.Z) < 1f &&
+                    (job.Courier.Position.DistanceToSquared(approach) < .1f * .1f || ClearCourierWalk(job.Courier, approach)))
                 {
                     // Loading needs a stopped truck and a successful board load; either failure
                     // sends the courier off on foot.
@@ -245,21 +245,21 @@ public sealed partial class LongboardSurf : Script
     }
     bool OwnedOnRoof(string id)
     {
-        foreach (var job in roofBoards) if (job.Owned && job.Board.Id == id) return true;
+        foreach (var item in roofBoards) if (item.Owned && item.Board.Id == id) return true;
         return false;
     }
     void RestoreCargoPreview()
     {
-        foreach (var job in roofBoards) if (job.Skin != null && job.Skin.Exists())
+        foreach (var item in roofBoards) if (item.Skin != null && item.Skin.Exists())
         {
-            Function.Call(Hash.RESET_ENTITY_ALPHA, job.Skin.Handle);
+            Function.Call(Hash.RESET_ENTITY_ALPHA, item.Skin.Handle);
             // The skin is reattached flipped 180 degrees on Y.
-            if (job.Car != null && job.Car.Exists()) Attach(job.Skin, job.Car, job.Offset, new Vector3(0f, 180f, 0f));
+            if (item.Car != null && item.Car.Exists()) Attach(item.Skin, item.Car, item.Offset, new Vector3(0f, 180f, 0f));
         }
     }
     void ClearRoofCargo()
     {
-        foreach (var job in roofBoards) if (job.Skin != null && job.Skin.Exists()) job.Skin.Delete();
+        foreach (var item in roofBoards) if (item.Skin != null && item.Skin.Exists()) item.Skin.Delete();
         roofBoards.Clear(); selectingRoof = null;
     }
     void CleanRoofCargo()
@@ -267,15 +267,15 @@ public sealed partial class LongboardSurf : Script
         // Reverse iteration allows removal, and a dead or missing car or skin drops the entry.
         for (int i = roofBoards.Count - 1; i >= 0; i--)
         {
-            var job = roofBoards[i];
-            if (job.Car == null || !job.Car.Exists() || Function.Call<bool>(Hash.IS_ENTITY_DEAD, job.Car.Handle, false) || job.Skin == null || !job.Skin.Exists())
-            { if (job.Skin != null && job.Skin.Exists()) job.Skin.Delete(); roofBoards.RemoveAt(i); }
+            var item = roofBoards[i];
+            if (item.Car == null || !item.Car.Exists() || Function.Call<bool>(Hash.IS_ENTITY_DEAD, item.Car.Handle, false) || item.Skin == null || !item.Skin.Exists())
+            { if (item.Skin != null && item.Skin.Exists()) item.Skin.Delete(); roofBoards.RemoveAt(i); }
         }
     }
     List<RoofBoard> Cargo(Vehicle car)
     {
         var result = new List<RoofBoard>();
-        foreach (var job in roofBoards) if (job.Car != null && job.Car.Exists() && job.Car.Handle == car.Handle) result.Add(job);
+        foreach (var item in roofBoards) if (item.Car != null && item.Car.Exists() && item.Car.Handle == car.Handle) result.Add(item);
         return result;
     }
     bool RoofHeight(Vehicle car, Ped player, float x, float top, float centerY, out float height)
@@ -285,9 +285,9 @@ public sealed partial class LongboardSurf : Script
         height = float.MinValue; int points = 0;
         foreach (float y in new[] { centerY - .35f, centerY, centerY + .35f })
         {
-            var top2 = car.GetOffsetPosition(new Vector3(x, y, top + .75f));
+            var above = car.GetOffsetPosition(new Vector3(x, y, top + .75f));
             var bottom = car.GetOffsetPosition(new Vector3(x, y, -1f));
-            int ray = Function.Call<int>(Hash.START_EXPENSIVE_SYNCHRONOUS_SHAPE_TEST_LOS_PROBE, top2.X, top2.Y, top2.Z, bottom.X, bottom.Y, bottom.Z, 2, player.Handle, 4);
+            int ray = Function.Call<int>(Hash.START_EXPENSIVE_SYNCHRONOUS_SHAPE_TEST_LOS_PROBE, above.X, above.Y, above.Z, bottom.X, bottom.Y, bottom.Z, 2, player.Handle, 4);
             var hit = new OutputArgument(); var impact = new OutputArgument(); var normal = new OutputArgument(); var entity = new OutputArgument();
             // Only hits on this car with a mostly upward normal count; height is the highest local
             // Z among them.

@@ -157,21 +157,21 @@ public sealed partial class LongboardSurf : Script
     /// </summary>
     private static Vector3 RotateCargoPoint(Vector3 p, Vector3 degrees){
         double x=degrees.X*Math.PI/180.0,y=degrees.Y*Math.PI/180.0,z=degrees.Z*Math.PI/180.0;
-        double y1=p.X*Math.Cos(y)+p.Z*Math.Sin(y),z1=-p.X*Math.Sin(y)+p.Z*Math.Cos(y);
+        double x1=p.X*Math.Cos(y)+p.Z*Math.Sin(y),z1=-p.X*Math.Sin(y)+p.Z*Math.Cos(y);
         double y2=p.Y*Math.Cos(x)-z1*Math.Sin(x),z2=p.Y*Math.Sin(x)+z1*Math.Cos(x);
-        return new Vector3((float)(y1*Math.Cos(z)-y2*Math.Sin(z)),(float)(y1*Math.Sin(z)+y2*Math.Cos(z)),(float)z2);
+        return new Vector3((float)(x1*Math.Cos(z)-y2*Math.Sin(z)),(float)(x1*Math.Sin(z)+y2*Math.Cos(z)),(float)z2);
     }
     private bool CargoFloor(Vehicle truck, float x, float y, out float height){
         height=0f;
         Vector3 high=truck.GetOffsetPosition(new Vector3(x,y,1.35f)), low=truck.GetOffsetPosition(new Vector3(x,y,-0.80f));
-        OutputArgument outHit=new OutputArgument(), outPoint=new OutputArgument(), outSurface=new OutputArgument(), outEntity=new OutputArgument();
+        OutputArgument outHit=new OutputArgument(), outPoint=new OutputArgument(), outNormal=new OutputArgument(), outEntity=new OutputArgument();
         int ray=Function.Call<int>(Hash.START_EXPENSIVE_SYNCHRONOUS_SHAPE_TEST_LOS_PROBE,high.X,high.Y,high.Z,low.X,low.Y,low.Z,2,Game.Player.Character.Handle,4);
-        int result=Function.Call<int>(Hash.GET_SHAPE_TEST_RESULT,ray,outHit,outPoint,outSurface,outEntity);
+        int result=Function.Call<int>(Hash.GET_SHAPE_TEST_RESULT,ray,outHit,outPoint,outNormal,outEntity);
         if(result!=2||outHit.GetResult<int>()==0||outEntity.GetResult<int>()!=truck.Handle) return false;
         height=truck.GetPositionOffset(outPoint.GetResult<Vector3>()).Z;
         // The hit must be the truck itself, with a normal near upward (Z above 0.8) and a local
         // height between -0.6 and 0.85.
-        return outSurface.GetResult<Vector3>().Z>0.8f&&!float.IsNaN(height)&&height>-0.6f&&height<0.85f;
+        return outNormal.GetResult<Vector3>().Z>0.8f&&!float.IsNaN(height)&&height>-0.6f&&height<0.85f;
     }
     private bool ServiceBoardPlacement(Prop board, Vehicle truck, Vector3 rotation, out Vector3 offset)
     {
@@ -180,27 +180,27 @@ public sealed partial class LongboardSurf : Script
         Function.Call(Hash.GET_MODEL_DIMENSIONS,board.Model.Hash,outMin,outMax);
         Vector3 localMin=outMin.GetResult<Vector3>(), localMax=outMax.GetResult<Vector3>();
         // Bounds of the eight rotated corners, in the truck's axes.
-        Vector3 worldMin=new Vector3(float.MaxValue,float.MaxValue,float.MaxValue), worldMax=-worldMin;
+        Vector3 rotatedMin=new Vector3(float.MaxValue,float.MaxValue,float.MaxValue), rotatedMax=-rotatedMin;
         foreach(float sx in new float[]{localMin.X,localMax.X})
         foreach(float sy in new float[]{localMin.Y,localMax.Y})
         foreach(float sz in new float[]{localMin.Z,localMax.Z})
         {
             Vector3 p=RotateCargoPoint(new Vector3(sx,sy,sz),rotation);
-            worldMin=new Vector3(Math.Min(worldMin.X,p.X),Math.Min(worldMin.Y,p.Y),Math.Min(worldMin.Z,p.Z));
-            worldMax=new Vector3(Math.Max(worldMax.X,p.X),Math.Max(worldMax.Y,p.Y),Math.Max(worldMax.Z,p.Z));
+            rotatedMin=new Vector3(Math.Min(rotatedMin.X,p.X),Math.Min(rotatedMin.Y,p.Y),Math.Min(rotatedMin.Z,p.Z));
+            rotatedMax=new Vector3(Math.Max(rotatedMax.X,p.X),Math.Max(rotatedMax.Y,p.Y),Math.Max(rotatedMax.Z,p.Z));
         }
         Function.Call(Hash.GET_MODEL_DIMENSIONS,truck.Model.Hash,outMin,outMax);
         Vector3 truckMin=outMin.GetResult<Vector3>(), truckMax=outMax.GetResult<Vector3>();
-        if(worldMax.X-worldMin.X<=0.05f||worldMax.Y-worldMin.Y<0.5f) return false;
-        if(worldMax.X-worldMin.X>truckMax.X-truckMin.X-0.2f) return false;
-        float x=-((worldMin.X+worldMax.X)*0.5f);
+        if(rotatedMax.X-rotatedMin.X<=0.05f||rotatedMax.Y-rotatedMin.Y<0.5f) return false;
+        if(rotatedMax.X-rotatedMin.X>truckMax.X-truckMin.X-0.2f) return false;
+        float x=-((rotatedMin.X+rotatedMax.X)*0.5f);
         // y puts the board's largest Y at -0.75 in truck space. Probes run from just inside the
         // board's other end, kept 0.3 inside the truck bound, to -0.85. That span must be at least
         // ChopSeatLift long.
-        float y=-0.75f-worldMax.Y, front=Math.Max(truckMin.Y+0.3f,y+worldMin.Y+0.1f), rear=-0.85f;
+        float y=-0.75f-rotatedMax.Y, front=Math.Max(truckMin.Y+0.3f,y+rotatedMin.Y+0.1f), rear=-0.85f;
         if(rear-front<ChopSeatLift) return false;
         float minFloor=float.MaxValue, maxFloor=float.MinValue;
-        float collisionWidth=Math.Min(0.25f,(worldMax.X-worldMin.X)*0.3f);
+        float collisionWidth=Math.Min(0.25f,(rotatedMax.X-rotatedMin.X)*0.3f);
         foreach(float probeX in new float[]{-collisionWidth,0f,collisionWidth})
         foreach(float probeY in new float[]{front,(front+rear)*0.5f,rear})
         {
@@ -211,7 +211,7 @@ public sealed partial class LongboardSurf : Script
         // All nine probes must hit the truck within 0.18 of each other. The board rests 0.035
         // above the highest hit.
         if(maxFloor-minFloor>0.18f) return false;
-        offset=new Vector3(x,y,maxFloor-worldMin.Z+0.035f);
+        offset=new Vector3(x,y,maxFloor-rotatedMin.Z+0.035f);
         return true;
     }
     private bool TryLoadServiceBoard(Prop board, Vehicle truck, Vector3 rotation)
@@ -289,22 +289,22 @@ public sealed partial class LongboardSurf : Script
     }
     private void EmitBoardFoam(Vector3 tail,Vector3 side,float speed,float length,float railHalfWidth)
     {
-        // rearward is side turned a quarter-turn clockwise.
-        Vector3 rearward=new Vector3(side.Y,-side.X,0f);
+        // forward is side turned a quarter-turn clockwise.
+        Vector3 forward=new Vector3(side.Y,-side.X,0f);
         foreach(int rail in new int[]{0,-1,1})
         {
             Vector3 origin=tail;
-            // Rail marks sit 1.25 board lengths behind the tail and just outside each rail.
-            if(rail!=0) origin+=rearward*(length*1.25f)+side*(rail*(railHalfWidth+0.025f));
+            // Rail marks sit length*1.25 ahead of the tail and just outside each rail.
+            if(rail!=0) origin+=forward*(length*1.25f)+side*(rail*(railHalfWidth+0.025f));
             // A fifth of the time a spot gets two marks.
             int count=foamPatternRandom.NextDouble()<0.2?2:1;
             for(int i=0;i<count;i++)
             {
-                Vector3 pos=origin+side*FoamRandom(-0.035f,0.035f)+rearward*FoamRandom(-0.055f,0.055f);
+                Vector3 pos=origin+side*FoamRandom(-0.035f,0.035f)+forward*FoamRandom(-0.055f,0.055f);
                 AddFoamMark(pos,side,speed,false);
                 // AddFoamMark always appends, even after dropping the oldest, so the last entry is
                 // the mark just added. The rail sign pushes drift outward from the board.
-                surfFoam[surfFoam.Count-1].Drift=side*(rail*FoamRandom(0.06f,0.16f)+FoamRandom(-0.04f,0.04f))+rearward*FoamRandom(-0.06f,0.02f);
+                surfFoam[surfFoam.Count-1].Drift=side*(rail*FoamRandom(0.06f,0.16f)+FoamRandom(-0.04f,0.04f))+forward*FoamRandom(-0.06f,0.02f);
             }
         }
     }
@@ -376,10 +376,10 @@ public sealed partial class LongboardSurf : Script
         int alpha=(int)(250f*m.Opacity*Math.Pow(brightness,1.3));
         Vector3 center=m.Position+m.Drift*age;
         // This value is in radians, since Rotation is drawn from 0 to 2π.
-        float degrees=m.Rotation+m.Spin*age;
+        float angle=m.Rotation+m.Spin*age;
         float r=m.Radius+m.Growth*age;
-        Vector3 x=new Vector3((float)Math.Cos(degrees),(float)Math.Sin(degrees),0f)*r;
-        Vector3 y=new Vector3(-(float)Math.Sin(degrees),(float)Math.Cos(degrees),0f)*(r*m.Aspect);
+        Vector3 x=new Vector3((float)Math.Cos(angle),(float)Math.Sin(angle),0f)*r;
+        Vector3 y=new Vector3(-(float)Math.Sin(angle),(float)Math.Cos(angle),0f)*(r*m.Aspect);
         Vector3 p=center-x-y,q=center+x-y,s=center-x+y,t=center+x+y;
         // If any corner is off the water, the whole cluster is skipped this frame.
         if(!FoamSurface(ref p)||!FoamSurface(ref q)||!FoamSurface(ref s)||!FoamSurface(ref t)) return;

@@ -15,7 +15,7 @@ public sealed partial class LongboardSurf : Script
     /// <summary>
     /// Only one streamed animation dictionary is listed here.
     /// </summary>
-    private static readonly string[] SurfDicts = new[] { "dlb_waves" };
+    private static readonly string[] SurfDicts = new[] { SurfDict };
     /// <summary>
     /// The table is symmetric: it climbs from almost zero to a flat 1.125 plateau and mirrors back
     /// down, so the first and last entries match.
@@ -379,11 +379,11 @@ public sealed partial class LongboardSurf : Script
         fx.Seen = waterFxFrame;
         // The wake point sits behind the centre by at least 0.55. For example, a length of 1.0
         // puts it 0.8 back.
-        Vector3 sternRail = board.Position - SurfForward(board.Heading) *
+        Vector3 stern = board.Position - SurfForward(board.Heading) *
             Math.Max(0.55f, length - 0.2f);
-        float skeg, stroke;
+        float sternWater, handWater;
         bool left, right;
-        if (speed > ChopSeatLift && WaterAt(sternRail, out skeg))
+        if (speed > ChopSeatLift && WaterAt(stern, out sternWater))
         {
             float scale = Math.Min(0.9f, ChopSeatLift + Math.Abs(speed) * 0.04f);
             // A looped handle the game no longer reports as existing is cleared, so a new wake can
@@ -392,7 +392,7 @@ public sealed partial class LongboardSurf : Script
                 fx.Wake = 0;
             if (fx.Wake == 0 && !fx.PulseWake && Game.GameTime >= fx.RetryAt)
             {
-                StartWaterWake(fx, new Vector3(sternRail.X, sternRail.Y, skeg + 0.05f),
+                StartWaterWake(fx, new Vector3(stern.X, stern.Y, sternWater + 0.05f),
                     board.Heading, scale);
                 // After any attempt, successful or not, the next start waits 3 s.
                 fx.RetryAt = Game.GameTime + 3000;
@@ -402,7 +402,7 @@ public sealed partial class LongboardSurf : Script
                 fx.PulseAt = Game.GameTime + 140;
                 bool pulsed = World.CreateParticleEffectNonLooped(fx.MissionWake
                         ? waterSplashAsset : waterFxAsset, fx.WakeName,
-                    new Vector3(sternRail.X, sternRail.Y, skeg + 0.05f),
+                    new Vector3(stern.X, stern.Y, sternWater + 0.05f),
                     new Vector3(0f, 0f, board.Heading),
                     fx.MissionWake ? 0.12f : scale, InvertAxisFlags.None);
                 // A failed pulse leaves pulse mode, so a new wake start is tried.
@@ -410,8 +410,8 @@ public sealed partial class LongboardSurf : Script
             }
             if (fx.Wake != 0)
             {
-                Function.Call(Hash.SET_PARTICLE_FX_LOOPED_OFFSETS, fx.Wake, sternRail.X,
-                    sternRail.Y, skeg + 0.04f, 0f, 0f, board.Heading);
+                Function.Call(Hash.SET_PARTICLE_FX_LOOPED_OFFSETS, fx.Wake, stern.X,
+                    stern.Y, sternWater + 0.04f, 0f, 0f, board.Heading);
                 Function.Call(Hash.SET_PARTICLE_FX_LOOPED_SCALE, fx.Wake, scale);
             }
         }
@@ -438,17 +438,17 @@ public sealed partial class LongboardSurf : Script
         fx.StrokeAt = Game.GameTime + 180;
         Vector3 hand = Function.Call<Vector3>(Hash.GET_PED_BONE_COORDS,
             ped.Handle, left ? 18905 : 57005, 0f, 0f, 0f);
-        if (!WaterAt(hand, out stroke))
+        if (!WaterAt(hand, out handWater))
         {
             // If the hand is not over water, the splash falls back to 0.42 to either side of the
             // board centre.
             hand = board.Position + SurfForward(board.Heading + 90.0f) *
                 (left ? -0.42f : 0.42f);
-            if (!WaterAt(hand, out stroke)) return;
+            if (!WaterAt(hand, out handWater)) return;
         }
-        AddFoamMark(new Vector3(hand.X, hand.Y, stroke), SurfForward(board.Heading + 90.0f),
+        AddFoamMark(new Vector3(hand.X, hand.Y, handWater), SurfForward(board.Heading + 90.0f),
             0f, true);
-        StrokeSplash(new Vector3(hand.X, hand.Y, stroke + 0.05f), board.Heading);
+        StrokeSplash(new Vector3(hand.X, hand.Y, handWater + 0.05f), board.Heading);
         if (!fx.SplashLogged) fx.SplashLogged = true;
     }
     [Conditional("DEBUG")] private static void WaterFxLog(string text) { }
@@ -458,9 +458,9 @@ public sealed partial class LongboardSurf : Script
         // The rail offset is never below 0.18. For example, a halfWidth of 0.3 gives 0.255.
         float rail = Math.Max(0.18f, halfWidth * 0.85f);
         float port, starboard;
-        Vector3 right = SurfForward(surfHeading);
+        Vector3 forward = SurfForward(surfHeading);
         // This is the horizontal perpendicular to the board heading.
-        Vector3 lateral = new Vector3(right.Y, -right.X, 0f);
+        Vector3 lateral = new Vector3(forward.Y, -forward.X, 0f);
         // If either side is not over water the result is 0, meaning flat.
         if (!WaterAt(surfPosition + lateral * rail, out starboard) ||
             !WaterAt(surfPosition - lateral * rail, out port)) return 0f;
