@@ -84,7 +84,7 @@ public sealed partial class LongboardSurf : Script
             {
                 // The task is reissued every 900 ms, which is shorter than the 1200 ms passed in
                 // the call, so the swim does not lapse between calls.
-                Function.Call(Hash.TASK_GO_STRAIGHT_TO_COORD, player.Handle, swimTarget.X, swimTarget.Y, swimTarget.Z, 1.7f, 1200, beachBoard.Heading, ChopSeatLift);
+                Function.Call(Hash.TASK_GO_STRAIGHT_TO_COORD, player.Handle, swimTarget.X, swimTarget.Y, swimTarget.Z, 1.7f, 1200, beachBoard.Heading, 0.45f);
                 nextSwimTask = Game.GameTime + 900;
             }
             return true;

@@ -162,9 +162,9 @@ public sealed partial class LongboardSurf : Script
         // sideways detour for 7 s, and a new one only after the old one runs out.
         if (NpcLaneBusy(n,next,player)) { n.Speed=0f; next=n.Position; if (NpcRiding(n)) NpcSetState(n,NpcSurfState.Return,now); if (n.State==NpcSurfState.Return && now>=n.AvoidUntil) { n.Detour=n.Position+SurfForward(n.Heading+90*n.Side)*12f; n.AvoidUntil=now+7000; } }
         float w;
-        // Paddling states need ChopSeatLift of depth and the others 0.9 m. The board is kept 3.5
+        // Paddling states need 0.45 m of depth and the others 0.9 m. The board is kept 3.5
         // cm above the water.
-        if (WaterAt(next,out w) && DeepEnough(next,w,n.State==NpcSurfState.HeadIn||n.State==NpcSurfState.PaddleOut?ChopSeatLift:0.9f)) { n.Position=next; n.Position.Z=w+0.035f; }
+        if (WaterAt(next,out w) && DeepEnough(next,w,n.State==NpcSurfState.HeadIn||n.State==NpcSurfState.PaddleOut?0.45f:0.9f)) { n.Position=next; n.Position.Z=w+0.035f; }
         else { n.Speed=0; if (n.State!=NpcSurfState.Return && n.State!=NpcSurfState.HeadIn && n.State!=NpcSurfState.PaddleOut) NpcSetState(n,NpcSurfState.Return,now); }
         // Pitch follows the slope, clamped to ±18 degrees, at a rate of 5 per second.
         n.Pitch += (Math.Max(-18,Math.Min(18,surfaceSlope))-n.Pitch)*Math.Min(1,dt*5);

@@ -54,7 +54,7 @@ public sealed partial class LongboardSurf : Script
             if (!Function.Call<bool>(Hash.GET_GROUND_Z_FOR_3D_COORD, point.X, point.Y, job.Truck.Position.Z + 3f, ground, false, false) ||
                 Math.Abs(ground.GetResult<float>() - job.Truck.Position.Z) > 1.5f) continue;
             if (WaterAt(point, out float sea) && sea > ground.GetResult<float>() - 0.05f) continue;
-            if (Function.Call<bool>(Hash.IS_POSITION_OCCUPIED, point.X, point.Y, ground.GetResult<float>() + .85f, ChopSeatLift, false, true, true, false, false, job.Courier.Handle, false)) continue;
+            if (Function.Call<bool>(Hash.IS_POSITION_OCCUPIED, point.X, point.Y, ground.GetResult<float>() + .85f, .45f, false, true, true, false, false, job.Courier.Handle, false)) continue;
             target = new Vector3(point.X, point.Y, ground.GetResult<float>() + .08f); return true;
         }
         return false;

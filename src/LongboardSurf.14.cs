@@ -196,9 +196,9 @@ public sealed partial class LongboardSurf : Script
         float x=-((rotatedMin.X+rotatedMax.X)*0.5f);
         // y puts the board's largest Y at -0.75 in truck space. Probes run from just inside the
         // board's other end, kept 0.3 inside the truck bound, to -0.85. That span must be at least
-        // ChopSeatLift long.
+        // 0.45 m long.
         float y=-0.75f-rotatedMax.Y, front=Math.Max(truckMin.Y+0.3f,y+rotatedMin.Y+0.1f), rear=-0.85f;
-        if(rear-front<ChopSeatLift) return false;
+        if(rear-front<0.45f) return false;
         float minFloor=float.MaxValue, maxFloor=float.MinValue;
         float collisionWidth=Math.Min(0.25f,(rotatedMax.X-rotatedMin.X)*0.3f);
         foreach(float probeX in new float[]{-collisionWidth,0f,collisionWidth})

@@ -383,9 +383,9 @@ public sealed partial class LongboardSurf : Script
             Math.Max(0.55f, length - 0.2f);
         float sternWater, handWater;
         bool left, right;
-        if (speed > ChopSeatLift && WaterAt(stern, out sternWater))
+        if (speed > 0.45f && WaterAt(stern, out sternWater))
         {
-            float scale = Math.Min(0.9f, ChopSeatLift + Math.Abs(speed) * 0.04f);
+            float scale = Math.Min(0.9f, 0.45f + Math.Abs(speed) * 0.04f);
             // A looped handle the game no longer reports as existing is cleared, so a new wake can
             // start.
             if (fx.Wake != 0 && !Function.Call<bool>(Hash.DOES_PARTICLE_FX_LOOPED_EXIST, fx.Wake))

@@ -191,8 +191,8 @@ public sealed partial class LongboardSurf : Script
         // starts 10 m above the probe.
         if (float.IsNaN(z) || float.IsInfinity(z) || Math.Abs(z - probe.Z) > 8f) return false;
         float water;
-        // Ground must sit at least ChopSeatLift above the local water surface.
-        if (WaterAt(new Vector3(probe.X, probe.Y, z), out water) && z < water + ChopSeatLift)
+        // Ground must sit at least 0.45 m above the local water surface.
+        if (WaterAt(new Vector3(probe.X, probe.Y, z), out water) && z < water + 0.45f)
             return false;
         // A 0.55 m sphere 0.8 m above ground is tested, excluding the dog itself.
         if (Function.Call<bool>(Hash.IS_POSITION_OCCUPIED,
@@ -301,7 +301,7 @@ public sealed partial class LongboardSurf : Script
             float ground;
             if (!BoardGround(probe, 0f, out ground)) return false;
             if (Function.Call<bool>(Hash.IS_POSITION_OCCUPIED,
-                    probe.X, probe.Y, ground + 0.8f, ChopSeatLift,
+                    probe.X, probe.Y, ground + 0.8f, 0.45f,
                     false, true, true, false, false, surfChop.Handle, false)) return false;
         }
         return true;
@@ -361,9 +361,9 @@ public sealed partial class LongboardSurf : Script
                 Function.Call(Hash.TASK_GO_STRAIGHT_TO_COORD,
                     surfChop.Handle, chopShoreTarget.X, chopShoreTarget.Y,
                     chopShoreTarget.Z, 3f, 2200, 0f, 0.5f);
-                chopNextRoam = now + DiveMs;
-                // Barking is held off until the dive window passes.
-                chopNextBark = Math.Max(chopNextBark, now + DiveMs);
+                chopNextRoam = now + 2300;
+                // Barking is held off for the same 2300 ms.
+                chopNextBark = Math.Max(chopNextBark, now + 2300);
                 return;
             }
         }

@@ -475,7 +475,7 @@ public sealed partial class LongboardSurf : Script
         // finished, rejects the direct walk.
         foreach (float offset in new float[] { -1f, 0f, 1f })
         {
-            foreach (float lift in new float[] { LongboardSurf.ChopSeatLift, 1.1f })
+            foreach (float lift in new float[] { 0.45f, 1.1f })
             {
                 Vector3 from = start + side * offset + new Vector3(0, 0, lift);
                 Vector3 to = target + side * offset + new Vector3(0, 0, lift);

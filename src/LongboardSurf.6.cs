@@ -50,7 +50,7 @@ public sealed partial class LongboardSurf : Script
         }
         if (!found) return;
         float distance = deliveryDog.Position.DistanceTo(target);
-        if (distance < ChopSeatLift) return;
+        if (distance < .45f) return;
         // A target that moved under 0.65 m while the dog is still progressing is not worth a new
         // task.
         if (dogHasFollowTask && target.DistanceTo(dogLeadTarget) < .65f && Game.GameTime - dogProgressAt < 3000) return;
@@ -194,7 +194,7 @@ public sealed partial class LongboardSurf : Script
                 if (Math.Abs(ground.Z - node.Z) > .65f || normal.GetResult<Vector3>().Z < .94f) return false;
                 // Water within 0.1 m below the ground still counts as flooded.
                 float water; if (WaterAt(ground, out water) && water >= ground.Z - .1f) return false;
-                if (!RoadSegmentClear(ground + new Vector3(0f, 0f, .2f), ground + new Vector3(0f, 0f, CourierStopDistance))) return false;
+                if (!RoadSegmentClear(ground + new Vector3(0f, 0f, .2f), ground + new Vector3(0f, 0f, 3.2f))) return false;
             }
         }
         foreach (float height in new[] { .65f, 1.35f, 2.1f })

@@ -308,7 +308,7 @@ public sealed partial class LongboardSurf : Script
             Function.Call(Hash.CLEAR_PED_TASKS_IMMEDIATELY, oldPed.Handle);
             Function.Call(Hash.SET_PED_CAN_RAGDOLL, oldPed.Handle, true);
             Function.Call(Hash.SET_PED_TO_RAGDOLL, oldPed.Handle,
-                900, ChopPushMs, 0, false, false, false);
+                900, 1600, 0, false, false, false);
             Function.Call(Hash.SET_ENTITY_VELOCITY, oldPed.Handle, push.X, push.Y, push.Z);
             BeginWipeoutVoice(oldPed);
         }
