@@ -135,8 +135,8 @@ public sealed partial class LongboardSurf : Script
                 if (WaterAt(surfPosition, out climbWater))
                 {
                     // Tilt rises during the first 20 % and falls away between 35 % and 70 %.
-                    float tilt = ChopEase(0f, 0.2f, progress) * (1f - ChopEase(0.35f, 0.7f, progress));
-                    float traverse = ChopEase(0.15f, 0.68f, progress);
+                    float tilt = SmoothStep(0f, 0.2f, progress) * (1f - SmoothStep(0.35f, 0.7f, progress));
+                    float traverse = SmoothStep(0.15f, 0.68f, progress);
                     // With climbApproach 0 the sideways term vanishes, and the board slides up to
                     // 0.55 m against its heading.
                     surfPosition = climbBoardStart - SurfForward(surfHeading) * ((climbApproach == 0 ? 0.55f : 0.15f) * traverse)
@@ -191,10 +191,10 @@ public sealed partial class LongboardSurf : Script
         if (duck && now - surfStateTime >= WavePassMs) { bool wasTurtle = TurtleRolling; beachBoard.Rotation = new Vector3(0f, 0f, surfHeading); SetSurfMode(wasTurtle | forwardHeld ? SurfMode.Paddle : SurfMode.Sit); duck = false; }
         if (surfMode == SurfMode.Ride && bailPressed) { FallSurf("Wipeout."); return; }
         bool fivePress = surfMode == SurfMode.Ride && fivePressed;
-        // fiveTen is the rising edge of R while riding. Because previousFiveChord is updated every
+        // fiveTen is the rising edge of R while riding. Because previousFivePress is updated every
         // frame, R held before the ride began does not count.
-        bool fiveTen = fivePress && !previousFiveChord;
-        previousFiveChord = fivePress;
+        bool fiveTen = fivePress && !previousFivePress;
+        previousFivePress = fivePress;
         if (ChopSurfRules.AllowNoseRide(ChopAboard || chopBoardingAt >= 0) && SurfAnimations.Nose(activePriretoBoard) && !OnNose && fiveTen && now >= surfSnapCooldown
             && CheckPoseClip("surf_hang_five"))
         {

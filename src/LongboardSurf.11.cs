@@ -297,7 +297,7 @@ public sealed partial class LongboardSurf : Script
     }
     private void NpcStepLand(NpcSurfer n, Ped player, int now)
     {
-        n.Position = n.Ped.Position; n.Last = now; NpcCarry(n, now);
+        n.Position = n.Ped.Position; n.LastStep = now; NpcCarry(n, now);
         if (n.State == NpcSurfState.Arrive)
         {
             if (n.Position.DistanceTo(n.Beach) < 2.5f) { NpcSetState(n, NpcSurfState.BeachPause, now); n.PauseUntil = now + npcRandom.Next(2000, 30001); }
@@ -432,7 +432,7 @@ public sealed partial class LongboardSurf : Script
             Function.Call(Hash.SET_ENTITY_COLLISION, prop.Handle, false, false);
             Function.Call(Hash.SET_ENTITY_COLLISION, occupant.Handle, false, false);
             Function.Call(Hash.SET_PED_RANDOM_COMPONENT_VARIATION, occupant.Handle, 0);
-            NpcSurfer n = new NpcSurfer { Ped = occupant, Board = prop, Spec = spec, Skill = skill, Position = arrival, Home = home, Beach = beach, Entry = entry, Exit = arrival, WalkSpeed = 0.85f + (float)npcRandom.NextDouble() * 0.45f, Heading = npcShore, Last = now, WaitAt = now + npcRandom.Next(8000), Side = npcRandom.Next(2) == 0 ? -1 : 1 };
+            NpcSurfer n = new NpcSurfer { Ped = occupant, Board = prop, Spec = spec, Skill = skill, Position = arrival, Home = home, Beach = beach, Entry = entry, Exit = arrival, WalkSpeed = 0.85f + (float)npcRandom.NextDouble() * 0.45f, Heading = npcShore, LastStep = now, WaitAt = now + npcRandom.Next(8000), Side = npcRandom.Next(2) == 0 ? -1 : 1 };
             OutputArgument minCorner = new OutputArgument(), maxCorner = new OutputArgument();
             Function.Call(Hash.GET_MODEL_DIMENSIONS, model.Hash, minCorner, maxCorner);
             // Width is half the model's X extent; e.g. a minimum X of -0.3 and a maximum of 0.3

@@ -70,7 +70,7 @@ public sealed partial class LongboardSurf : Script
             NpcSurfTiming.ShouldLeave(now, n.LeaveAt, NpcRiding(n) || n.State == NpcSurfState.Recover)) NpcSetState(n, NpcSurfState.HeadIn, now);
         // Elapsed time is capped at 50 ms, so a long hitch cannot throw a surfer across the water
         // in one step.
-        float dt = Math.Min(0.05f, Math.Max(0f, (now - n.Last) / 1000f)); n.Last = now;
+        float dt = Math.Min(0.05f, Math.Max(0f, (now - n.LastStep) / 1000f)); n.LastStep = now;
         float water;
         if (!WaterAt(n.Position, out water)) { NpcSetState(n, NpcSurfState.Return, now); return; }
         float shoreWater, seaWater;

@@ -499,9 +499,9 @@ public sealed partial class LongboardSurf : Script
         internal Vector3 Center;
         internal Vector3 Deck;
         internal Vector3 Carry;
-        internal float Width;
-        internal float Thickness;
-        internal float Length;
+        internal float HalfWidth;
+        internal float HalfThickness;
+        internal float HalfLength;
         internal float NoseScale;
     }
 
@@ -530,7 +530,7 @@ public sealed partial class LongboardSurf : Script
         internal int StateAt;
         internal int WaitAt;
         internal int WaveAt;
-        internal int Last;
+        internal int LastStep;
         internal int AnimAt;
         internal int TurnAt;
         internal int RecoverMs;

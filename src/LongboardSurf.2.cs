@@ -132,7 +132,7 @@ public sealed partial class LongboardSurf : Script
             dogLeader = courier;
             dogDeparting = true;
             departAfter = Game.GameTime + 45000;
-            FollowCourier();
+            FollowDogLeader();
         }
         else if (!dogDeparting) ClearDeliveryDog();
         // Once a city departure starts, the courier is released here without wandering or being

@@ -346,7 +346,7 @@ public sealed partial class LongboardSurf : Script
         }
         var target=ChopSeatPoint(chopOffsetZ);
         float t=Math.Max(0,Math.Min(1,(float)(now-chopJumpStarted)/chopBoardingMs));
-        float inout=ChopEase(0,1,t);
+        float inout=SmoothStep(0,1,t);
         var position=chopBoardingStart+(target-chopBoardingStart)*inout;
         // The arc peaks .35 m above the eased line at t = .5. With 850 ms, that is 425 ms after
         // the jump starts.

@@ -50,7 +50,7 @@ public sealed partial class LongboardSurf : Script
     /// Smoothstep between a and b: clamps t into 0..1 across that window, then eases in and out.
     /// With a=0.20, b=0.85 and t=0.525, x is 0.5 and the result is 0.5.
     /// </summary>
-    private static float ChopEase(float a, float b, float t)
+    private static float SmoothStep(float a, float b, float t)
     {
         float x = Math.Max(0f, Math.Min(1f, (t - a) / (b - a)));
         return x * x * (3f - 2f * x);
@@ -64,7 +64,7 @@ public sealed partial class LongboardSurf : Script
         float progress = Math.Max(0f, Math.Min(1f, (now - chopPushAt) / (float)ChopPushMs));
         // The board stays still for the first 20% of the clip and reaches the full 0.65 m at 85%.
         // At progress 0.525 it has moved 0.325 m.
-        float distance = 0.65f * ChopEase(0.20f, 0.85f, progress);
+        float distance = 0.65f * SmoothStep(0.20f, 0.85f, progress);
         Vector3 candidate = chopPushOrigin + SurfForward(surfHeading) * distance;
         float water;
         if (!WaterAt(candidate, out water) || !DeepEnough(candidate, water, 0.4f))

@@ -257,7 +257,7 @@ public sealed partial class LongboardSurf : Script
         {
             deliveryDog.Position = spot;
         }
-        FollowCourier();
+        FollowDogLeader();
     }
     private bool CityTripPending(Ped staff, Ped player)
     {
@@ -555,7 +555,7 @@ public sealed partial class LongboardSurf : Script
         Ped assigned = attendant ?? courier;
         ClearDeliveryDog();
         string[] outfits = new[] { "dlb_suit1", "dlb_pack1", "dlb_baja1", "dlb_cact1", "dlb_scen1", "dlb_palo1", "dlb_nght1" };
-        Model chosen = new Model(outfits[deliveryOutfits.Next(outfits.Length)]);
+        Model chosen = new Model(outfits[deliveryRandom.Next(outfits.Length)]);
         try
         {
             if (!IsLiving(assigned))
@@ -616,7 +616,7 @@ public sealed partial class LongboardSurf : Script
             Function.Call(Hash.SET_PED_DEFAULT_COMPONENT_VARIATION, deliveryDog.Handle);
             lastDogPosition = deliveryDog.Position;
             dogProgressAt = Game.GameTime;
-            FollowCourier();
+            FollowDogLeader();
             nextDogCheck = Game.GameTime + 650;
         }
         catch (Exception)

@@ -13,7 +13,7 @@ public sealed partial class LongboardSurf : Script
     /// has gone stale or the target has moved, so the dog does not stutter from being restarted on
     /// every check.
     /// </summary>
-    private void FollowCourier()
+    private void FollowDogLeader()
     {
         // If the leader is lost, the dog falls back to the courier.
         if (!IsLiving(dogLeader) && IsLiving(courier)) dogLeader = courier;
@@ -98,7 +98,7 @@ public sealed partial class LongboardSurf : Script
             }
             return false;
         }
-        // Between reroutes this still returns true, so FollowCourier cannot overwrite the dog's
+        // Between reroutes this still returns true, so FollowDogLeader cannot overwrite the dog's
         // lead task.
         if (Game.GameTime < nextLeaderRoute) return true;
         Vector3 toPlayer = player.Position - dogLeader.Position;
@@ -145,10 +145,10 @@ public sealed partial class LongboardSurf : Script
         // Barks within 35 m (1225 = 35 squared), every 2.5 to 4.3 s. Next(1800) adds 0..1799 ms.
         if (deliveryDog.Position.DistanceToSquared(player.Position) < 1225f && Game.GameTime >= nextGreetingBark)
         { Function.Call((GTA.Native.Hash)0xEE066C7006C49C0A, deliveryDog.Handle, 2, "bark");
-            nextGreetingBark = Game.GameTime + 2500 + deliveryOutfits.Next(1800); }
+            nextGreetingBark = Game.GameTime + 2500 + deliveryRandom.Next(1800); }
         // Following is throttled to every 650 ms, while the bark check runs every tick.
         if (Game.GameTime < nextDogCheck) return; nextDogCheck = Game.GameTime + 650;
-        FollowCourier();
+        FollowDogLeader();
     }
     [System.Diagnostics.Conditional("DEBUG")]
     private static void DogMotionLog(string message) { }
@@ -256,7 +256,7 @@ public sealed partial class LongboardSurf : Script
     private readonly BoardRecoveryRoute chopTailRoute = new BoardRecoveryRoute();
     private float chopOffsetZ=.45f, chopOffsetY=.8f, chopSeatedHeight=.35f;
     private readonly Dictionary<int, CourierWalkState> courierWalk = new Dictionary<int, CourierWalkState>();
-    private readonly Random deliveryOutfits = new Random();
+    private readonly Random deliveryRandom = new Random();
     private float halfLength = 1.4f;
     private readonly List<GroundStoredBoard> groundBoards = new List<GroundStoredBoard>();
     private readonly Dictionary<int, Vector3> homePreviewPositions = new Dictionary<int, Vector3>();

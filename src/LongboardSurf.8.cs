@@ -26,9 +26,9 @@ public sealed partial class LongboardSurf : Script
             Center = skinCenter,
             Deck = deckAngles,
             Carry = carryAngles,
-            Width = halfWidth,
-            Thickness = halfThickness,
-            Length = halfLength,
+            HalfWidth = halfWidth,
+            HalfThickness = halfThickness,
+            HalfLength = halfLength,
             NoseScale = noseScale
         });
         // The record now owns these props. The active fields are cleared so the board is not also
@@ -101,9 +101,9 @@ public sealed partial class LongboardSurf : Script
         skinCenter = found.Center;
         deckAngles = found.Deck;
         carryAngles = found.Carry;
-        halfWidth = found.Width;
-        halfThickness = found.Thickness;
-        halfLength = found.Length;
+        halfWidth = found.HalfWidth;
+        halfThickness = found.HalfThickness;
+        halfLength = found.HalfLength;
         noseScale = found.NoseScale;
         // Before carrying, the board is set up as a recoverable land board. If CarryBoard fails,
         // it stays in the world and can still be recovered, even though its record was already

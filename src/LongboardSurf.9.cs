@@ -161,7 +161,7 @@ public sealed partial class LongboardSurf : Script
         surfOverloadSeconds = 0f;
         // Standing up starts from a level balance and cancels any pending wipeout.
         if (mode == SurfMode.Ride) { surfBalance = 0f; wipeoutAt = 0; }
-        previousFiveChord = false; returningFromNose = false; noseHolding = false; carveAmount = 0f;
+        previousFivePress = false; returningFromNose = false; noseHolding = false; carveAmount = 0f;
         surfMode = mode;
         surfStateTime = Game.GameTime;
         surfAnimCheck = 0;
@@ -377,7 +377,7 @@ public sealed partial class LongboardSurf : Script
             // The climb eases the rider from halfLength - 1.4 m behind centre up to the centre
             // over 800 ms.
             float climbProgress = Math.Min(1f, (Game.GameTime - surfStateTime) / (float)ClimbMs);
-            offset = new Vector3(0f, -(halfLength - 1.4f) * (1f - ChopEase(.12f, .70f, climbProgress)), activePriretoBoard == null ? halfThickness : 0f);
+            offset = new Vector3(0f, -(halfLength - 1.4f) * (1f - SmoothStep(.12f, .70f, climbProgress)), activePriretoBoard == null ? halfThickness : 0f);
         }
         if (surfMode == SurfMode.PopUp)
         {

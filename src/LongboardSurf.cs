@@ -224,7 +224,7 @@ public sealed partial class LongboardSurf : Script
     private int noseDuration;
     private int noseStarted;
     private int noseEntryTurn;
-    private bool previousFiveChord;
+    private bool previousFivePress;
     private float nosePhase;
     private float returnFromPhase;
     private int returnStarted;
