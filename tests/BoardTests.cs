@@ -4,7 +4,7 @@ using GTA;
 using GTA.Math;
 using Xunit;
 
-/// <summary>Jobs 1 and 2: borrowing a beach board, putting a board down and picking it up.</summary>
+/// <summary>Borrowing a beach board, putting a board down and picking it up.</summary>
 public class BoardTests : SurfWorld
 {
     [Fact]

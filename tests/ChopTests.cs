@@ -3,7 +3,7 @@ using GTA;
 using GTA.Math;
 using Xunit;
 
-/// <summary>Job 10: Chop, the surf buddy.</summary>
+/// <summary>Chop, the surf buddy.</summary>
 public class ChopTests : SurfWorld
 {
     [Fact]

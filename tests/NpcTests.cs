@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using GTA;
 using Xunit;
 
-/// <summary>Job 11: other surfers at the break.</summary>
+/// <summary>Other surfers at the break.</summary>
 public class NpcTests : SurfWorld
 {
     private string[] States()

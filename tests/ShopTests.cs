@@ -5,7 +5,7 @@ using GTA;
 using GTA.Math;
 using Xunit;
 
-/// <summary>Jobs 4, 5 and 6: ordering from the shop site, the beach GPS, returning a rented board.</summary>
+/// <summary>Ordering from the shop site, the beach GPS, returning a rented board.</summary>
 public class ShopTests : SurfWorld
 {
     private static string OwnershipFile { get { return Path.Combine("scripts", "PriretoBoards", Player.Model.Hash.ToString("x8") + ".txt"); } }

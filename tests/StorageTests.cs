@@ -4,7 +4,7 @@ using GTA;
 using GTA.Math;
 using Xunit;
 
-/// <summary>Jobs 7, 8 and 9: the home rack, car roofs and truck beds, boards parked on the ground.</summary>
+/// <summary>The home rack, car roofs and truck beds, boards parked on the ground.</summary>
 public class StorageTests : SurfWorld
 {
     public StorageTests() : base("[Franklin]\nX=0\nY=-20\nZ=2\nHeading=90\n") { }

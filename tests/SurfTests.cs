@@ -4,7 +4,7 @@ using GTA;
 using GTA.Math;
 using Xunit;
 
-/// <summary>Job 3: surfing, and the rules the ride rests on.</summary>
+/// <summary>Surfing, and the rules the ride rests on.</summary>
 public class SurfTests : SurfWorld
 {
     [Fact]

@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 using GTA;
 using Xunit;
 
-/// <summary>Jobs 12 and 13: the attendant's voice and the sounds, and the arrival focus.</summary>
+/// <summary>The attendant's voice and the sounds, and the arrival focus.</summary>
 public class VoiceTests : SurfWorld
 {
     [DllImport("winmm.dll")] private static extern int standin_sounds_playing();
