@@ -130,7 +130,7 @@ public sealed partial class LongboardSurf : Script
         // Probes 0.5 m above the ground so that small kerbs do not count as blocked.
         Vector3 from = deliveryDog.Position + new Vector3(0f, 0f, .5f), to = target + new Vector3(0f, 0f, .5f);
         OutputArgument blocked = new OutputArgument(), hit = new OutputArgument(), normal = new OutputArgument(), entity = new OutputArgument();
-        int probe = Function.Call<int>((GTA.Native.Hash)0x377906D8A31E5586, from.X, from.Y, from.Z, to.X, to.Y, to.Z, 19, deliveryDog.Handle, 4);
+        int probe = Function.Call<int>(Hash.START_EXPENSIVE_SYNCHRONOUS_SHAPE_TEST_LOS_PROBE, from.X, from.Y, from.Z, to.X, to.Y, to.Z, 19, deliveryDog.Handle, 4);
         // Only result 2 with nothing hit counts as clear. Any other result is treated as blocked.
         return Function.Call<int>(Hash.GET_SHAPE_TEST_RESULT, probe, blocked, hit, normal, entity) == 2 && blocked.GetResult<int>() == 0;
     }
@@ -144,7 +144,7 @@ public sealed partial class LongboardSurf : Script
         if (!CourierTravelRules.DogMayWalk(dogInTruck, dogLeader == serviceDriver, servicePhase)) return;
         // Barks within 35 m (1225 = 35 squared), every 2.5 to 4.3 s. Next(1800) adds 0..1799 ms.
         if (deliveryDog.Position.DistanceToSquared(player.Position) < 1225f && Game.GameTime >= nextGreetingBark)
-        { Function.Call((GTA.Native.Hash)0xEE066C7006C49C0A, deliveryDog.Handle, 2, "bark");
+        { Function.Call(Hash.PLAY_ANIMAL_VOCALIZATION, deliveryDog.Handle, 2, "bark");
             nextGreetingBark = Game.GameTime + 2500 + deliveryRandom.Next(1800); }
         // Following is throttled to every 650 ms, while the bark check runs every tick.
         if (Game.GameTime < nextDogCheck) return; nextDogCheck = Game.GameTime + 650;
@@ -165,7 +165,7 @@ public sealed partial class LongboardSurf : Script
     private bool RoadSegmentClear(Vector3 a, Vector3 b)
     {
         OutputArgument blocked = new OutputArgument(), hit = new OutputArgument(), normal = new OutputArgument(), entity = new OutputArgument();
-        int probe = Function.Call<int>((GTA.Native.Hash)0x377906D8A31E5586, a.X, a.Y, a.Z, b.X, b.Y, b.Z, 19, Game.Player.Character.Handle, 4);
+        int probe = Function.Call<int>(Hash.START_EXPENSIVE_SYNCHRONOUS_SHAPE_TEST_LOS_PROBE, a.X, a.Y, a.Z, b.X, b.Y, b.Z, 19, Game.Player.Character.Handle, 4);
         return Function.Call<int>(Hash.GET_SHAPE_TEST_RESULT, probe, blocked, hit, normal, entity) == 2 && blocked.GetResult<int>() == 0;
     }
     /// <summary>
@@ -188,7 +188,7 @@ public sealed partial class LongboardSurf : Script
                 Vector3 point = node + right * lateral + forward * longitudinal;
                 OutputArgument blocked = new OutputArgument(), hit = new OutputArgument(), normal = new OutputArgument(), entity = new OutputArgument();
                 // Casts from 1 m above the point to 2 m below it to find the ground.
-                int probe = Function.Call<int>((GTA.Native.Hash)0x377906D8A31E5586, point.X, point.Y, point.Z + 1f, point.X, point.Y, point.Z - 2f, 17, 0, 4);
+                int probe = Function.Call<int>(Hash.START_EXPENSIVE_SYNCHRONOUS_SHAPE_TEST_LOS_PROBE, point.X, point.Y, point.Z + 1f, point.X, point.Y, point.Z - 2f, 17, 0, 4);
                 if (Function.Call<int>(Hash.GET_SHAPE_TEST_RESULT, probe, blocked, hit, normal, entity) != 2 || blocked.GetResult<int>() == 0) return false;
                 Vector3 ground = hit.GetResult<Vector3>();
                 if (Math.Abs(ground.Z - node.Z) > .65f || normal.GetResult<Vector3>().Z < .94f) return false;
@@ -230,7 +230,7 @@ public sealed partial class LongboardSurf : Script
             if (!DeliverySpawnRules.DistanceAllowed(actualDistance)) continue;
             float route = Function.Call<float>(Hash.CALCULATE_TRAVEL_DISTANCE_BETWEEN_POINTS, nodePosition.X, nodePosition.Y, nodePosition.Z, goal.X, goal.Y, goal.Z);
             if (!DeliverySpawnRules.RouteAllowed(route)) continue;
-            bool inView = Function.Call<bool>((GTA.Native.Hash)0xE33D59DA70B58FDF, nodePosition.X, nodePosition.Y, nodePosition.Z, 4f);
+            bool inView = Function.Call<bool>(Hash.IS_SPHERE_VISIBLE, nodePosition.X, nodePosition.Y, nodePosition.Z, 4f);
             float score = DeliverySpawnRules.Score(actualDistance, route, inView);
             // The cheaper score test runs first, so the probes only run for a candidate that would
             // become the new best.
@@ -356,7 +356,7 @@ public sealed partial class LongboardSurf : Script
         if (surfPed != null && p.Handle == surfPed.Handle && HasLooseBoard
             && Function.Call<bool>(Hash.IS_ENTITY_ATTACHED_TO_ENTITY, p.Handle, beachBoard.Handle))
             return false;
-        if (Function.Call<bool>((GTA.Native.Hash)0xB346476EF1A64897, p.Handle)) return true;
+        if (Function.Call<bool>(Hash.IS_ENTITY_ATTACHED, p.Handle)) return true;
         // A board within 3 m that is attached to the ped means that ped's board is already in use.
         foreach (Prop prop in World.GetNearbyProps(p.Position, 3f,
             new Model("discoexp_board")))
@@ -382,7 +382,7 @@ public sealed partial class LongboardSurf : Script
         boardPlacedOnLand = false;
         LandSurfChop(false);
         if (surfPed != null && surfPed.Exists()) surfPed.Detach();
-        if (surfPed != null && surfPed.Exists()) Function.Call((GTA.Native.Hash)0x73518ECE2485412B, surfPed.Handle, true);
+        if (surfPed != null && surfPed.Exists()) Function.Call(Hash.SET_PED_CAN_LEG_IK, surfPed.Handle, true);
         CancelBoardCollection();
         orderPending = false;
         activeBoardOwned = false;
